@@ -8,7 +8,7 @@ using HarmonyLib;
 using Jotunn.Entities;
 using Jotunn.Managers;
 
-namespace Bellero
+namespace Bellero.Watch
 {
     // Turns away games running a Bellero older than a set minimum: the Bastion Ward needs
     // 0.4.18 on everyone's game. Jotunn carries each client's mod list in the handshake but

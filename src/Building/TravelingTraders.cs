@@ -466,7 +466,7 @@ internal static class TravelingTraders
     // Sells junk to the stump trader. With an `only` stack (a hotbar key
     // while looking at him) just that stack goes; without one, every pile
     // across the player's bags that he wants does.
-    public static string SellJunk(Player player, ItemDrop.ItemData only)
+    public static string SellJunk(Player player, ItemDrop.ItemData only = null)
     {
         var inv = player.GetInventory();
         var coins = ObjectDB.instance.GetItemPrefab("Coins");

@@ -1,10 +1,5 @@
 using BepInEx;
 using BepInEx.Configuration;
-using Bellero.Conds;
-using Bellero.Fixes;
-using Bellero.Fx;
-using Bellero.Gameplay;
-using Bellero.UI;
 using HarmonyLib;
 using Jotunn.Configs;
 using Jotunn.Entities;

@@ -84,7 +84,7 @@ namespace Bellero.Warden
         public const string DigestRpc = "Bellero_Digest";
 
         /// <summary>Asks the server for an admin action; on the server itself it is granted at once.</summary>
-        public static void AskServer(string action, float arg)
+        public static void AskServer(string action, float arg = 0f)
         {
             if (ZNet.instance && ZNet.instance.IsServer())
             {

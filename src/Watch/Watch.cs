@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using BepInEx;
-using Bellero.Hearthguard;
 using Jotunn;
 using Jotunn.Managers;
 using Jotunn.Utils;
