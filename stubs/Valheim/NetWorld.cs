@@ -23,7 +23,7 @@ public static class Utils
 public partial class Game : MonoBehaviour
 {
     public static Game instance;
-    public PlayerProfile m_playerProfile;
+    public static PlayerProfile m_playerProfile;     // set by the host before the network connects
     public bool m_firstSpawn;
     private bool m_shuttingDown;
 
@@ -47,8 +47,7 @@ public partial class Game : MonoBehaviour
     public void Logout()
     {
         m_shuttingDown = true;
-        if (ZNet.instance)
-            foreach (ZNetPeer peer in ZNet.instance.GetPeers().ToArray()) ZNet.instance.Disconnect(peer);
+        if (ZNet.instance) ZNet.instance.Shutdown();
     }
 }
 

@@ -3,6 +3,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
@@ -177,14 +179,15 @@ public partial class ZRpc
         m_socket.Send(pkg);
     }
 
-    // Handles every package that has arrived; false once the connection is closed.
+    // Handles every package that has arrived (also those that came before the other side closed); false once closed.
     public bool Update()
     {
         ZPackage pkg;
-        while (m_socket.IsConnected() && (pkg = m_socket.Recv()) != null)
+        while ((pkg = m_socket.Recv()) != null)
         {
             pkg.SetPos(0);
-            if (m_functions.TryGetValue(pkg.ReadInt(), out var f)) f(this, pkg);
+            try { if (m_functions.TryGetValue(pkg.ReadInt(), out var f)) f(this, pkg); }
+            catch (Exception e) { Debug.LogException(e); }
         }
         return m_socket.IsConnected();
     }
@@ -205,7 +208,15 @@ public partial class ZNetPeer
 public partial class ZNet : MonoBehaviour
 {
     public static ZNet instance;
-    public enum ConnectionStatus { None, Connecting, Connected, ErrorVersion, ErrorDisconnected }
+    public enum ConnectionStatus { None, Connecting, Connected, ErrorVersion, ErrorDisconnected, ErrorConnectFailed }
+
+    // Set by the host before the component is added; Awake takes them over.
+    public static bool s_startAsServer = true;
+    public static bool s_startDedicated;
+    public static string s_adminListPath;
+    public static string s_playerId;        // a client's id, the server's GetHostName() of its socket
+    // The modding library's handshake hooks in here: called for each new connection (both sides) before the game's own.
+    public static event Action<ZNet, ZRpc> s_newConnection;
 
     public bool m_isServer = true;                  // a dedicated server or a local world; false on a client
     public bool m_isDedicated;
@@ -214,25 +225,74 @@ public partial class ZNet : MonoBehaviour
     private ConnectionStatus m_connectionStatus;
     private readonly List<ZNetPeer> m_peers = new List<ZNetPeer>();
     private readonly List<ZRpc> m_pending = new List<ZRpc>();   // connections before their peer info
+    private TcpListener m_listener;
+    private float m_sendTimer;
 
     private void Awake()
     {
         instance = this;
+        m_isServer = s_startAsServer;
+        m_isDedicated = s_startDedicated;
+        if (!string.IsNullOrEmpty(s_adminListPath)) m_adminListPath = s_adminListPath;
         if (ZDOMan.instance == null) new ZDOMan();
         if (ZRoutedRpc.instance == null) new ZRoutedRpc();
     }
 
-    private void OnDestroy() { if (instance == this) instance = null; }
+    private void OnDestroy() { Shutdown(); if (instance == this) instance = null; }
+
+    public void StartServer(int port)
+    {
+        m_isServer = true;
+        m_listener = new TcpListener(IPAddress.Loopback, port);
+        m_listener.Start();
+        Debug.Log("Server listening on 127.0.0.1:" + port);
+    }
+
+    public void Connect(string host, int port)
+    {
+        m_isServer = false;
+        m_connectionStatus = ConnectionStatus.Connecting;
+        ISocket socket;
+        try { socket = new ZTcpSocket(host, port, string.IsNullOrEmpty(s_playerId) ? Game.m_playerProfile?.GetName() : s_playerId); }
+        catch (Exception e)
+        {
+            m_connectionStatus = ConnectionStatus.ErrorConnectFailed;
+            Debug.Log("Connection failed: " + m_connectionStatus + " (" + e.Message + ")");
+            return;
+        }
+        OnNewConnection(socket);
+    }
+
+    // Closes every connection (logout, exit), after sending what changed.
+    public void Shutdown()
+    {
+        bool leaving = m_connectionStatus == ConnectionStatus.Connected || m_connectionStatus == ConnectionStatus.Connecting;
+        if (m_peers.Count > 0) ZDOMan.instance?.SendChanges();
+        foreach (ZNetPeer peer in m_peers.ToArray()) Disconnect(peer);
+        foreach (ZRpc rpc in m_pending) rpc.GetSocket().Close();
+        m_pending.Clear();
+        m_listener?.Stop();
+        m_listener = null;
+        if (leaving) m_connectionStatus = ConnectionStatus.None;
+    }
 
     private void Update()
     {
         m_netTime += Time.deltaTime;
-        foreach (ZRpc rpc in m_pending.ToArray()) if (!rpc.Update()) m_pending.Remove(rpc);
+        while (m_listener != null && m_listener.Pending()) OnNewConnection(new ZTcpSocket(m_listener.AcceptTcpClient()));
+        foreach (ZRpc rpc in m_pending.ToArray()) if (!rpc.Update()) Drop(rpc);
         foreach (ZNetPeer peer in m_peers.ToArray()) if (!peer.m_rpc.Update()) Disconnect(peer);
+        if ((m_sendTimer += Time.deltaTime) < 0.2f) return;
+        m_sendTimer = 0f;
+        ZDOMan.instance?.SendChanges();
+        foreach (ZNetPeer peer in m_peers)
+            if (IsServer()) peer.m_rpc.Invoke("NetTime", m_netTime);
+            else if (Player.m_localPlayer) peer.m_rpc.Invoke("RefPos", Player.m_localPlayer.transform.position);
     }
 
     public bool IsServer() => m_isServer;
     public bool IsDedicated() => m_isDedicated;
+    public bool IsConnected() => IsServer() || m_connectionStatus == ConnectionStatus.Connected;
     public long GetUID() => ZDOMan.GetSessionID();
     public double GetTimeSeconds() => m_netTime;
     public ConnectionStatus GetConnectionStatus() => m_connectionStatus;
@@ -244,23 +304,33 @@ public partial class ZNet : MonoBehaviour
         !string.IsNullOrEmpty(hostName) && File.Exists(m_adminListPath)
         && File.ReadAllLines(m_adminListPath).Any(l => l.Trim() == hostName);
 
-    // A new connection: the client introduces itself first, the server answers with its own peer info.
+    // A new connection: the client introduces itself (after the modding library's data), the server answers with its own
+    // peer info, or turns it away with an "Error" and drops the connection.
     public void OnNewConnection(ISocket socket)
     {
         ZRpc rpc = new ZRpc(socket);
-        rpc.Register<ZPackage>("PeerInfo", RPC_PeerInfo);
+        rpc.Register<ZPackage>("PeerInfo", (r, pkg) =>
+        {
+            RPC_PeerInfo(r, pkg);
+            if (IsServer() && !m_peers.Exists(p => p.m_rpc == r)) Drop(r);
+        });
         rpc.Register<int>("Error", RPC_Error);
         m_pending.Add(rpc);
-        if (IsServer()) return;
-        m_connectionStatus = ConnectionStatus.Connecting;
-        rpc.Invoke("PeerInfo", MyPeerInfo());
+        s_newConnection?.Invoke(this, rpc);
+        if (!IsServer()) rpc.Invoke("PeerInfo", MyPeerInfo());
+    }
+
+    private void Drop(ZRpc rpc)
+    {
+        if (m_pending.Remove(rpc)) Debug.Log("Connection from " + rpc.GetSocket().GetEndPointString() + " (" + rpc.GetSocket().GetHostName() + ") dropped");
+        rpc.GetSocket().Close();
     }
 
     private ZPackage MyPeerInfo()
     {
         ZPackage pkg = new ZPackage();
         pkg.Write(GetUID());
-        pkg.Write(IsServer() ? "" : Game.instance?.GetPlayerProfile()?.GetName() ?? "");
+        pkg.Write(IsServer() ? "" : Game.m_playerProfile?.GetName() ?? "");
         pkg.Write(Player.m_localPlayer ? Player.m_localPlayer.transform.position : Vector3.zero);
         pkg.Write(m_netTime);
         return pkg;
@@ -274,31 +344,46 @@ public partial class ZNet : MonoBehaviour
             m_uid = pkg.ReadLong(), m_playerName = pkg.ReadString(), m_refPos = pkg.ReadVector3()
         };
         double time = pkg.ReadDouble();
+        if (GetPeer(peer.m_uid) != null) return;
         m_pending.Remove(rpc);
         m_peers.Add(peer);
         ZRoutedRpc.instance.AddPeer(peer);
-        if (IsServer()) rpc.Invoke("PeerInfo", MyPeerInfo());
-        else { m_netTime = time; m_connectionStatus = ConnectionStatus.Connected; }
-        System.Console.WriteLine("Peer " + peer.m_uid + " (" + rpc.GetSocket().GetHostName() + ") connected");
+        rpc.Register<ZPackage>("ZDOData", (r, data) => ZDOMan.instance.RPC_ZDOData(peer, data));
+        if (IsServer())
+        {
+            rpc.Register<Vector3>("RefPos", (r, pos) => peer.m_refPos = pos);
+            rpc.Invoke("PeerInfo", MyPeerInfo());
+        }
+        else
+        {
+            rpc.Register<double>("NetTime", (r, t) => m_netTime = t);
+            m_netTime = time;
+            m_connectionStatus = ConnectionStatus.Connected;
+        }
+        ZDOMan.instance.SendAll(peer);
+        Debug.Log("Peer " + peer.m_uid + " (" + rpc.GetSocket().GetHostName() + ") connected");
     }
 
     private void RPC_Error(ZRpc rpc, int error)
     {
         m_connectionStatus = (ConnectionStatus)error;
-        System.Console.WriteLine("Connection failed: " + m_connectionStatus);
+        Debug.Log("Connection failed: " + m_connectionStatus);
         m_pending.Remove(rpc);
         ZNetPeer peer = m_peers.Find(p => p.m_rpc == rpc);
         if (peer != null) Disconnect(peer);
         else rpc.GetSocket().Close();
+        m_connectionStatus = (ConnectionStatus)error;
     }
 
+    // The server hands what the peer owned to itself (its player leaves the world with it).
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Disconnect(ZNetPeer peer)
     {
         if (!m_peers.Remove(peer)) return;
         peer.m_socket.Close();
         if (peer.m_server) m_connectionStatus = ConnectionStatus.ErrorDisconnected;
-        System.Console.WriteLine("Peer " + peer.m_uid + " (" + peer.m_socket.GetHostName() + ") disconnected");
+        else ZDOMan.instance?.ReleaseZDOs(peer.m_uid);
+        Debug.Log("Peer " + peer.m_uid + " (" + peer.m_socket.GetHostName() + ") disconnected");
     }
 }
 
@@ -463,7 +548,6 @@ public partial class ZDOMan
     private static readonly long s_sessionID = new System.Random().NextInt64(1L, long.MaxValue);
     private readonly Dictionary<ZDOID, ZDO> m_objectsByID = new Dictionary<ZDOID, ZDO>();
     private readonly List<ZDOID> m_destroySendList = new List<ZDOID>();                  // for the transport to send
-    private readonly List<KeyValuePair<long, ZDOID>> m_forceSend = new List<KeyValuePair<long, ZDOID>>();
     private uint m_nextUid = 1;
 
     public ZDOMan() { instance = this; }
@@ -476,6 +560,7 @@ public partial class ZDOMan
         zdo.SetPrefab(prefab);
         zdo.SetOwner(s_sessionID);
         m_objectsByID[zdo.m_uid] = zdo;
+        m_touched.Add(zdo);
         return zdo;
     }
 
@@ -487,11 +572,16 @@ public partial class ZDOMan
         if (zdo == null || !zdo.IsOwner() || !m_objectsByID.Remove(zdo.m_uid)) return;
         zdo.m_destroyed = true;
         m_destroySendList.Add(zdo.m_uid);
+        m_deadIDs.Add(zdo.m_uid);
+        m_touched.Add(zdo);
     }
 
+    // Sent at once, so that it arrives before anything sent after it (a client sends it to the server).
     public void ForceSendZDO(long peerID, ZDOID id)
     {
-        if (m_objectsByID.ContainsKey(id)) m_forceSend.Add(new KeyValuePair<long, ZDOID>(peerID, id));
+        ZDO zdo = GetZDO(id);
+        ZNetPeer peer = !ZNet.instance ? null : ZNet.instance.IsServer() ? ZNet.instance.GetPeer(peerID) : ZNet.instance.GetPeers().Find(p => p.m_server);
+        if (zdo != null && peer != null) peer.m_rpc.Invoke("ZDOData", Pack(new[] { zdo }, new ZDOID[0]));
     }
 
     // Goes through the ZDOs a slice at a time from index; true once every ZDO has been looked at.
@@ -560,8 +650,11 @@ public partial class ZNetView : MonoBehaviour
     private ZDO m_zdo;
     private readonly Dictionary<int, Action<long, ZPackage>> m_functions = new Dictionary<int, Action<long, ZPackage>>();
 
+    internal static ZDO s_initZDO;       // the ZDO a new instance made by ZNetScene takes over
+
     private void Awake()
     {
+        if (s_initZDO != null) { m_zdo = s_initZDO; s_initZDO = null; if (ZNetScene.instance) ZNetScene.instance.AddInstance(m_zdo, this); return; }
         if (m_forceDisableInit || ZDOMan.instance == null) return;
         m_zdo = ZDOMan.instance.CreateNewZDO(transform.position, Utils.GetPrefabName(gameObject).GetStableHashCode());
         m_zdo.SetRotation(transform.rotation);
