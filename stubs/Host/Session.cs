@@ -3,7 +3,9 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.ComponentModel;
 using System.Linq;
+using System.Reflection;
 using System.Text;
 using System.Text.RegularExpressions;
 using BepInEx;
@@ -14,7 +16,7 @@ using UnityEngine.Rendering;
 
 namespace Host
 {
-    public class Session
+    public partial class Session
     {
         public const float FrameTime = 1f / 30f;
         public static Session Current { get; private set; }
@@ -183,22 +185,28 @@ namespace Host
             for (int i = 0; i < frames; i++) EngineLoop.Step(FrameTime);
         }
 
-        // One line typed on standard input: a host verb or a console line.
+        // One line typed on standard input: a host verb (a method Verb_<name> in any part of this class,
+        // standing for the player's hands) or a console line.
         public void Line(string line)
         {
             line = (line ?? "").Trim();
             if (line.Length == 0 || !Running) return;
-            string verb = line.Split(' ')[0].ToLowerInvariant();
-            if (verb == "help") Help();
-            else if (verb == "logout") Logout();
+            string[] words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            MethodInfo verb = typeof(Session).GetMethod("Verb_" + words[0].ToLowerInvariant(), BindingFlags.NonPublic | BindingFlags.Instance);
+            if (verb != null) verb.Invoke(this, new object[] { words.Skip(1).ToArray() });
             else Console.instance.TryRunCommand(line);
         }
 
-        private void Help()
+        [Description("help: this list")]
+        private void Verb_help(string[] args)
         {
-            Log("Host verbs: help (this list), logout (leave the world and exit).");
+            foreach (MethodInfo m in typeof(Session).GetMethods(BindingFlags.NonPublic | BindingFlags.Instance).Where(m => m.Name.StartsWith("Verb_")).OrderBy(m => m.Name, StringComparer.Ordinal))
+                Log("  " + m.GetCustomAttribute<DescriptionAttribute>()?.Description);
             Log("Console commands: " + string.Join(", ", Terminal.Commands.Select(c => c.Command).OrderBy(c => c, StringComparer.Ordinal)));
         }
+
+        [Description("logout: leave the world and exit")]
+        private void Verb_logout(string[] args) => Logout();
 
         // Leaves through the game's own Logout, keeps the profile, then stops.
         public void Logout()
