@@ -32,6 +32,10 @@ public partial class VanillaPrefabs
         v.AddCreatures();
         v.AddTraders();
         v.AddPlayer();
+        // Other parts of this class add theirs in methods named More<Area>, in name order.
+        foreach (var m in typeof(VanillaPrefabs).GetMethods(System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+            .Where(m => m.Name.StartsWith("More") && m.GetParameters().Length == 0).OrderBy(m => m.Name, System.StringComparer.Ordinal))
+            m.Invoke(v, null);
         return v;
     }
 
