@@ -251,7 +251,7 @@ namespace Bellero.Building
             {
                 // The report lists every twin made this session, one tab-separated line each, and
                 // a failed write is ignored.
-                System.IO.File.WriteAllLines(System.IO.Path.Combine(BepInEx.Paths.ConfigPath, "Bellero", "blackdye.txt"), Report);
+                System.IO.File.WriteAllLines(System.IO.Path.Combine(Watch.ServerWatch.DataDir, "blackdye.txt"), Report);
             }
             catch
             {

@@ -29,6 +29,7 @@ namespace Host
         public int Port { get; private set; } = 2456;
         public string ServerHost { get; private set; } = "127.0.0.1";
         public bool LocalWorld { get; private set; }
+        public bool Crossplay { get; private set; }       // the server opens a lobby with a join code on the sign-in service
         public bool Dedicated => Role == "server";
         public bool Running { get; private set; }
         public string ProfilePath => Path.Combine(Dir, "profiles", Name + ".txt");
@@ -49,7 +50,7 @@ namespace Host
             return s.Start() ? s : null;
         }
 
-        public const string Usage = "usage: server [--world NAME] [--port N] [--dir DIR]\n" +
+        public const string Usage = "usage: server [--world NAME] [--port N] [--dir DIR] [--crossplay]\n" +
             "       client NAME [--id ID] [--server HOST:PORT] [--world NAME] [--dir DIR]";
 
         private string Parse(string[] args)
@@ -67,6 +68,7 @@ namespace Host
             try
             {
                 string world = Opt("--world"), port = Opt("--port"), dir = Opt("--dir"), id = Opt("--id"), server = Opt("--server");
+                Crossplay = rest.Remove("--crossplay");
                 if (rest.Count == 0) return "no role given";
                 Role = rest[0].ToLowerInvariant();
                 if (Role == "client")
@@ -122,9 +124,13 @@ namespace Host
             ObjectDB db = Main.AddComponent<ObjectDB>();
             db.m_items.AddRange(vanilla.Items);
             db.m_recipes.AddRange(vanilla.Recipes);
+            // The modding library puts the items mods gave it so far into the database as it wakes.
+            db.m_items.AddRange(ItemManager.Instance.Items.Select(i => i.ItemPrefab).Where(p => p && !db.m_items.Contains(p)));
             foreach (Type t in new[] { typeof(ZNet), typeof(ZoneSystem), typeof(EnvMan), typeof(Console), typeof(Chat), typeof(MessageHud),
                 typeof(InventoryGui), typeof(StoreGui), typeof(TextViewer), typeof(TextInput), typeof(Menu) })
                 Main.AddComponent(t);
+            Main.GetComponent<ZoneSystem>().m_vegetation.AddRange(vanilla.Vegetation);
+            Main.GetComponent<ZoneSystem>().m_locations.AddRange(vanilla.Locations);
             if (!Dedicated)
             {
                 var camera = new GameObject("Main Camera");
@@ -141,6 +147,7 @@ namespace Host
             // 5. the network.
             if (Dedicated) ZNet.instance.StartServer(Port);
             else if (!LocalWorld && !Join()) { Shutdown(); return false; }
+            if (Dedicated && Crossplay) Main.AddComponent<ZPlayFabMatchmaking>();
             Log("World " + World + (Dedicated ? ", dedicated server on 127.0.0.1:" + Port : LocalWorld ? ", local" : ", joined " + ServerHost + ":" + Port));
 
             // 6. the session: Game starts on the next frame, then the player spawns.
@@ -176,6 +183,7 @@ namespace Host
             Player player = UnityEngine.Object.Instantiate(prefab, at, Quaternion.identity).GetComponent<Player>();
             player.SetLocalPlayer();
             player.SetPlayerID(profile.GetPlayerID(), profile.GetName());
+            if (m_inventory != null) player.GetInventory().Load(new ZPackage(Convert.FromBase64String(m_inventory)));
             player.OnSpawned();
             Log(profile.GetName() + " spawned at " + at);
         }
@@ -225,7 +233,9 @@ namespace Host
             if (ZNet.instance) ZNet.instance.Shutdown();
         }
 
-        // The profile file: name, id and spawn point, one "key=value" a line.
+        // The profile file: name, id, spawn point, stats, known worlds and commands, cheats flag and inventory, one "key=value" a line.
+        private string m_inventory;     // the inventory as the profile keeps it (base64 of the game's own save)
+
         private PlayerProfile LoadProfile()
         {
             var kv = File.Exists(ProfilePath)
@@ -237,6 +247,18 @@ namespace Host
                 float[] v = spawn.Split(',').Select(f => float.Parse(f, CultureInfo.InvariantCulture)).ToArray();
                 if (v.Length == 3) profile.SetCustomSpawnPoint(new Vector3(v[0], v[1], v[2]));
             }
+            // Stats, known worlds and commands ("stat.N", "world.W", "command.C"), the cheats flag and the inventory.
+            PlayerProfile.PlayerStats stats = profile.m_playerStats[0];
+            foreach (var e in kv)
+            {
+                float.TryParse(e.Value, NumberStyles.Float, CultureInfo.InvariantCulture, out float f);
+                if (e.Key.StartsWith("stat.") && int.TryParse(e.Key.Substring(5), out int n)) stats.m_stats[(PlayerStatType)n] = f;
+                else if (e.Key.StartsWith("world.")) stats.m_knownWorlds[e.Key.Substring(6)] = f;
+                else if (e.Key.StartsWith("command.")) stats.m_knownCommands[e.Key.Substring(8)] = f;
+            }
+            stats.m_knownWorlds[World] = (stats.m_knownWorlds.TryGetValue(World, out float visits) ? visits : 0f) + 1f;
+            profile.m_usedCheats = kv.TryGetValue("cheats", out string cheats) && cheats == "True";
+            kv.TryGetValue("inventory", out m_inventory);
             SaveProfile(profile);
             return profile;
         }
@@ -251,6 +273,18 @@ namespace Host
                 Vector3 s = p.GetCustomSpawnPoint();
                 sb.Append(string.Format(CultureInfo.InvariantCulture, "spawn={0},{1},{2}\n", s.x, s.y, s.z));
             }
+            PlayerProfile.PlayerStats stats = p.m_playerStats[0];
+            foreach (var e in stats.m_stats) sb.Append(string.Format(CultureInfo.InvariantCulture, "stat.{0}={1}\n", (int)e.Key, e.Value));
+            foreach (var e in stats.m_knownWorlds) sb.Append(string.Format(CultureInfo.InvariantCulture, "world.{0}={1}\n", e.Key, e.Value));
+            foreach (var e in stats.m_knownCommands) sb.Append(string.Format(CultureInfo.InvariantCulture, "command.{0}={1}\n", e.Key, e.Value));
+            sb.Append("cheats=").Append(p.m_usedCheats).Append('\n');
+            if (Player.m_localPlayer)
+            {
+                var pkg = new ZPackage();
+                Player.m_localPlayer.GetInventory().Save(pkg);
+                m_inventory = Convert.ToBase64String(pkg.GetArray());
+            }
+            if (m_inventory != null) sb.Append("inventory=").Append(m_inventory).Append('\n');
             File.WriteAllText(ProfilePath, sb.ToString());
         }
 

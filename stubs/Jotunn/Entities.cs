@@ -107,6 +107,15 @@ namespace Jotunn.Entities
             UpdateRecipe();
         }
 
+        // A prefab the mod made itself (as from its own asset bundle); no recipe.
+        public CustomItem(GameObject itemPrefab, bool fixReference)
+        {
+            Config = new ItemConfig();
+            ItemPrefab = itemPrefab;
+            ItemDrop = itemPrefab ? itemPrefab.GetComponent<ItemDrop>() : null;
+            if (ItemDrop) ItemDrop.m_itemData.m_dropPrefab = ItemPrefab;
+        }
+
         // Rebuilds the recipe from the config (items known by now); none without requirements.
         internal void UpdateRecipe()
         {

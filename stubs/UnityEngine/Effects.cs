@@ -1,4 +1,4 @@
-// Stand-in for the engine's particle systems, gradients, animators and animation clips (data only, no playback).
+// Stand-in for the engine's particle systems, gradients, animators and animation clips with their curves (no playback).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -75,13 +75,60 @@ namespace UnityEngine
 
     public class ParticleSystemRenderer : Renderer { }
 
-    // A clip as data: its name, length and wrap mode. It holds no curves, so sampling it leaves the pose as it is.
+    public struct Keyframe { public float time, value; public Keyframe(float time, float value) { this.time = time; this.value = value; } }
+
+    // Keys with flat tangents: between two keys the value eases from one to the next; before the first and after the last it holds.
+    public class AnimationCurve
+    {
+        public Keyframe[] keys;
+        public AnimationCurve(params Keyframe[] keys) { this.keys = keys.OrderBy(k => k.time).ToArray(); }
+        public float Evaluate(float time)
+        {
+            if (keys.Length == 0) return 0f;
+            int i = Array.FindIndex(keys, k => k.time > time);
+            if (i < 0) return keys[keys.Length - 1].value;
+            if (i == 0) return keys[0].value;
+            Keyframe a = keys[i - 1], b = keys[i];
+            float t = (time - a.time) / (b.time - a.time);
+            return a.value + (b.value - a.value) * t * t * (3f - 2f * t);
+        }
+    }
+
+    // A clip: its name, length, wrap mode and curves on the transforms below the object it animates
+    // (localPosition.x .. localScale.z, localRotation.x .. w); sampling sets those transforms to the pose at that time.
     public class AnimationClip : Object
     {
+        static readonly string[] Channels = { "localPosition", "localRotation", "localScale" };
+        readonly List<(string path, string property, AnimationCurve curve)> m_curves = new List<(string, string, AnimationCurve)>();
         public float length { get; set; }
         public WrapMode wrapMode { get; set; }
         public bool isLooping => wrapMode == WrapMode.Loop;
-        public void SampleAnimation(GameObject go, float time) { }
+        public void SetCurve(string relativePath, Type type, string propertyName, AnimationCurve curve)
+        {
+            m_curves.RemoveAll(c => c.path == relativePath && c.property == propertyName);
+            if (curve == null) return;
+            m_curves.Add((relativePath, propertyName, curve));
+            if (curve.keys.Length > 0) length = Mathf.Max(length, curve.keys[curve.keys.Length - 1].time);
+        }
+        public void SampleAnimation(GameObject go, float time)
+        {
+            foreach (var bone in m_curves.GroupBy(c => c.path))
+            {
+                Transform t = go.transform.Find(bone.Key);
+                if (t == null) continue;
+                Vector3 p = t.localPosition, s = t.localScale; Quaternion r = t.localRotation;
+                float[] v = { p.x, p.y, p.z, 0f, r.x, r.y, r.z, r.w, s.x, s.y, s.z, 0f };
+                foreach (var c in bone)
+                {
+                    string[] part = c.property.Split('.');
+                    int channel = Array.IndexOf(Channels, part[0]), axis = part.Length == 2 ? "xyzw".IndexOf(part[1]) : -1;
+                    if (channel >= 0 && axis >= 0) v[channel * 4 + axis] = c.curve.Evaluate(time);
+                }
+                t.localPosition = new Vector3(v[0], v[1], v[2]);
+                t.localRotation = Quaternion.Normalize(new Quaternion(v[4], v[5], v[6], v[7]));
+                t.localScale = new Vector3(v[8], v[9], v[10]);
+            }
+        }
     }
 
     public class RuntimeAnimatorController : Object

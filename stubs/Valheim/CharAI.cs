@@ -157,9 +157,17 @@ public partial class MonsterAI : BaseAI
             Player p = Player.GetClosestPlayer(transform.position, m_viewRange);
             if (p && !p.IsDead()) { m_targetCreature = p; SetAlerted(true); }
         }
+        if (!m_targetCreature && m_character.IsTamed()) m_targetCreature = ClosestWild();
         if (m_targetCreature)
         {
             if (m_fleeIfLowHealth > 0f && m_character.GetHealthPercentage() < m_fleeIfLowHealth) return Flee(dt, m_targetCreature.transform.position);
+            // A built piece in its way is struck down first.
+            if (m_attackPlayerObjects && m_character is Humanoid brute && InTheWay(m_targetCreature.transform.position) is WearNTear wall && wall)
+            {
+                LookAt(wall.transform.position);
+                brute.Strike(wall);
+                return true;
+            }
             if (MoveTo(dt, m_targetCreature.transform.position, 1.5f, true))
             {
                 LookAt(m_targetCreature.transform.position);

@@ -49,6 +49,7 @@ public partial class VisEquipment : MonoBehaviour
     {
         if (m_currentChestItemHash == hash) return false;
         m_currentChestItemHash = hash;
+        Paint("_ChestTex", hash);
         return true;
     }
 
@@ -57,6 +58,7 @@ public partial class VisEquipment : MonoBehaviour
     {
         if (m_currentLegItemHash == hash) return false;
         m_currentLegItemHash = hash;
+        Paint("_LegsTex", hash);
         return true;
     }
 }

@@ -372,7 +372,7 @@ public partial class PlayerProfile
     public void SetCustomSpawnPoint(Vector3 point) { m_customSpawnPoint = point; m_haveCustomSpawnPoint = true; }
 }
 
-public enum PlayerStatType { }
+public enum PlayerStatType { TimeInBase = 37, TimeOutOfBase = 38 }
 
 // A blow: its damage by kind, where and from which way it landed, and who dealt it.
 public partial class HitData

@@ -10,7 +10,7 @@ internal static class NetOf
 {
     public static ZDO Zdo(Component c, ref ZNetView nview)
     {
-        if (!nview && c) nview = c.GetComponent<ZNetView>();
+        if (!nview && c) nview = c.GetComponentInParent<ZNetView>(true);
         return nview && nview.IsValid() ? nview.GetZDO() : null;
     }
 }
@@ -171,7 +171,8 @@ public partial class Bed : MonoBehaviour, Hoverable, Interactable
     }
 
     private bool CheckExposure(Player human) => true;
-    private bool CheckEnemies(Player human) => true;
+    private bool CheckEnemies(Player human) => !Character.GetAllCharacters().Any(c => c && c.m_faction == Character.Faction.Monsters && !c.IsTamed()
+        && Vector3.Distance(c.transform.position, transform.position) < 10f) || Refuse(human, "$msg_bedenemiesnearby");
     private bool CheckFire(Player human) => true;
     private bool CheckWet(Player human) => true;
 
@@ -185,9 +186,8 @@ public partial class Bed : MonoBehaviour, Hoverable, Interactable
     {
         if (repeat || !(human is Player player)) return false;
         if (GetOwner() == 0L) SetOwner(player.GetPlayerID(), player.GetPlayerName());
-        if (GetOwner() != player.GetPlayerID() || !CheckExposure(player)) return false;
-        Game.instance.GetPlayerProfile().SetCustomSpawnPoint(GetSpawnPoint());
-        return true;
+        if (GetOwner() != player.GetPlayerID()) return Refuse(player, "$msg_notyourbed");
+        return IsCurrent() ? Sleep(player) : SetSpawn(player);
     }
 }
 
@@ -258,7 +258,7 @@ public partial class StoreGui : MonoBehaviour
     public static StoreGui instance;
     private Trader m_trader;
     private void Awake() { instance = this; }
-    public void Show(Trader trader) => m_trader = trader;
+    public void Show(Trader trader) { m_trader = trader; FillList(); }
     public void Hide() => m_trader = null;
     public bool IsOpen() => m_trader;
 }
@@ -292,7 +292,7 @@ public partial class InventoryGui : MonoBehaviour
 
     public void SetCraftRecipe(Recipe recipe, ItemDrop.ItemData upgradeItem) { m_craftRecipe = recipe; m_craftUpgradeItem = upgradeItem; }
 
-    // Crafts the selected recipe: takes its resources and adds the item.
+    // Crafts the selected recipe: takes its resources and adds the item, made by the player (or raises the upgrade item's quality).
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void DoCrafting(Player player)
     {
@@ -304,7 +304,7 @@ public partial class InventoryGui : MonoBehaviour
         foreach (Piece.Requirement q in r.m_resources)
             if (q.m_resItem) inv.RemoveItem(q.m_resItem.m_itemData.m_shared.m_name, q.GetAmount(quality));
         if (m_craftUpgradeItem != null) m_craftUpgradeItem.m_quality = quality;
-        else inv.AddItem(r.m_item.gameObject, r.m_amount);
+        else inv.AddItem(r.m_item.name, r.m_amount, 1, 0, player.GetPlayerID(), player.GetPlayerName());
     }
 }
 
@@ -352,7 +352,11 @@ public partial class TextViewer : MonoBehaviour
     private string m_topic, m_text;
     private Style m_style;
     private void Awake() { instance = this; }
-    public void ShowText(Style style, string topic, string text, bool autoHide) { m_style = style; m_topic = topic; m_text = text; }
+    public void ShowText(Style style, string topic, string text, bool autoHide)
+    {
+        m_style = style; m_topic = topic; m_text = text;
+        System.Console.WriteLine("[" + style + "] " + Localization.instance.Localize(topic) + "\n" + Localization.instance.Localize(text));
+    }
     public bool IsVisible() => m_text != null;
     public void Hide() => m_text = null;
 }
@@ -383,8 +387,10 @@ public partial class Incinerator : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void RPC_RequestIncinerate(long uid)
     {
-        if (isInUse || !m_container || m_container.IsInUse()) return;
+        if (!m_nview || !m_nview.IsOwner()) return;
+        if (isInUse || !m_container || m_container.IsInUse()) { m_nview.InvokeRPC(uid, "RPC_IncinerateRespons", 0); return; }
         Inventory inv = m_container.GetInventory();
+        if (inv.NrOfItems() == 0) { m_nview.InvokeRPC(uid, "RPC_IncinerateRespons", 3); return; }
         var results = new List<(GameObject, int)>();
         foreach (ItemDrop.ItemData item in inv.GetAllItems())
         {
@@ -394,6 +400,7 @@ public partial class Incinerator : MonoBehaviour
         }
         inv.RemoveAll();
         foreach ((GameObject prefab, int n) in results) inv.AddItem(prefab, n);
+        m_nview.InvokeRPC(uid, "RPC_IncinerateRespons", 1);
     }
 
     [Serializable]

@@ -15,7 +15,7 @@ public partial class ZDO
 
     internal void Pack(ZPackage pkg)
     {
-        pkg.Write(m_uid); pkg.Write(m_owner); pkg.Write(m_prefab); pkg.Write(m_position); pkg.Write(m_rotation);
+        pkg.Write(m_uid); pkg.Write(m_owner); pkg.Write(m_ownerRevision); pkg.Write(m_prefab); pkg.Write(m_position); pkg.Write(m_rotation);
         pkg.Write(m_values.Count);
         foreach (KeyValuePair<int, object> kv in m_values)
         {
@@ -25,17 +25,23 @@ public partial class ZDO
         }
     }
 
-    // Takes over what the sender has (after the id); the result is not a change of this process.
-    internal void Unpack(ZPackage pkg)
+    // Takes over what the sender has (after the id), unless it was written under an older owner; the result is not a change of this process.
+    internal bool Unpack(ZPackage pkg)
     {
-        m_owner = pkg.ReadLong(); m_prefab = pkg.ReadInt(); m_position = pkg.ReadVector3(); m_rotation = pkg.ReadQuaternion();
-        m_values.Clear();
+        long owner = pkg.ReadLong();
+        uint ownerRevision = pkg.ReadUInt();
+        bool stale = ownerRevision < m_ownerRevision;
+        ZDO into = stale ? new ZDO(m_uid, m_position) : this;
+        into.m_owner = owner; into.m_ownerRevision = ownerRevision;
+        into.m_prefab = pkg.ReadInt(); into.m_position = pkg.ReadVector3(); into.m_rotation = pkg.ReadQuaternion();
+        into.m_values.Clear();
         for (int n = pkg.ReadInt(); n > 0; n--)
         {
             int key = pkg.ReadInt();
-            m_values[key] = pkg.ReadObject(s_valueTypes[pkg.ReadByte()]);
+            into.m_values[key] = pkg.ReadObject(s_valueTypes[pkg.ReadByte()]);
         }
-        m_sentRevision = ++m_dataRevision;
+        if (!stale) m_sentRevision = ++m_dataRevision;
+        return !stale;
     }
 }
 
@@ -81,8 +87,12 @@ public partial class ZDOMan
                 zdo = new ZDO(id, Vector3.zero);
                 if (!m_deadIDs.Contains(id)) m_objectsByID[id] = zdo;
             }
-            zdo.Unpack(pkg);
+            bool mine = zdo.IsOwner();
+            if (!zdo.Unpack(pkg)) continue;
             m_touched.Add(zdo);
+            // Handed to this process: its instance starts where the ZDO says.
+            ZNetView view = !mine && zdo.IsOwner() && ZNetScene.instance ? ZNetScene.instance.GetInstance(zdo) : null;
+            if (view) view.transform.SetPositionAndRotation(zdo.GetPosition(), zdo.GetRotation());
         }
         for (int n = pkg.ReadInt(); n > 0; n--)
         {

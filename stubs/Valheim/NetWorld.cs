@@ -73,7 +73,7 @@ public partial class ZoneSystem : MonoBehaviour
     public Dictionary<Vector2s, LocationInstance> m_locationInstances = new Dictionary<Vector2s, LocationInstance>();
     private readonly HashSet<string> m_globalKeys = new HashSet<string>();
 
-    public class ZoneLocation
+    public partial class ZoneLocation
     {
         public string m_prefabName;
         public string m_name;
@@ -95,11 +95,11 @@ public partial class ZoneSystem : MonoBehaviour
     public static Vector3 GetZonePos(Vector2s id) => new Vector3(id.x * c_ZoneSize, 0f, id.y * c_ZoneSize);
 
     public bool GetGlobalKey(string name) => m_globalKeys.Contains(name.ToLowerInvariant());
-    public void SetGlobalKey(string name) => m_globalKeys.Add(name.ToLowerInvariant());
-    public void RemoveGlobalKey(string name) => m_globalKeys.Remove(name.ToLowerInvariant());
+    public void SetGlobalKey(string name) => ChangeGlobalKey(name, true);
+    public void RemoveGlobalKey(string name) => ChangeGlobalKey(name, false);
 }
 
-public class ZoneVegetation
+public partial class ZoneVegetation
 {
     public string m_name;
     public GameObject m_prefab;
@@ -244,6 +244,7 @@ public partial class Terminal : MonoBehaviour
         }
         string[] args = new string[words.Length - 1];
         Array.Copy(words, 1, args, 0, args.Length);
+        RememberCommand(words[0]);
         command.Action?.Invoke(args);
     }
 }
@@ -275,7 +276,7 @@ public partial class Chat : Terminal
     public void SetNpcText(GameObject talker, Vector3 offset, float cullDistance, float ttl, string topic, string text, bool large = false)
     {
         m_npcTexts[talker] = (text, Time.time + ttl);
-        System.Console.WriteLine((string.IsNullOrEmpty(topic) ? talker.name : topic) + " says: " + text);
+        System.Console.WriteLine((!string.IsNullOrEmpty(topic) ? topic : talker.GetComponent<Character>() is Character c && c ? c.GetHoverName() : talker.name) + " says: " + text);
     }
     public void ClearNpcText(GameObject talker) => m_npcTexts.Remove(talker);
 }
@@ -292,7 +293,7 @@ public partial class MessageHud : MonoBehaviour
 
     public void ShowMessage(MessageType type, string text, int amount = 0, Sprite icon = null, bool silent = false, bool priority = false)
     {
-        string line = (type == MessageType.Center ? "[center] " : "[message] ") + text + (amount > 1 ? " x" + amount : "");
+        string line = (type == MessageType.Center ? "[center] " : "[message] ") + Localization.instance.Localize(text) + (amount > 1 ? " x" + amount : "");
         m_messages.Add(line);
         System.Console.WriteLine(line);
     }

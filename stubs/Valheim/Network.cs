@@ -498,7 +498,7 @@ public partial class ZDO
     public long GetOwner() => m_owner;
     public bool HasOwner() => m_owner != 0L;
     public bool IsOwner() => m_owner == ZDOMan.GetSessionID();
-    public void SetOwner(long uid) { if (m_owner != uid) { m_owner = uid; m_dataRevision++; } }
+    public void SetOwner(long uid) { if (m_owner != uid) { m_owner = uid; m_ownerRevision++; m_dataRevision++; } }
 
     private void Put(int hash, object value) { m_values[hash] = value; m_dataRevision++; }
     private T Get<T>(int hash, T defaultValue) => m_values.TryGetValue(hash, out object v) && v is T t ? t : defaultValue;

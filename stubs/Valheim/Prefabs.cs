@@ -141,7 +141,7 @@ public partial class VanillaPrefabs
         Item("SilverNecklace", "Silver necklace", Type.Misc, 50, 0.1f, Color.white).m_value = 30;
         foreach (var (name, display, color) in new[]
         {
-            ("RawMeat", "Boar meat", red), ("DeerMeat", "Deer meat", red), ("LoxMeat", "Lox meat", red), ("Pukeberries", "Bukeperries", new Color(0.7f, 0.2f, 0.6f)),
+            ("RawMeat", "Boar meat", red), ("DeerMeat", "Deer meat", red), ("LoxMeat", "Lox meat", red), ("Pukeberries", "Pukeberries", new Color(0.7f, 0.2f, 0.6f)),
             ("Blueberries", "Blueberries", blue), ("Raspberry", "Raspberries", red), ("Carrot", "Carrot", gold),
             ("Mushroom", "Mushroom", red), ("MushroomYellow", "Yellow mushroom", gold),
         })
