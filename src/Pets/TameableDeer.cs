@@ -367,7 +367,7 @@ namespace Bellero.Pets
             private delegate bool MoveDel(BaseAI ai, float dt, Vector3 point, float dist, bool run);
 
             private static readonly Func<BaseAI, float, bool> BaseUpdate =
-                AccessTools.MethodDelegate<Func<BaseAI, float, bool>>(AccessTools.Method(typeof(BaseAI), "UpdateAI"), null, false);
+                AccessTools.MethodDelegate<Func<BaseAI, float, bool>>(AccessTools.Method(typeof(BaseAI), "UpdateAI"), null, false, new[] { typeof(BaseAI), typeof(float) });
             private static readonly MoveDel MoveTo =
                 AccessTools.MethodDelegate<MoveDel>(AccessTools.Method(typeof(BaseAI), "MoveTo"));
             private static readonly Action<BaseAI, GameObject, float> Follow =

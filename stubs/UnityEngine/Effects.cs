@@ -134,6 +134,8 @@ namespace UnityEngine
     public class RuntimeAnimatorController : Object
     {
         public AnimationClip[] animationClips { get; set; } = new AnimationClip[0];
+        // The stand-in's transitions: the state (its clip's name) each trigger leads to.
+        public Dictionary<string, string> triggerStates { get; } = new Dictionary<string, string>();
     }
 
     public struct AnimatorClipInfo
@@ -161,7 +163,11 @@ namespace UnityEngine
         public AnimatorCullingMode cullingMode { get; set; }
         public AnimatorControllerParameter[] parameters => m_params.Select(p => new AnimatorControllerParameter { name = p.Key, type = p.Value.type }).ToArray();
         float Get(string name) => m_params.TryGetValue(name, out var p) ? p.value : 0f;
-        public void SetTrigger(string name) => m_params[name] = (AnimatorControllerParameterType.Trigger, 1f);
+        public void SetTrigger(string name)
+        {
+            m_params[name] = (AnimatorControllerParameterType.Trigger, 1f);
+            if (runtimeAnimatorController != null && runtimeAnimatorController.triggerStates.TryGetValue(name, out string state)) Play(state);
+        }
         public void ResetTrigger(string name) => m_params[name] = (AnimatorControllerParameterType.Trigger, 0f);
         public void SetBool(string name, bool value) => m_params[name] = (AnimatorControllerParameterType.Bool, value ? 1f : 0f);
         public bool GetBool(string name) => Get(name) != 0f;

@@ -104,5 +104,6 @@ public partial class Incinerator
 public partial class ItemDrop : Hoverable
 {
     public string GetHoverName() => m_itemData.m_shared.m_name;
-    public string GetHoverText() => Localization.instance.Localize(m_itemData.m_shared.m_name) + " x" + m_itemData.m_stack;
+    public string GetHoverText() => Localization.instance.Localize(m_itemData.m_shared.m_name) + " x"
+        + (GetComponent<ZNetView>()?.GetZDO()?.GetInt("stack", m_itemData.m_stack) ?? m_itemData.m_stack);
 }

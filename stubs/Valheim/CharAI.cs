@@ -151,7 +151,8 @@ public partial class MonsterAI : BaseAI
             if (Player.GetClosestPlayer(transform.position, m_wakeupRange) || IsAlerted()) m_sleeping = false;
             return true;
         }
-        if (m_targetCreature && m_targetCreature.IsDead()) m_targetCreature = null;
+        // A dead target is dropped, and so is a player once this one is tame.
+        if (m_targetCreature && (m_targetCreature.IsDead() || (m_character.IsTamed() && m_targetCreature.IsPlayer()))) m_targetCreature = null;
         if (!m_targetCreature && m_enableHuntPlayer && !m_character.IsTamed())
         {
             Player p = Player.GetClosestPlayer(transform.position, m_viewRange);

@@ -222,6 +222,7 @@ public partial class Humanoid : Character
     {
         if (IsDead() || m_attached || m_attackTimer > 0f) return false;
         m_attackTimer = 0.6f;
+        PlayAttackAnimation();
         if (target && !target.IsDead())
         {
             Vector3 dir = target.transform.position - transform.position;
@@ -322,7 +323,7 @@ public partial class Player : Humanoid
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnSpawned() => m_spawnTime = Time.time;
 
-    protected override void OnDeath() => m_deathTime = Time.time;
+    protected override void OnDeath() { m_deathTime = Time.time; if (this == m_localPlayer) CreateTombStone(); }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     protected override void SetupVisEquipment(VisEquipment visEq, bool isRagdoll) => base.SetupVisEquipment(visEq, isRagdoll);

@@ -39,6 +39,7 @@ public partial class ItemDrop : MonoBehaviour
         drop.m_itemData = item.Clone();
         drop.m_itemData.m_stack = amount;
         drop.m_itemData.m_equipped = false;
+        drop.GetComponent<ZNetView>()?.GetZDO()?.Set("stack", amount);
         return drop;
     }
 

@@ -237,7 +237,8 @@ public partial class Terminal : MonoBehaviour
             if (!silentFail) AddString("Unknown command: " + words[0]);
             return;
         }
-        if (command.IsCheat && !m_cheat && !skipAllowedCheck)
+        // The dedicated server's own console is its operator's: cheats run there.
+        if (command.IsCheat && !m_cheat && !skipAllowedCheck && !(ZNet.instance && ZNet.instance.IsDedicated()))
         {
             AddString("Cheats are not enabled: " + words[0]);
             return;
