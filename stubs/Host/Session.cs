@@ -127,7 +127,7 @@ namespace Host
             // The modding library puts the items mods gave it so far into the database as it wakes.
             db.m_items.AddRange(ItemManager.Instance.Items.Select(i => i.ItemPrefab).Where(p => p && !db.m_items.Contains(p)));
             foreach (Type t in new[] { typeof(ZNet), typeof(ZoneSystem), typeof(EnvMan), typeof(Console), typeof(Chat), typeof(MessageHud),
-                typeof(InventoryGui), typeof(StoreGui), typeof(TextViewer), typeof(TextInput), typeof(Menu) })
+                typeof(InventoryGui), typeof(StoreGui), typeof(TextViewer), typeof(TextInput), typeof(Menu), typeof(SpawnSystem) })
                 Main.AddComponent(t);
             Main.GetComponent<ZoneSystem>().m_vegetation.AddRange(vanilla.Vegetation);
             Main.GetComponent<ZoneSystem>().m_locations.AddRange(vanilla.Locations);

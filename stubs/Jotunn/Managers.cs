@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using BepInEx.Logging;
+using Jotunn.Configs;
 using Jotunn.Entities;
 using UnityEngine;
 using Object = UnityEngine.Object;
@@ -199,12 +200,20 @@ namespace Jotunn.Managers
         public static CreatureManager Instance { get; } = new CreatureManager();
         public List<CustomCreature> Creatures { get; } = new List<CustomCreature>();
 
-        // The creature's prefab joins the game's prefabs; its spawn configs are kept with it.
+        // The creature's prefab joins the game's prefabs; each of its spawn configs joins the game's spawn lists.
         public void AddCreature(CustomCreature creature)
         {
             if (creature?.Prefab == null) return;
             Creatures.Add(creature);
             PrefabManager.Instance.AddPrefab(creature.Prefab);
+            foreach (SpawnConfig c in creature.Config.SpawnConfigs)
+                SpawnSystem.s_spawners.Add(new SpawnSystem.SpawnData
+                {
+                    m_name = c.Name, m_prefab = creature.Prefab, m_biome = c.Biome, m_spawnChance = c.SpawnChance,
+                    m_spawnInterval = c.SpawnInterval, m_maxSpawned = c.MaxSpawned, m_groupSizeMin = c.MinGroupSize,
+                    m_groupSizeMax = c.MaxGroupSize, m_groupRadius = c.GroupRadius, m_spawnAtDay = c.SpawnAtDay,
+                    m_spawnAtNight = c.SpawnAtNight, m_minAltitude = c.MinAltitude
+                });
         }
     }
 }

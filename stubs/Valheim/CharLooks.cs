@@ -103,7 +103,7 @@ public partial class CharacterAnimEvent : MonoBehaviour
     }
 }
 
-// The player's camera; shakes near it add up and fade.
+// The player's camera; shakes near it add up and fade slowly (a tenth a second).
 public partial class GameCamera : MonoBehaviour
 {
     public static GameCamera instance;
@@ -119,5 +119,5 @@ public partial class GameCamera : MonoBehaviour
         if (d < range) m_shake = Mathf.Max(m_shake, strength * (1f - d / range));
     }
 
-    private void LateUpdate() => m_shake = Mathf.Max(0f, m_shake - Time.deltaTime);
+    private void LateUpdate() => m_shake = Mathf.Max(0f, m_shake - Time.deltaTime * 0.1f);
 }

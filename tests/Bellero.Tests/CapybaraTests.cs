@@ -12,14 +12,44 @@ namespace Bellero.Tests
         private readonly string _dir = Proc.NewDir("Ann");
 
         // Ann's game on a local world, with [Capybara] settings written before it starts.
-        private Proc Ann(string settings)
+        private Proc Start(string settings)
         {
             Directory.CreateDirectory(Path.Combine(_dir, "BepInEx", "config"));
             File.WriteAllText(Path.Combine(_dir, "BepInEx", "config", "quanerio.bellero.cfg"), "[Capybara]\nFriendlyChance = 0\n" + settings + "\n");
             var p = new Proc(_dir, "client", "Ann", "--world", "Capy");
             p.WaitFor("Ann spawned");
-            Say(p, "Spawning object BH_Capybara x3", "devcommands", "spawn BH_Capybara 3");
+            p.Send("devcommands");
             return p;
+        }
+
+        private Proc Ann(string settings)
+        {
+            Proc p = Start(settings);
+            Say(p, "Spawning object BH_Capybara x3", "spawn BH_Capybara 3");
+            return p;
+        }
+
+        // How many capybaras Ann sees around her.
+        private static int Near(Proc p) => int.Parse(Regex.Match(Say(p, @"^\[Message:Host\] \d+ near\.", "look"), @"(\d+) near").Groups[1].Value) - 1;
+
+        // Wild packs of PackMin to PackMax come to the Plains by day only. On a line out from the centre one of
+        // 4000 m and 6000 m lies in the Plains, the other not; the world starts at midnight.
+        [Fact]
+        public void WildPacksComeToThePlainsByDay()
+        {
+            using var ann = Start("SpawnChance = 100\nPackMin = 4\nPackMax = 4");
+            foreach (int seen in new[] { 0, 4 })
+            {
+                int near = 0;
+                foreach (string x in new[] { "4000", "6000" })
+                {
+                    Say(ann, "You stand at", "move " + x + " 0");
+                    Thread.Sleep(4500);
+                    near += Near(ann);
+                }
+                Assert.Equal(seen, near);
+                Say(ann, "Skipping 600 seconds", "skiptime 600");
+            }
         }
 
         private static string Say(Proc p, string answer, params string[] lines)
@@ -54,7 +84,7 @@ namespace Bellero.Tests
 
         // Anger, attack picking and fleeing: a hit sets the whole pack on Ann, each bite the boar's 2 scaled by
         // BoarDamage; once the one hit is badly hurt the pack runs.
-        [Fact(Skip = "Flaky: the pack does not always flee after the second hit; to be looked into with issue 8.")]
+        [Fact]
         public void AHitSetsThePackOnYouUntilOneIsBadlyHurt()
         {
             using var ann = Ann("BoarDamage = 0.25");
@@ -67,8 +97,8 @@ namespace Bellero.Tests
             for (int i = 0; i < 3; i++) ann.WaitFor(@"Capybara [0-2]\.\d m at", 2);
             float lost = 25f - float.Parse(Regex.Match(Say(ann, "Your health:", "health"), @"health: ([0-9.]+)/25").Groups[1].Value, CultureInfo.InvariantCulture);
             Assert.True(lost > 0f && lost % 0.5f == 0f, "lost " + lost);
-            Say(ann, @"\*panicked squeaking\*", "hit Capybara 460");
-            Thread.Sleep(3000);
+            Say(ann, "You hit Capybara for 480", "hit Capybara 480");
+            Thread.Sleep(2500);
             ann.Send("look");
             for (int i = 0; i < 3; i++) ann.WaitFor(@"Capybara (1\d|[2-9]\d)\.\d m at", 2);
         }

@@ -69,4 +69,40 @@ namespace Bellero.Tests
             _p.Dispose();
         }
     }
+
+    /// <summary>A dedicated server (Ann on its admin list) with Ann's and Bob's games joined to it, each with its settings.</summary>
+    public abstract class Games : IDisposable
+    {
+        public readonly string Dir = Proc.NewDir("server");
+        internal readonly Proc Server, Ann, Bob;
+
+        protected Games(string annCfg, string bobCfg)
+        {
+            int port = Proc.FreePort();
+            Directory.CreateDirectory(Dir);
+            File.WriteAllText(Path.Combine(Dir, "adminlist.txt"), "ann\n");
+            Server = new Proc(Dir, "server", "--port", port.ToString());
+            Server.WaitFor("listening on");
+            Ann = Client("Ann", "--server", "127.0.0.1:" + port, annCfg);
+            Bob = Client("Bob", "--server", "127.0.0.1:" + port, bobCfg);
+        }
+
+        internal Proc Client(string name, string how, string where, string cfg = "")
+        {
+            string dir = Path.Combine(Path.GetDirectoryName(Dir), name);
+            Directory.CreateDirectory(Path.Combine(dir, "BepInEx", "config"));
+            File.WriteAllText(Path.Combine(dir, "BepInEx", "config", "quanerio.bellero.cfg"), cfg);
+            var p = new Proc(dir, "client", name, "--id", name.ToLowerInvariant(), how, where);
+            p.WaitFor(name + " spawned");
+            return p;
+        }
+
+        internal static void Say(Proc p, string lines, string last)
+        {
+            foreach (string line in lines.Split(';')) p.Send(line.Trim());
+            if (last != null) p.WaitFor(last);
+        }
+
+        public void Dispose() { Bob.Dispose(); Ann.Dispose(); Server.Dispose(); }
+    }
 }

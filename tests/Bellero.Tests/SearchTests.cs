@@ -6,43 +6,15 @@ using Xunit;
 namespace Bellero.Tests
 {
     /// <summary>A dedicated server with an admin's game (Ann) and a player's game (Bob, LockEveryone on), for the search, access, tomb, notice and board jobs.</summary>
-    public sealed class SearchGames : IDisposable
+    public sealed class SearchGames : Games
     {
-        public readonly string Dir = Proc.NewDir("server");
-        internal readonly Proc Server, Ann, Bob;
-
-        public SearchGames()
+        public SearchGames() : base("", "[Tombstones]\nLockEveryone = true\n")
         {
-            int port = Proc.FreePort();
-            Directory.CreateDirectory(Dir);
-            File.WriteAllText(Path.Combine(Dir, "adminlist.txt"), "ann\n");
-            Server = new Proc(Dir, "server", "--port", port.ToString());
-            Server.WaitFor("listening on");
-            Ann = Client("Ann", port, "");
-            Bob = Client("Bob", port, "[Tombstones]\nLockEveryone = true\n");
             Say(Ann, "warden; give Hammer", "^The Realm Warden is on duty.");
             Say(Bob, "give Hammer; give Wood 40; give FineWood 20; give Resin 5", "You pick up 5 Resin");
         }
 
-        private Proc Client(string name, int port, string cfg)
-        {
-            string dir = Path.Combine(Path.GetDirectoryName(Dir), name);
-            Directory.CreateDirectory(Path.Combine(dir, "BepInEx", "config"));
-            File.WriteAllText(Path.Combine(dir, "BepInEx", "config", "quanerio.bellero.cfg"), cfg);
-            var p = new Proc(dir, "client", name, "--id", name.ToLowerInvariant(), "--server", "127.0.0.1:" + port);
-            p.WaitFor(name + " spawned");
-            return p;
-        }
-
-        internal static void Say(Proc p, string lines, string last)
-        {
-            foreach (string line in lines.Split(';')) p.Send(line.Trim());
-            if (last != null) p.WaitFor(last);
-        }
-
         public string Records => File.ReadAllText(Path.Combine(Dir, "BepInEx", "config", "Bellero", "records.json"));
-
-        public void Dispose() { Bob.Dispose(); Ann.Dispose(); Server.Dispose(); }
     }
 
     public class SearchTests : IClassFixture<SearchGames>
@@ -53,7 +25,7 @@ namespace Bellero.Tests
 
         public SearchTests(SearchGames games) => G = games;
 
-        private static void Say(Proc p, string lines, string last) => SearchGames.Say(p, lines, last);
+        private static void Say(Proc p, string lines, string last) => Games.Say(p, lines, last);
 
         // Repeats a line until its answer matches (what travels between games takes a moment).
         private static void Until(Proc p, string line, string pattern, string done)

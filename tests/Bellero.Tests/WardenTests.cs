@@ -7,35 +7,11 @@ using Xunit;
 namespace Bellero.Tests
 {
     /// <summary>A dedicated server with an admin's game (Ann, ShameSeconds 3) and a player's game (Bob), shared by the Warden tests.</summary>
-    public sealed class WardenGames : IDisposable
+    public sealed class WardenGames : Games
     {
-        public readonly string Dir = Proc.NewDir("server");
-        internal readonly Proc Server, Ann, Bob;
-
-        public WardenGames()
-        {
-            int port = Proc.FreePort();
-            Directory.CreateDirectory(Dir);
-            File.WriteAllText(Path.Combine(Dir, "adminlist.txt"), "ann\n");
-            Server = new Proc(Dir, "server", "--port", port.ToString());
-            Server.WaitFor("listening on");
-            Ann = Client("Ann", "--server", "127.0.0.1:" + port, "[Realm Warden]\nShameSeconds = 3\n");
-            Bob = Client("Bob", "--server", "127.0.0.1:" + port);
-        }
-
-        internal Proc Client(string name, string how, string where, string cfg = "")
-        {
-            string dir = Path.Combine(Path.GetDirectoryName(Dir), name);
-            Directory.CreateDirectory(Path.Combine(dir, "BepInEx", "config"));
-            File.WriteAllText(Path.Combine(dir, "BepInEx", "config", "quanerio.bellero.cfg"), cfg);
-            var p = new Proc(dir, "client", name, "--id", name.ToLowerInvariant(), how, where);
-            p.WaitFor(name + " spawned");
-            return p;
-        }
+        public WardenGames() : base("[Realm Warden]\nShameSeconds = 3\n", "") { }
 
         public string Read(string who, string name) => System.IO.File.ReadAllText(Path.Combine(Path.GetDirectoryName(Dir), who, "BepInEx", name));
-
-        public void Dispose() { Bob.Dispose(); Ann.Dispose(); Server.Dispose(); }
     }
 
     public class WardenTests : IClassFixture<WardenGames>
@@ -46,11 +22,7 @@ namespace Bellero.Tests
 
         public WardenTests(WardenGames games) => G = games;
 
-        private void Say(Proc p, string lines, string last)
-        {
-            foreach (string line in lines.Split(';')) p.Send(line.Trim());
-            if (last != null) p.WaitFor(last);
-        }
+        private static void Say(Proc p, string lines, string last) => Games.Say(p, lines, last);
 
         // Looks until a line matches (what travels between games takes a moment).
         private static string Seen(Proc p, string pattern)
