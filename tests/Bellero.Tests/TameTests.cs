@@ -169,17 +169,18 @@ namespace Bellero.Tests
             Say(ann, "Wolf follows you", "interact Wolf");
             Say(ann, "Wolf stays here", "interact Wolf");
             Vector3 home = Where(ann, "Wolf");
+            // It turns back once past the radius, so it may be a step beyond it.
             for (int i = 0; i < 4; i++)
             {
                 Thread.Sleep(3000);
-                Assert.InRange(Vector3.Distance(Where(ann, "Wolf"), home), 0f, 5f);
+                Assert.InRange(Vector3.Distance(Where(ann, "Wolf"), home), 0f, 5.5f);
             }
             // A wild wolf 14 m off: the tame one runs over and kills it, then heads home.
             Say(ann, "You hit Wolf for 78", "move 0 14", "spawn Wolf", "hit Wolf 78");
             Thread.Sleep(2500);
             Assert.True(Vector3.Distance(Where(ann, "Wolf"), home) > 5f);
             Thread.Sleep(7000);
-            Assert.InRange(Vector3.Distance(Where(ann, "Wolf"), home), 0f, 5f);
+            Assert.InRange(Vector3.Distance(Where(ann, "Wolf"), home), 0f, 5.5f);
         }
     }
 }
