@@ -23,15 +23,17 @@ namespace Host
             }) { IsBackground = true }.Start();
 
             var clock = Stopwatch.StartNew();
-            long frames = 0;
+            double last = 0;
             while (s.Running)
             {
                 while (s.Running && lines.TryTake(out string line)) s.Line(line);
                 if (lines.IsCompleted && s.Running) s.Logout();
                 if (!s.Running) break;
-                s.Step(1);
-                frames++;
-                int wait = (int)(frames * Session.FrameTime * 1000 - clock.ElapsedMilliseconds);
+                // Each frame advances by the time the last one really took (at most a third of a second), aiming at 30 a second.
+                double now = clock.Elapsed.TotalSeconds;
+                UnityEngine.EngineLoop.Step((float)System.Math.Min(now - last, 1.0 / 3));
+                last = now;
+                int wait = (int)((now + Session.FrameTime - clock.Elapsed.TotalSeconds) * 1000);
                 if (wait > 0) Thread.Sleep(wait);
             }
             return 0;

@@ -28,7 +28,9 @@ public partial class Player
             : !HaveRequirements(piece, RequirementMode.CanBuild) ? "$msg_missingrequirement" : null;
         if (refusal != null) { Message(MessageHud.MessageType.Center, refusal); return false; }
         ConsumeResources(piece.m_resources, 0);
-        Instantiate(piece.gameObject, position, rotation).GetComponent<Piece>().SetCreator(GetPlayerID());
+        Piece placed = Instantiate(piece.gameObject, position, rotation).GetComponent<Piece>();
+        placed.SetCreator(GetPlayerID());
+        placed.GetComponent<PrivateArea>()?.Setup(GetPlayerName());
         return true;
     }
 

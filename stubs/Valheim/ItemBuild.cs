@@ -109,7 +109,6 @@ public partial class PrivateArea : MonoBehaviour
     public GameObject m_connectEffect;
     private ZNetView m_nview;
     private bool m_enabledLocal = true;
-    private long m_creatorLocal;
     private string m_permittedLocal = "";
 
     private void Awake() { m_allAreas.Add(this); }
@@ -118,8 +117,9 @@ public partial class PrivateArea : MonoBehaviour
     private ZDO Zdo => NetOf.Zdo(this, ref m_nview);
     private bool IsEnabled() => Zdo?.GetBool("enabled", m_enabledLocal) ?? m_enabledLocal;
     public void SetEnabled(bool on) { m_enabledLocal = on; Zdo?.Set("enabled", on); }
-    public long GetCreator() => Zdo?.GetLong(ZDOVars.s_creator, m_creatorLocal) ?? m_creatorLocal;
-    public void Setup(long creator) { m_creatorLocal = creator; Zdo?.Set(ZDOVars.s_creator, creator); }
+    public long GetCreator() => Zdo?.GetLong(ZDOVars.s_creator, 0L) ?? 0L;
+    // Placed: on, and naming who built it.
+    public void Setup(string creatorName) { Zdo?.Set("creatorName", creatorName); SetEnabled(true); }
     private string Permitted => Zdo?.GetString("permitted", m_permittedLocal) ?? m_permittedLocal;
     public bool IsPermitted(long playerID) => Permitted.Split(',').Contains(playerID.ToString());
 

@@ -16,6 +16,7 @@ public partial class ItemDrop : MonoBehaviour
         s_instances.Add(this);
         GameObject prefab = ObjectDB.instance ? ObjectDB.instance.GetItemPrefab(Utils.GetPrefabName(gameObject)) : null;
         if (prefab) m_itemData.m_dropPrefab = prefab;
+        m_itemData.m_stack = GetComponent<ZNetView>()?.GetZDO()?.GetInt("stack", m_itemData.m_stack) ?? m_itemData.m_stack;
     }
 
     private void OnDestroy() { s_instances.Remove(this); }
@@ -23,7 +24,7 @@ public partial class ItemDrop : MonoBehaviour
     // Takes one off the stack, destroying the drop when it was the last.
     public bool RemoveOne()
     {
-        if (m_itemData.m_stack > 1) { m_itemData.m_stack--; return true; }
+        if (m_itemData.m_stack > 1) { GetComponent<ZNetView>()?.GetZDO()?.Set("stack", --m_itemData.m_stack); return true; }
         m_itemData.m_stack = 0;
         if (ZNetScene.instance) ZNetScene.instance.Destroy(gameObject);
         else Destroy(gameObject);

@@ -44,7 +44,7 @@ public partial class VanillaPrefabs
 
         foreach (var (key, text) in new[]
         {
-            ("KEY_Use", "E"), ("piece_bed_sleep", "Sleep"), ("piece_bed_setspawn", "Set spawn point"), ("msg_spawnpointset", "Spawn point set"),
+            ("KEY_Use", "E"), ("KEY_AltPlace", "Shift"), ("piece_bed_sleep", "Sleep"), ("piece_bed_setspawn", "Set spawn point"), ("msg_spawnpointset", "Spawn point set"),
             ("msg_cantsleep", "You can only sleep at night"), ("msg_bedenemiesnearby", "You can't sleep with enemies nearby"),
             ("msg_notyourbed", "This is not your bed"), ("msg_missingrequirement", "Missing requirements"),
             ("msg_missingstation", "Requires a crafting station nearby"), ("msg_privatezone", "Private zone"), ("msg_cantopen", "You can't open this"),

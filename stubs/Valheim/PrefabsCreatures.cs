@@ -94,6 +94,7 @@ public partial class VanillaPrefabs
         GameObject boar = Creature<Humanoid>("Boar", "Boar", Character.Faction.Animals, 10f, brown, 0.8f).gameObject;
         Tamable(boar, 1800f, "Carrot", "Mushroom", "Raspberry", "Blueberries");
         Drops(boar, Get("RawMeat"), Get("LeatherScraps"), Get("TrophyBoar"));
+        boar.GetComponentInChildren<SkinnedMeshRenderer>(true).name = "Poly Art Boar";
         GameObject piggy = Creature<Humanoid>("Boar_piggy", "Piggy", Character.Faction.Animals, 5f, brown, 0.4f).gameObject;
         piggy.AddComponent<AnimalAI>();
         piggy.AddComponent<Growup>().m_grownPrefab = boar;

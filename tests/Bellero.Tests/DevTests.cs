@@ -65,7 +65,7 @@ namespace Bellero.Tests
             var body = JObject.Parse(Read("body/player_body.json"));
             Assert.Equal(("Hips", 21, 21), ((string)body["rootBone"], body["bones"].Count(), body["bindposes"].Count()));
             Assert.Equal((int)body["vertexCount"], body["weights"].Count());
-            Exist("body/ArmorCarapaceChest.json", "body/ArmorCarapaceLegs.json", "body/ArmorWolfChest.json", "body/wolf_0_body.json", "body/lox_0_body.json", "body/boar_0_body.json");
+            Exist("body/ArmorCarapaceChest.json", "body/ArmorCarapaceLegs.json", "body/ArmorWolfChest.json", "body/wolf_0_body.json", "body/lox_0_body.json", "body/boar_0_Poly Art Boar.json");
         }
 
         // D2
