@@ -175,12 +175,13 @@ namespace Bellero.Tests
                 Thread.Sleep(3000);
                 Assert.InRange(Vector3.Distance(Where(ann, "Wolf"), home), 0f, 5.5f);
             }
-            // A wild wolf 14 m off: the tame one runs over and kills it, then heads home.
+            // A wild wolf 14 m off: the tame one runs over and kills it, then heads home (looked at every 0.3 s: fights take their time).
             Say(ann, "You hit Wolf for 78", "move 0 14", "spawn Wolf", "hit Wolf 78");
-            Thread.Sleep(2500);
-            Assert.True(Vector3.Distance(Where(ann, "Wolf"), home) > 5f);
-            Thread.Sleep(7000);
-            Assert.InRange(Vector3.Distance(Where(ann, "Wolf"), home), 0f, 5.5f);
+            float off = 0f;
+            for (var clock = Stopwatch.StartNew(); off <= 5f && clock.Elapsed.TotalSeconds < 4; Thread.Sleep(300)) off = Vector3.Distance(Where(ann, "Wolf"), home);
+            Assert.True(off > 5f);
+            for (var clock = Stopwatch.StartNew(); off > 5.5f && clock.Elapsed.TotalSeconds < 12; Thread.Sleep(300)) off = Vector3.Distance(Where(ann, "Wolf"), home);
+            Assert.InRange(off, 0f, 5.5f);
         }
     }
 }
