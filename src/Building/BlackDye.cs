@@ -475,13 +475,15 @@ namespace Bellero.Building
                     player.UnequipItem(source, false);
                 }
                 // The source is removed before the twin is added so its slot is free. If the add
-                // fails, the source is put back below.
+                // fails, the source and the dye are put back below, and a worn source worn again.
                 inv.RemoveItem(source);
                 inv.RemoveItem(dye.m_itemData.m_shared.m_name, 1);
                 ItemDrop.ItemData made = inv.AddItem(recipe.m_item.name, 1, source.m_quality, source.m_variant, source.m_crafterID, source.m_crafterName);
                 if (made == null)
                 {
                     inv.AddItem(source);
+                    inv.AddItem(dye.gameObject, 1);
+                    if (wasEquipped) player.EquipItem(source, false);
                     player.Message(MessageHud.MessageType.Center, "No room for the black piece.");
                     return false;
                 }

@@ -43,7 +43,7 @@ internal static class Tint
     /// Keyed by source and hue, so pieces sharing a material share one tinted copy and are not
     /// copied again.
     /// </summary>
-    private static readonly Dictionary<(Material src, float hue), Material> Mats = new Dictionary<(Material src, float hue), Material>();
+    private static readonly Dictionary<(Material src, float hue, bool effect), Material> Mats = new Dictionary<(Material src, float hue, bool effect), Material>();
 
     // Lights and particles are shifted in place. Renderers get shifted copies of their materials.
     // The body renderer has only its colours and emission textures shifted.
@@ -75,7 +75,7 @@ internal static class Tint
     // also get all their textures shifted. The body gets only its emission textures shifted.
     private static Material Material(Material m, bool effect, float hue)
     {
-        if (Mats.TryGetValue((m, hue), out var mat)) return mat;
+        if (Mats.TryGetValue((m, hue, effect), out var mat)) return mat;
 
         var copy = new Material(m) { name = m.name + "_tint" };
         var sh = copy.shader;
@@ -88,7 +88,7 @@ internal static class Tint
             else if (type == ShaderPropertyType.Texture && (effect || name.Contains("Emission")))
                 if (copy.GetTexture(name) is Texture2D src) copy.SetTexture(name, Texture(src, hue));
         }
-        Mats[(m, hue)] = copy;
+        Mats[(m, hue, effect)] = copy;
         return copy;
     }
 

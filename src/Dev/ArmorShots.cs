@@ -108,8 +108,7 @@ Neck-King (Southsil): neckhelm, neckchest, necklegs
 
         private static IEnumerator Shoot()
         {
-            // Cleared only at the end; if the coroutine stops early, the command stays blocked
-            // until the game restarts.
+            // Cleared at the end, or when the coroutine stops early (see the finally below).
             _busy = true;
             var player = Player.m_localPlayer;
             var sets = ReadSets();
@@ -117,6 +116,7 @@ Neck-King (Southsil): neckhelm, neckchest, necklegs
             var spot = player.transform.position + Vector3.up * 400f;
             GameObject fig = null, camGo = null, key = null, fill = null;
             RenderTexture rt = null;
+            Texture2D shot = null;
             int saved = 0;
             var missing = new List<string>();
 
@@ -128,118 +128,125 @@ Neck-King (Southsil): neckhelm, neckchest, necklegs
                 fig = Object.Instantiate(ZNetScene.instance.GetPrefab("Player"), spot, Quaternion.identity);
             }
             finally { ZNetView.m_forceDisableInit = false; }
-            // Removed so the copy does not fall from its spot in mid-air.
-            Object.Destroy(fig.GetComponent<Rigidbody>());
-            // AlwaysAnimate keeps the offscreen figure's animators updating so the worn pieces
-            // settle.
-            foreach (var anim in fig.GetComponentsInChildren<Animator>(true)) { anim.updateMode = AnimatorUpdateMode.Normal; anim.cullingMode = AnimatorCullingMode.AlwaysAnimate; }
-            var mine = player.GetComponent<VisEquipment>();
-            var vis = fig.GetComponent<VisEquipment>();
-            // The skin, hair and beard fields are private, so they are read by reflection.
-            var t = Traverse.Create(mine);
-            vis.SetModel(mine.GetModelIndex());
-            vis.SetSkinColor(t.Field<Vector3>("m_skinColor").Value);
-            vis.SetHairColor(t.Field<Vector3>("m_hairColor").Value);
-            vis.SetHairItem(t.Field<int>("m_hairItem").Value);
-            vis.SetBeardItem(t.Field<int>("m_beardItem").Value);
-
-            camGo = new GameObject("BH_ArmorShotsCamera");
-            var cam = camGo.AddComponent<Camera>();
-            // Disabled so it renders only on the explicit Render call below.
-            cam.enabled = false;
-            cam.cullingMask = -2147483648;
-            cam.clearFlags = CameraClearFlags.SolidColor;
-            cam.backgroundColor = new Color(0.16f, 0.15f, 0.14f);
-            cam.renderingPath = RenderingPath.Forward;
-            cam.allowHDR = false; cam.allowMSAA = true;
-            cam.fieldOfView = 28f; cam.nearClipPlane = 0.1f; cam.farClipPlane = 50f;
-            rt = new RenderTexture(Width, Height, 24, RenderTextureFormat.ARGB32);
-            cam.targetTexture = rt;
-            camGo.transform.position = spot + new Vector3(0f, 1.05f, 4.4f);
-            camGo.transform.LookAt(spot + new Vector3(0f, 0.95f, 0f));
-
-            key = new GameObject("BH_ArmorShotsKey");
-            var keyLight = key.AddComponent<Light>();
-            keyLight.type = LightType.Directional;
-            keyLight.intensity = 1.25f;
-            keyLight.color = new Color(1f, 0.96f, 0.9f);
-            keyLight.cullingMask = -2147483648;
-            keyLight.shadows = LightShadows.None;
-            key.transform.rotation = Quaternion.Euler(30f, 200f, 0f);
-            fill = new GameObject("BH_ArmorShotsFill");
-            var fillLight = fill.AddComponent<Light>();
-            fillLight.type = LightType.Directional;
-            fillLight.intensity = 0.6f;
-            fillLight.color = new Color(0.8f, 0.85f, 1f);
-            fillLight.cullingMask = -2147483648;
-            fillLight.shadows = LightShadows.None;
-            fill.transform.rotation = Quaternion.Euler(20f, 20f, 0f);
-
-            var shot = new Texture2D(Width, Height, TextureFormat.RGB24, false);
-            Console.instance?.Print($"armorshots: photographing {sets.Count} sets...");
-            foreach (var (name, items) in sets)
+            try
             {
-                // Start bare, then put the set's pieces on top.
-                vis.SetHelmetItem(0);
-                vis.SetChestItem(0);
-                vis.SetLegItem(0);
-                vis.SetShoulderItem(0, 0, 0);
-                foreach (var item in items)
+                // Removed so the copy does not fall from its spot in mid-air.
+                Object.Destroy(fig.GetComponent<Rigidbody>());
+                // AlwaysAnimate keeps the offscreen figure's animators updating so the worn pieces
+                // settle.
+                foreach (var anim in fig.GetComponentsInChildren<Animator>(true)) { anim.updateMode = AnimatorUpdateMode.Normal; anim.cullingMode = AnimatorCullingMode.AlwaysAnimate; }
+                var mine = player.GetComponent<VisEquipment>();
+                var vis = fig.GetComponent<VisEquipment>();
+                // The skin, hair and beard fields are private, so they are read by reflection.
+                var t = Traverse.Create(mine);
+                vis.SetModel(mine.GetModelIndex());
+                vis.SetSkinColor(t.Field<Vector3>("m_skinColor").Value);
+                vis.SetHairColor(t.Field<Vector3>("m_hairColor").Value);
+                vis.SetHairItem(t.Field<int>("m_hairItem").Value);
+                vis.SetBeardItem(t.Field<int>("m_beardItem").Value);
+
+                camGo = new GameObject("BH_ArmorShotsCamera");
+                var cam = camGo.AddComponent<Camera>();
+                // Disabled so it renders only on the explicit Render call below.
+                cam.enabled = false;
+                cam.cullingMask = -2147483648;
+                cam.clearFlags = CameraClearFlags.SolidColor;
+                cam.backgroundColor = new Color(0.16f, 0.15f, 0.14f);
+                cam.renderingPath = RenderingPath.Forward;
+                cam.allowHDR = false; cam.allowMSAA = true;
+                cam.fieldOfView = 28f; cam.nearClipPlane = 0.1f; cam.farClipPlane = 50f;
+                rt = new RenderTexture(Width, Height, 24, RenderTextureFormat.ARGB32);
+                cam.targetTexture = rt;
+                camGo.transform.position = spot + new Vector3(0f, 1.05f, 4.4f);
+                camGo.transform.LookAt(spot + new Vector3(0f, 0.95f, 0f));
+
+                key = new GameObject("BH_ArmorShotsKey");
+                var keyLight = key.AddComponent<Light>();
+                keyLight.type = LightType.Directional;
+                keyLight.intensity = 1.25f;
+                keyLight.color = new Color(1f, 0.96f, 0.9f);
+                keyLight.cullingMask = -2147483648;
+                keyLight.shadows = LightShadows.None;
+                key.transform.rotation = Quaternion.Euler(30f, 200f, 0f);
+                fill = new GameObject("BH_ArmorShotsFill");
+                var fillLight = fill.AddComponent<Light>();
+                fillLight.type = LightType.Directional;
+                fillLight.intensity = 0.6f;
+                fillLight.color = new Color(0.8f, 0.85f, 1f);
+                fillLight.cullingMask = -2147483648;
+                fillLight.shadows = LightShadows.None;
+                fill.transform.rotation = Quaternion.Euler(20f, 20f, 0f);
+
+                shot = new Texture2D(Width, Height, TextureFormat.RGB24, false);
+                Console.instance?.Print($"armorshots: photographing {sets.Count} sets...");
+                foreach (var (name, items) in sets)
                 {
-                    var prefab = ObjectDB.instance.GetItemPrefab(item);
-                    var drop = prefab ? prefab.GetComponent<ItemDrop>() : null;
-                    if (!drop) { missing.Add(name + ": " + item); continue; }
-                    // VisEquipment takes items by the stable hash of the prefab name.
-                    var hash = item.GetStableHashCode();
-                    switch (drop.m_itemData.m_shared.m_itemType)
+                    // Start bare, then put the set's pieces on top.
+                    vis.SetHelmetItem(0);
+                    vis.SetChestItem(0);
+                    vis.SetLegItem(0);
+                    vis.SetShoulderItem(0, 0, 0);
+                    foreach (var item in items)
                     {
-                        case ItemDrop.ItemData.ItemType.Helmet: vis.SetHelmetItem(hash); break;
-                        case ItemDrop.ItemData.ItemType.Chest: vis.SetChestItem(hash); break;
-                        case ItemDrop.ItemData.ItemType.Legs: vis.SetLegItem(hash); break;
-                        // Each set resets to bare, so pieces never carry over from the previous
-                        // set.
-                        case ItemDrop.ItemData.ItemType.Shoulder: vis.SetShoulderItem(hash, 0, 1); break;
-                        default: missing.Add(name + ": " + item + " (not wearable)"); break;
+                        var prefab = ObjectDB.instance.GetItemPrefab(item);
+                        var drop = prefab ? prefab.GetComponent<ItemDrop>() : null;
+                        if (!drop) { missing.Add(name + ": " + item); continue; }
+                        // VisEquipment takes items by the stable hash of the prefab name.
+                        var hash = item.GetStableHashCode();
+                        switch (drop.m_itemData.m_shared.m_itemType)
+                        {
+                            case ItemDrop.ItemData.ItemType.Helmet: vis.SetHelmetItem(hash); break;
+                            case ItemDrop.ItemData.ItemType.Chest: vis.SetChestItem(hash); break;
+                            case ItemDrop.ItemData.ItemType.Legs: vis.SetLegItem(hash); break;
+                            // Each set resets to bare, so pieces never carry over from the previous
+                            // set.
+                            case ItemDrop.ItemData.ItemType.Shoulder: vis.SetShoulderItem(hash, 0, 1); break;
+                            default: missing.Add(name + ": " + item + " (not wearable)"); break;
+                        }
+                    }
+
+                    foreach (var turn in new[] { 0f, 180f })
+                    {
+                        fig.transform.position = spot;
+                        fig.transform.rotation = Quaternion.Euler(0f, turn, 0f);
+                        // Waits 12 frames after each turn so the figure and its equipment have updated
+                        // before the shot.
+                        for (var f = 0; f < 12; f++) yield return null;  // let the figure settle
+                        // Done after the wait so newly spawned equipment pieces also land on the
+                        // camera layer.
+                        SetLayer(fig);
+                        cam.Render();
+                        // The active render texture is restored so other rendering is not disturbed.
+                        var old = RenderTexture.active;
+                        RenderTexture.active = rt;
+                        shot.ReadPixels(new Rect(0, 0, Width, Height), 0, 0);
+                        shot.Apply();
+                        RenderTexture.active = old;
+                        // Two sets whose names clean to the same text overwrite each other's pictures.
+                        File.WriteAllBytes(System.IO.Path.Combine(Dir, Safe(name) + "-" + (turn == 0f ? "front" : "back") + ".jpg"), shot.EncodeToJPG(88));
+                        saved++;
                     }
                 }
 
-                foreach (var turn in new[] { 0f, 180f })
-                {
-                    fig.transform.position = spot;
-                    fig.transform.rotation = Quaternion.Euler(0f, turn, 0f);
-                    // Waits 12 frames after each turn so the figure and its equipment have updated
-                    // before the shot.
-                    for (var f = 0; f < 12; f++) yield return null;  // let the figure settle
-                    // Done after the wait so newly spawned equipment pieces also land on the
-                    // camera layer.
-                    SetLayer(fig);
-                    cam.Render();
-                    // The active render texture is restored so other rendering is not disturbed.
-                    var old = RenderTexture.active;
-                    RenderTexture.active = rt;
-                    shot.ReadPixels(new Rect(0, 0, Width, Height), 0, 0);
-                    shot.Apply();
-                    RenderTexture.active = old;
-                    // Two sets whose names clean to the same text overwrite each other's pictures.
-                    File.WriteAllBytes(System.IO.Path.Combine(Dir, Safe(name) + "-" + (turn == 0f ? "front" : "back") + ".jpg"), shot.EncodeToJPG(88));
-                    saved++;
-                }
+                // Each line is cleaned name, raw name and items, joined with pipes, so a reader can
+                // match files back to sets.
+                File.WriteAllText(System.IO.Path.Combine(Dir, "sets.txt"), string.Join(System.Environment.NewLine, sets.Select(s => Safe(s.Item1) + "|" + s.Item1 + "|" + string.Join(",", s.Item2))));
+                File.WriteAllText(System.IO.Path.Combine(Dir, "missing.txt"), string.Join(System.Environment.NewLine, missing));
+                Console.instance?.Print($"armorshots: {saved} pictures in {Dir}" + (missing.Count > 0 ? $" ({missing.Count} items not found, see missing.txt)" : ""));
+                Plugin.Log.LogInfo($"armorshots: {saved} pictures, {missing.Count} missing");
             }
-
-            // Each line is cleaned name, raw name and items, joined with pipes, so a reader can
-            // match files back to sets.
-            File.WriteAllText(System.IO.Path.Combine(Dir, "sets.txt"), string.Join(System.Environment.NewLine, sets.Select(s => Safe(s.Item1) + "|" + s.Item1 + "|" + string.Join(",", s.Item2))));
-            File.WriteAllText(System.IO.Path.Combine(Dir, "missing.txt"), string.Join(System.Environment.NewLine, missing));
-            Object.Destroy(fig);
-            Object.Destroy(camGo);
-            Object.Destroy(key);
-            Object.Destroy(fill);
-            Object.Destroy(shot);
-            rt.Release();
-            Object.Destroy(rt);
-            Console.instance?.Print($"armorshots: {saved} pictures in {Dir}" + (missing.Count > 0 ? $" ({missing.Count} items not found, see missing.txt)" : ""));
-            Plugin.Log.LogInfo($"armorshots: {saved} pictures, {missing.Count} missing");
-            _busy = false;
+            finally
+            {
+                // Whether the run ends or stops early (the player gone, a picture that cannot be
+                // written), what it made goes and the command is free again.
+                if (fig) Object.Destroy(fig);
+                if (camGo) Object.Destroy(camGo);
+                if (key) Object.Destroy(key);
+                if (fill) Object.Destroy(fill);
+                if (shot) Object.Destroy(shot);
+                if (rt) { rt.Release(); Object.Destroy(rt); }
+                _busy = false;
+            }
         }
 
         private static string Safe(string s)

@@ -99,7 +99,10 @@ internal class CapybaraMotion : MonoBehaviour
             bone.localRotation = m.Item2;
         }
         if (!idle)
+        {
             Plugin.Log.LogWarning("Capybara: no BIdle clip; legs and neck are left as the boar moves them.");
+            motion._limbs.Clear();      // no idle pose was sampled to pull them toward
+        }
         motion._anim = creature.GetComponentInChildren<CharacterAnimEvent>(true);
         if (motion._anim)
             ByAnim[motion._anim] = motion;
@@ -179,7 +182,8 @@ internal class CapybaraMotion : MonoBehaviour
 
     private void OnDestroy()
     {
-        if (_anim) ByAnim.Remove(_anim);
+        // Removed even when the hook is destroyed along with it, so no dead key stays behind.
+        if (_anim is not null) ByAnim.Remove(_anim);
     }
 
     [HarmonyPatch(typeof(CharacterAnimEvent), "CustomLateUpdate")]

@@ -133,6 +133,8 @@ internal class CatNap : MonoBehaviour {
 
     void Update() {
         // Only the ZDO owner decides; other clients only see the stored spot through LateUpdate.
+        // Switched off on the way to a bed or in a nap, the cat is woken so it is not left frozen.
+        if (!Enabled.Value && _nview && _nview.IsValid() && _nview.IsOwner() && (_bed || Napping)) WakeUp();
         if (!Enabled.Value || !_nview || !_nview.IsValid() || !_nview.IsOwner()) return;
         if (Time.time < _next) return;
         // Decisions run once a second; Steer and LateUpdate still run every frame.

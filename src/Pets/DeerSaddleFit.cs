@@ -54,8 +54,8 @@ namespace Bellero.Pets
             var local = parent ? parent.InverseTransformVector(worldOffset) : worldOffset;
             Vector3 worldRight = transform.right, worldUp = transform.up;
             // With no parent, local space is world space, so world right and up stand in as axes.
-            var axisX = parent ? parent.InverseTransformDirection(worldRight) : Vector3.right;
-            var axisY = parent ? parent.InverseTransformDirection(worldUp) : Vector3.up;
+            var axisX = parent ? parent.InverseTransformDirection(worldRight) : worldRight;
+            var axisY = parent ? parent.InverseTransformDirection(worldUp) : worldUp;
             // Turn is applied after tilt, both about the deer's axes expressed in the parent's
             // space.
             var extra = Quaternion.AngleAxis(TameDeer.SaddleTurn.Value, axisY)

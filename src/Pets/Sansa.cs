@@ -159,7 +159,8 @@ internal static class Sansa {
         }
 
         // The count covers every entry found, including any invalid ones.
-        Plugin.Log.LogInfo($"Sansa: re-summoned for {admin.m_playerName} (removed {zdos.Count} old)");
+        // No peer: the call came from the server's own player.
+        Plugin.Log.LogInfo($"Sansa: re-summoned for {admin?.m_playerName ?? Player.m_localPlayer?.GetPlayerName()} (removed {zdos.Count} old)");
         return false;
     }
 

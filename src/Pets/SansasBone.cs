@@ -117,8 +117,9 @@ internal static class SansasBone
     {
         double ready = p.m_customData.TryGetValue(ReadyKey, out var s)
             && double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out var d) ? d : 0;
-        // A missing or unreadable ready time reads as 0, i.e. ready.
-        if (Now < ready)
+        // A missing or unreadable ready time reads as 0, i.e. ready; so does one beyond a whole
+        // cooldown from now, which was set by another world's clock.
+        if (Now < ready && ready - Now <= CooldownMinutes.Value * 60f)
         {
             var left = TimeSpan.FromSeconds(ready - Now);
             p.Message(MessageHud.MessageType.Center,
@@ -166,8 +167,9 @@ internal static class SansasBone
             && double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out var d) ? d : 0;
         float cd = CooldownMinutes.Value * 60f;
         // A full bar means ready; e.g. 300 s left of a 1200 s cooldown gives 0.75, i.e. 75
-        // durability. A cooldown of zero or less always shows full.
-        float frac = ready <= Now || cd <= 0 ? 1f : Mathf.Clamp01(1f - (float)(ready - Now) / cd);
+        // durability. A cooldown of zero or less, or a ready time from another world's clock
+        // (beyond a whole cooldown), always shows full.
+        float frac = ready <= Now || ready - Now > cd ? 1f : Mathf.Clamp01(1f - (float)(ready - Now) / cd);
         foreach (var item in me.GetInventory().GetAllItems())
             if (item.m_dropPrefab && item.m_dropPrefab.name == ItemName)
                 item.m_durability = frac * item.m_shared.m_maxDurability;

@@ -334,27 +334,26 @@ namespace Bellero.Pets
             }
         }
 
-        // AnimalAI does not know about food at all: near some food, walk to it (then the
-        // proximity check in DeerCalm does the eating) instead of grazing - and never while
-        // it is alerted.
+        // AnimalAI does not know about food at all: after its own update, near some food, walk
+        // to it (then the proximity check in DeerCalm does the eating) instead of grazing - and
+        // never while it is alerted.
         [HarmonyPatch(typeof(AnimalAI), "UpdateAI")]
         private static class WalkToFood
         {
             private static readonly MethodInfo MoveTo = AccessTools.Method(
                 typeof(BaseAI), "MoveTo", new[] { typeof(float), typeof(Vector3), typeof(float), typeof(bool) });
 
-            private static bool Prefix(AnimalAI __instance, float dt, ref bool __result)
+            private static void Postfix(AnimalAI __instance, float dt, bool __result)
             {
                 var calm = __instance.GetComponent<DeerCalm>();
-                // An alerted deer falls back to AnimalAI, so it still runs away even while it has
+                // AnimalAI's own update has run (owner check, alert), so a deer that is not the
+                // owner's or is alerted keeps what it did: it still runs away even while it has
                 // food in sight.
-                if (!calm || !calm.Target || __instance.IsAlerted()) return true;
+                if (!__result || !calm || !calm.Target || __instance.IsAlerted()) return;
                 // This stops closer to loose food (1 m) than to a trough (2 m), inside DeerCalm's
                 // eating ranges of 1.6 m and 2.4 m, so the deer arrives near enough to eat.
                 float dist = calm.Target is ItemDrop ? 1f : 2f;
                 MoveTo?.Invoke(__instance, new object[] { dt, calm.Target.transform.position, dist, false });
-                __result = true;
-                return false;
             }
         }
 
@@ -469,7 +468,7 @@ namespace Bellero.Pets
         }
     }
 
-    // On a wild deer: while hungry and calm it looks for food and eats it; while fed it
+    // On a wild deer: while hungry and calm it looks for food and eats it; while fed and calm it
     // counts down to taming at the rate Ranching gives for the spot, then turns tame.
     internal class DeerCalm : MonoBehaviour
     {
@@ -528,6 +527,8 @@ namespace Bellero.Pets
             }
 
             Target = null;
+            // An alerted deer makes no progress while it is alarmed, fed or not.
+            if (!_ai || _ai.IsAlerted()) return;
             if (Time.time >= _nextHearts)
             {
                 _nextHearts = Time.time + 6f;

@@ -53,7 +53,7 @@ internal class WardenFX : MonoBehaviour
         // The rig is built and torn down from the outfit each frame, so wearing or removing the
         // Regalia shows at once.
         if (dressed && !_rig) Build();
-        if (!dressed && _rig) { Destroy(_rig); _rig = null; _pieces.Clear(); _runeMats.Clear(); }
+        if (!dressed && _rig) { Destroy(_rig); _rig = null; _pieces.Clear(); foreach (var m in _runeMats) if (m) Destroy(m); _runeMats.Clear(); }
         if (!dressed && _helmModel) { Destroy(_helmModel.gameObject); _helmModel = null; }
         if (!dressed && _clothes != null) { foreach (var c in _clothes) if (c) Destroy(c); _clothes = null; }
         // A null graphics device means a headless server, which skips the skinned clothes.

@@ -55,7 +55,7 @@ namespace Bellero.Warden
             });
             ZRoutedRpc.instance.Register<ZDOID, string, float>(ShameRpc, OnShame);
 
-            ZRoutedRpc.instance.Register<string, float>(AskRpc, OnAsk);
+            ZRoutedRpc.instance.Register<string, float>(AskRpc, (sender, action, arg) => OnAsk(sender, action, arg));
             ZRoutedRpc.instance.Register<string, float, bool>(GrantRpc, OnGrant);
             WardenSearch.Register();
             Sansa.Register();
@@ -83,27 +83,28 @@ namespace Bellero.Warden
         public const string InfoRpc = "Bellero_Info";
         public const string DigestRpc = "Bellero_Digest";
 
-        /// <summary>Asks the server for an admin action; on the server itself it is granted at once.</summary>
+        /// <summary>Asks the server for an admin action; on the server itself it is answered at once, as for an admin.</summary>
         public static void AskServer(string action, float arg = 0f)
         {
             if (ZNet.instance && ZNet.instance.IsServer())
             {
-                OnGrant(0L, action, arg, true);
+                OnAsk(ZDOMan.GetSessionID(), action, arg, true);
                 return;
             }
             ZRoutedRpc.instance.InvokeRoutedRPC(Rpc.ServerPeerId(), AskRpc, action, arg);
         }
 
-        /// <summary>Server: reports back to whoever asked.</summary>
-        static void OnAsk(long sender, string action, float arg)
+        /// <summary>Server: reports back to whoever asked (the server's own player or console when host).</summary>
+        static void OnAsk(long sender, string action, float arg, bool host = false)
         {
             if (!ZNet.instance || !ZNet.instance.IsServer()) return;
             ZNetPeer? peer = ZNet.instance.GetPeer(sender);
-            bool admin = peer != null && ZNet.instance.IsAdmin(peer.m_socket.GetHostName());
+            bool admin = host || peer != null && ZNet.instance.IsAdmin(peer.m_socket.GetHostName());
+            string by = peer?.m_playerName ?? (Player.m_localPlayer ? Player.m_localPlayer.GetPlayerName() : "the server");
             if (action == "sansa") Plugin.Log.LogInfo($"Sansa: server got the call (admin={admin})");
             if (action == "sansa" && admin)
             {
-                ZRoutedRpc.instance.InvokeRoutedRPC(sender, GrantRpc, "sansa", Sansa.Summon(peer!) ? 1f : 0f, true);
+                ZRoutedRpc.instance.InvokeRoutedRPC(sender, GrantRpc, "sansa", Sansa.Summon(peer) ? 1f : 0f, true);
                 return;
             }
             if (action == "watchlog")
@@ -122,8 +123,8 @@ namespace Bellero.Warden
                     string name = action.Substring(rec.Length);
                     string res = !admin ? "Only admins can read or change criminal records."
                         : rec == "record:" ? Records.Report(name)
-                        : rec == "book:" ? Records.Book(name, peer!.m_playerName)
-                        : rec == "expunge:" ? Records.Expunge(name, peer!.m_playerName)
+                        : rec == "book:" ? Records.Book(name, by)
+                        : rec == "expunge:" ? Records.Expunge(name, by)
                         : Records.Unbook(name);
                     ZRoutedRpc.instance.InvokeRoutedRPC(sender, InfoRpc, res);
                     return;

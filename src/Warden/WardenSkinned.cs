@@ -76,9 +76,9 @@ internal static class WardenSkinned
   private static UnityEngine.Mesh Load(string asset, UnityEngine.Matrix4x4[] bindposes)
   {
     UnityEngine.Mesh cached;
-    // The cache is keyed by asset only, so the first body's bindposes are used for every later
-    // wearer.
-    if (Meshes.TryGetValue(asset, out cached)) return cached;
+    // The cached mesh serves only a body with the same bindposes; another body gets the piece
+    // loaded anew with its own.
+    if (Meshes.TryGetValue(asset, out cached) && System.Linq.Enumerable.SequenceEqual(cached.bindposes, bindposes)) return cached;
     string path = System.IO.Path.Combine(AssetsDir, asset + ".bhs");
     if (!System.IO.File.Exists(path)) return null;
 

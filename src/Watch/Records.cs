@@ -57,22 +57,31 @@ namespace Bellero.Watch
         private static List<Offence> All()
         {
             if (_all != null) return _all;
+            bool unreadable = false;
             try
             {
                 _all = File.Exists(PathFile)
                     ? JsonConvert.DeserializeObject<List<Offence>>(File.ReadAllText(PathFile))
                     : null;
             }
-            catch { _all = null; }
+            catch (Exception ex)
+            {
+                // An unreadable ledger is kept aside as records.json.bad for repair, not written over.
+                Plugin.Log.LogWarning("Records: records.json is unreadable (" + ex.Message + "); starting an empty ledger, the old one kept as records.json.bad.");
+                try { File.Copy(PathFile, PathFile + ".bad", true); }
+                catch (Exception copy) { Plugin.Log.LogWarning("Records: could not keep records.json aside: " + copy.Message); }
+                _all = null;
+                unreadable = true;
+            }
 
-            // A missing file, unreadable JSON or a file holding "null" all land here and start a
-            // fresh ledger from events.json, replacing whatever was on disk at the next save.
+            // A missing file or a file holding "null" start a fresh ledger from events.json; an
+            // unreadable one starts empty, as events.json would bring back expunged lines.
             if (_all == null)
             {
                 // The empty list is set before Backfill so that FromEvent and Add inside it see a
                 // ledger and do not call back into this loader.
                 _all = new List<Offence>();
-                Backfill();
+                if (!unreadable) Backfill();
                 Save();
             }
             return _all;
@@ -135,7 +144,7 @@ namespace Bellero.Watch
                     // Consecutive seizures from the same character within two minutes are merged
                     // into one "seized" line, e.g. "seized: 3 Wood, 2 Stone", rather than one line
                     // per item.
-                    var last = _all.LastOrDefault(o => o.Kind == "seized" && o.Character == who
+                    var last = All().LastOrDefault(o => o.Kind == "seized" && o.Character == who
                         && (when - o.When).TotalMinutes < 2);
                     if (last != null)
                     {

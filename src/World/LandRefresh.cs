@@ -155,12 +155,14 @@ namespace Bellero.World
             if (!start)
                 return report + "\nType blyssrefresh start to do it. Back up the world first.";
             // Upgrade World's reset commands are cheat commands, so they will not run without this
-            // flag.
+            // flag; it is put back as it was once they have started.
+            bool cheat = Terminal.m_cheat;
             Terminal.m_cheat = true;
             if (ore.Count > 0)
                 Console.instance.TryRunCommand($"vegetation_reset {string.Join(",", ore)} start", false, false);
             if (dungeons.Count > 0)
                 Console.instance.TryRunCommand($"locations_reset {string.Join(",", dungeons)} start", false, false);
+            Terminal.m_cheat = cheat;
             Plugin.Log.LogInfo($"Land refresh: {report.Replace("\n", " ")}");
             if (!string.IsNullOrEmpty(Announcement.Value))
                 MessageHud.instance?.MessageAll(MessageHud.MessageType.Center, Announcement.Value);

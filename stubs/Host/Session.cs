@@ -184,6 +184,7 @@ namespace Host
             player.SetLocalPlayer();
             player.SetPlayerID(profile.GetPlayerID(), profile.GetName());
             if (m_inventory != null) player.GetInventory().Load(new ZPackage(Convert.FromBase64String(m_inventory)));
+            foreach (var c in m_custom) player.m_customData[c.Key] = c.Value;
             player.OnSpawned();
             Log(profile.GetName() + " spawned at " + at);
         }
@@ -233,8 +234,10 @@ namespace Host
             if (ZNet.instance) ZNet.instance.Shutdown();
         }
 
-        // The profile file: name, id, spawn point, stats, known worlds and commands, cheats flag and inventory, one "key=value" a line.
+        // The profile file: name, id, spawn point, stats, known worlds and commands, cheats flag, inventory and the player's
+        // custom data, one "key=value" a line.
         private string m_inventory;     // the inventory as the profile keeps it (base64 of the game's own save)
+        private readonly Dictionary<string, string> m_custom = new Dictionary<string, string>();   // "custom.KEY"
 
         private PlayerProfile LoadProfile()
         {
@@ -255,6 +258,7 @@ namespace Host
                 if (e.Key.StartsWith("stat.") && int.TryParse(e.Key.Substring(5), out int n)) stats.m_stats[(PlayerStatType)n] = f;
                 else if (e.Key.StartsWith("world.")) stats.m_knownWorlds[e.Key.Substring(6)] = f;
                 else if (e.Key.StartsWith("command.")) stats.m_knownCommands[e.Key.Substring(8)] = f;
+                else if (e.Key.StartsWith("custom.")) m_custom[e.Key.Substring(7)] = e.Value;
             }
             stats.m_knownWorlds[World] = (stats.m_knownWorlds.TryGetValue(World, out float visits) ? visits : 0f) + 1f;
             profile.m_usedCheats = kv.TryGetValue("cheats", out string cheats) && cheats == "True";
@@ -283,8 +287,11 @@ namespace Host
                 var pkg = new ZPackage();
                 Player.m_localPlayer.GetInventory().Save(pkg);
                 m_inventory = Convert.ToBase64String(pkg.GetArray());
+                m_custom.Clear();
+                foreach (var c in Player.m_localPlayer.m_customData) m_custom[c.Key] = c.Value;
             }
             if (m_inventory != null) sb.Append("inventory=").Append(m_inventory).Append('\n');
+            foreach (var c in m_custom) sb.Append("custom.").Append(c.Key).Append('=').Append(c.Value).Append('\n');
             File.WriteAllText(ProfilePath, sb.ToString());
         }
 

@@ -140,11 +140,17 @@ namespace Bellero.Tests
             }
         }
 
-        // The bone's cooldown (napping answer, the bar filling up, her leaving after Seconds); the server's global keys
-        // opening a biome on Bob's game; no call within 80 m of a living boss, and a bolt when one comes near.
+        // The bone's cooldown (napping answer, the bar filling up, her leaving after Seconds), a ready time set by an older
+        // world's clock not holding it on a younger one; the server's global keys opening a biome on Bob's game; no call
+        // within 80 m of a living boss, and a bolt when one comes near.
         [Fact]
         public void BoneCooldownKeysAndBossRange()
         {
+            using (var old = Client("Bob", "Seconds = 2\nCooldownMinutes = 0.1", "Old"))
+            {
+                Say(old, @"\[center\] Sansa Bean comes running!", "devcommands", "skiptime 100000", "give BH_SansasBone", "use BH_SansasBone", "logout");
+                Assert.True(old.Exited(10));
+            }
             using var server = Server();
             using var bob = Client("Bob", "Seconds = 2\nCooldownMinutes = 0.1");
             Say(bob, @"\[center\] Sansa Bean comes running! She's out of her depth here", "give BH_SansasBone", "move 0 2000", "use BH_SansasBone");

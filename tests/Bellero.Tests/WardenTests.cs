@@ -134,12 +134,29 @@ namespace Bellero.Tests
             Say(Ann, "wardenhelm 0 0 0 1 0 0 0; wardenstretch helm 1 1 1; wardenlook 1 1 1; unequip BH_WardenRegalia", "Unequipped");
         }
 
-        // Who gets the kit: on one's own world the game is its own server and grants it at once.
+        // Who gets the kit: on one's own world the game is its own server and grants it at once, and answers its admin asks.
         [Fact]
         public void WardenOnOwnWorldNeedsNoList()
         {
             using Proc solo = G.Client("Solo", "--world", "Solo");
             Say(solo, "warden", "^The Realm Warden is on duty.");
+            Say(solo, "book bob stole", "^Booked bob: stole");
+        }
+
+        // R3 on another body model (other bindposes): each wearer's skinned piece is bound to its own body.
+        [Fact]
+        public void SkinnedPieceFitsEachBody()
+        {
+            Boot.Load();
+            var attach = typeof(Plugin).Assembly.GetType("Bellero.Warden.WardenSkinned").GetMethod("AttachTo");
+            foreach (float y in new[] { 1f, 2f })
+            {
+                var body = new UnityEngine.GameObject("body").AddComponent<UnityEngine.SkinnedMeshRenderer>();
+                body.transform.SetParent(new UnityEngine.GameObject("wearer").transform, false);
+                body.sharedMesh = new UnityEngine.Mesh { bindposes = new[] { UnityEngine.Matrix4x4.TRS(new UnityEngine.Vector3(0f, y, 0f), UnityEngine.Quaternion.identity, UnityEngine.Vector3.one) } };
+                var piece = (UnityEngine.GameObject)attach.Invoke(null, new object[] { body, "warden_coat" });
+                Assert.Equal(body.sharedMesh.bindposes, piece.GetComponent<UnityEngine.SkinnedMeshRenderer>().sharedMesh.bindposes);
+            }
         }
 
         // The club reaches 2.8 m, 70 degrees either side of ahead, and only as the club.

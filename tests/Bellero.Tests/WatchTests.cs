@@ -234,6 +234,12 @@ public class WatchTests
         Assert.EndsWith("seized seized: 3 Wood, 2 Stone", R("Expunge", "haldor 2", "Ann"));
         Assert.EndsWith("booked stole", R("Expunge", "haldor", "Ann"));
         Assert.Contains("Ann expunged from Haldor's record: booked", File.ReadAllText(DataFile("watch.log")));
+        // An unreadable ledger is kept aside and not rebuilt from events.json (which would bring back what was expunged).
+        File.WriteAllText(DataFile("records.json"), "[{\"Character\":\"Haldor\",");
+        AccessTools.Field(T("Records"), "_all").SetValue(null, null);
+        Assert.DoesNotContain("Haldor", R("Report", ""));
+        Assert.Equal("[{\"Character\":\"Haldor\",", File.ReadAllText(DataFile("records.json.bad")));
+        File.Delete(DataFile("records.json.bad"));
         File.Delete(DataFile("events.json"));
         File.Delete(DataFile("records.json"));
         AccessTools.Field(T("Records"), "_all").SetValue(null, null);
