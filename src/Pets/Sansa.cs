@@ -160,7 +160,7 @@ internal static class Sansa {
 
         // The count covers every entry found, including any invalid ones.
         // No peer: the call came from the server's own player.
-        Plugin.Log.LogInfo($"Sansa: re-summoned for {admin?.m_playerName ?? Player.m_localPlayer?.GetPlayerName()} (removed {zdos.Count} old)");
+        Plugin.Log.LogInfo($"Sansa: re-summoned for {admin?.m_playerName ?? (Player.m_localPlayer ? Player.m_localPlayer.GetPlayerName() : "the server")} (removed {zdos.Count} old)");
         return false;
     }
 
