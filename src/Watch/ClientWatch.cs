@@ -107,7 +107,7 @@ internal static class ClientWatch
         var fingerprint = string.Join(";", snapshot.Totals().OrderBy(kv => kv.Key).Select(kv => $"{kv.Key}={kv.Value}"));
         if (onlyIfChanged && fingerprint == _lastSent) return;
         _lastSent = fingerprint;
-        ZRoutedRpc.instance.InvokeRoutedRPC(Rpc.ServerPeerId(), "Bellero_Snapshot", snapshot.ToPackage());
+        ZRoutedRpc.instance.InvokeRoutedRPC(Rpc.ServerPeerId(), Rpc.Snapshot, snapshot.ToPackage());
     }
 
     private static IEnumerator Loop()
