@@ -49,10 +49,10 @@ internal static class Contraband
     private static void Build()
     {
         _tier = new Dictionary<string, int>();
-        var bosses = LoadTable();
+        var materialsByFlag = LoadTable();
         // A material listed under more than one boss keeps the later one in progression order.
         for (var i = 0; i < Bosses.Length; i++)
-            if (bosses.TryGetValue(Bosses[i].Flag, out var materials))
+            if (materialsByFlag.TryGetValue(Bosses[i].Flag, out var materials))
                 foreach (var m in materials) _tier[m] = i;
 
         var recipes = ObjectDB.instance
@@ -98,10 +98,10 @@ internal static class Contraband
     public static void LogSummary()
     {
         if (_tier == null) Build();
-        var held = _tier.Keys.Select(i => (Item: i, Boss: BossNeeded(i))).Where(x => x.Boss != null).ToList();
+        var contrabandNow = _tier.Keys.Select(i => (Item: i, Boss: BossNeeded(i))).Where(x => x.Boss != null).ToList();
         var beaten = Bosses.Where(b => ZoneSystem.instance && ZoneSystem.instance.GetGlobalKey(b.Flag)).Select(b => b.Boss).ToList();
-        Plugin.Log.LogInfo($"Contraband: bosses beaten: {string.Join(", ", beaten)}. {held.Count} items are contraband right now.");
-        foreach (var g in held.GroupBy(x => x.Boss))
+        Plugin.Log.LogInfo($"Contraband: bosses beaten: {string.Join(", ", beaten)}. {contrabandNow.Count} items are contraband right now.");
+        foreach (var g in contrabandNow.GroupBy(x => x.Boss))
             Plugin.Log.LogInfo($"  waits on {g.Key} ({g.Count()}): {string.Join(", ", g.Select(x => x.Item).OrderBy(x => x).Take(25))}" +
                 (g.Count() > 25 ? ", ..." : ""));
     }
