@@ -31,7 +31,7 @@ namespace Bellero.Watch
             new Regex(@"^The Realm Warden seized (\d+) (\S+) from (.+)$");
 
         private static List<Offence> _all;
-        private static string PathFile =>
+        private static string FilePath =>
             Path.Combine(ServerWatch.DataDir, "records.json");
 
         // --- commands ---
@@ -60,15 +60,15 @@ namespace Bellero.Watch
             bool unreadable = false;
             try
             {
-                _all = File.Exists(PathFile)
-                    ? JsonConvert.DeserializeObject<List<Offence>>(File.ReadAllText(PathFile))
+                _all = File.Exists(FilePath)
+                    ? JsonConvert.DeserializeObject<List<Offence>>(File.ReadAllText(FilePath))
                     : null;
             }
             catch (Exception ex)
             {
                 // An unreadable ledger is kept aside as records.json.bad for repair, not written over.
                 Plugin.Log.LogWarning("Records: records.json is unreadable (" + ex.Message + "); starting an empty ledger, the old one kept as records.json.bad.");
-                try { File.Copy(PathFile, PathFile + ".bad", true); }
+                try { File.Copy(FilePath, FilePath + ".bad", true); }
                 catch (Exception copy) { Plugin.Log.LogWarning("Records: could not keep records.json aside: " + copy.Message); }
                 _all = null;
                 unreadable = true;
@@ -89,7 +89,7 @@ namespace Bellero.Watch
 
         private static void Save()
         {
-            try { File.WriteAllText(PathFile, JsonConvert.SerializeObject(_all, Json)); }
+            try { File.WriteAllText(FilePath, JsonConvert.SerializeObject(_all, Json)); }
             catch (Exception ex) { Plugin.Log.LogWarning("Records: could not save: " + ex.Message); }
         }
 
@@ -197,14 +197,14 @@ namespace Bellero.Watch
         {
             if (string.IsNullOrWhiteSpace(query))
             {
-                var all = All().GroupBy(o => o.Character)
+                var rows = All().GroupBy(o => o.Character)
                     .OrderByDescending(g => g.Count()).ThenBy(g => g.Key)
                     .Select(g => string.Format("  {0}: {1} on record, last {2:MMM d}",
                         g.Key, g.Count(), g.Max(o => o.When)))
                     .ToList();
-                return all.Count == 0
+                return rows.Count == 0
                     ? "Criminal records: nobody has a record. A law-abiding realm."
-                    : "Criminal records (record <name> for the full sheet):\n" + string.Join("\n", all);
+                    : "Criminal records (record <name> for the full sheet):\n" + string.Join("\n", rows);
             }
 
             var who = Find(query);
