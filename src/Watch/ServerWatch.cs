@@ -179,9 +179,9 @@ internal static class ServerWatch
         // Hours are whole hours; 95 minutes gives "1h 35m", 35 minutes gives "35m".
         string when = away.TotalHours >= 1 ? $"{(int)away.TotalHours}h {away.Minutes:00}m" : $"{away.Minutes}m";
         return $"away {when}; " +
-               (gained.Count > 0 ? $"came back with {gm(gained, "+")}" : "") +
+               (gained.Count > 0 ? $"came back with {ItemList(gained, "+")}" : "") +
                (gained.Count > 0 && lostItems.Count > 0 ? "; " : "") +
-               (lostItems.Count > 0 ? $"came back without {gm(lostItems, "-")}" : "");
+               (lostItems.Count > 0 ? $"came back without {ItemList(lostItems, "-")}" : "");
     }
 
     private static List<WatchEvent> Events()
@@ -230,7 +230,7 @@ internal static class ServerWatch
             lines.Add($"{e.When:MMM d HH:mm}  {tag}  {e.Character}: {e.Text}");
         }
         if (matching.Count > 40) lines.Add($"... and {matching.Count - 40} more (watchlog <hours> on the server log: BepInEx/config/Bellero/events.json)");
-        ZRoutedRpc.instance.InvokeRoutedRPC(peerId, "Bellero_Digest", matching.Count, string.Join("\n", lines));
+        ZRoutedRpc.instance.InvokeRoutedRPC(peerId, Warden.WardenNet.DigestRpc, matching.Count, string.Join("\n", lines));
     }
 
     private static void CloseSession(PlayerRecord rec, DateTime end, string how)
@@ -283,13 +283,13 @@ internal static class ServerWatch
             Secs: r.SecondsOnServer + (r.OnlineSince == null ? 0 : (DateTime.Now - r.OnlineSince.Value).TotalSeconds),
             r.Sessions,
             Online: r.OnlineSince != null,
-            Fdt: r.Stats != null ? ((r.Stats.TryGetValue("TimeInBase", out float a) ? a : 0f)
+            AllWorlds: r.Stats != null ? ((r.Stats.TryGetValue("TimeInBase", out float a) ? a : 0f)
                 + (r.Stats.TryGetValue("TimeOutOfBase", out float b) ? b : 0f)) : 0f,
             Since: r.FirstSeen)).OrderByDescending(x => x.Secs).ToList();
         if (rows.Count == 0) return "No time recorded yet.";
         return "Time on Lordeto (since Bellero 0.4.3):\n" + string.Join("\n", rows.Select(x =>
-            $"{x.Character}: {gn(x.Secs)} in {x.Sessions} session{(x.Sessions == 1 ? "" : "s")}{(x.Online ? " (online now)" : "")}" +
-            (x.Fdt > 0 ? "; character total, all worlds: " + gn(x.Fdt) : "")));
+            $"{x.Character}: {Duration(x.Secs)} in {x.Sessions} session{(x.Sessions == 1 ? "" : "s")}{(x.Online ? " (online now)" : "")}" +
+            (x.AllWorlds > 0 ? "; character total, all worlds: " + Duration(x.AllWorlds) : "")));
     }
 
     /// What a known character is being charged with, given the gear that came with the login. Empty
@@ -320,22 +320,22 @@ internal static class ServerWatch
 
         // Boss-gated items: checked before the generic gain lines so they are not also reported as
         // an ordinary pickup.
-        var contraband = after.Select(kv => (Name: kv.Key, Count: kv.Value - (before.TryGetValue(kv.Key, out int o) ? o : 0), Source: Contraband.BossNeeded(kv.Key)))
-            .Where(x => x.Count > 0 && x.Source != null)
-            .Select(x => $"{x.Count} {x.Name} (needs {x.Source})").ToList();
+        var contraband = after.Select(kv => (Name: kv.Key, Count: kv.Value - (before.TryGetValue(kv.Key, out int had) ? had : 0), Boss: Contraband.BossNeeded(kv.Key)))
+            .Where(x => x.Count > 0 && x.Boss != null)
+            .Select(x => $"{x.Count} {x.Name} (needs {x.Boss})").ToList();
         if (contraband.Count > 0) charges.Add("contraband: " + string.Join(", ", contraband));
         if (known)
         {
             // Gains of boss-gated items are left out here because contraband already charged them.
-            var gained = after.Select(kv => (kv.Key, Diff: kv.Value - (before.TryGetValue(kv.Key, out int o0) ? o0 : 0)))
+            var gained = after.Select(kv => (kv.Key, Diff: kv.Value - (before.TryGetValue(kv.Key, out int had) ? had : 0)))
                 .Where(x => x.Diff > 0 && Contraband.BossNeeded(x.Key) == null).ToList();
             int big = Math.Max(1, Settings.BigGainStacks.Value);
             // With BigGainStacks at 2 and a max stack of 50, a gain of 100 or more is a big haul;
             // anything below 1 is treated as 1.
-            var patchItems = gained.Where(x => x.Diff >= big * MaxStack(x.Key)).ToList();
-            if (patchItems.Count > 0)
-                charges.Add("came back with a big haul: " + string.Join(", ", patchItems.Select(x => $"+{x.Diff} {x.Key}")));
-            var others = gained.Except(patchItems).ToList();
+            var bigHauls = gained.Where(x => x.Diff >= big * MaxStack(x.Key)).ToList();
+            if (bigHauls.Count > 0)
+                charges.Add("came back with a big haul: " + string.Join(", ", bigHauls.Select(x => $"+{x.Diff} {x.Key}")));
+            var others = gained.Except(bigHauls).ToList();
             // Small gains are charged only when AlertOnAnyGain is on or another charge is already
             // present, so the order of these checks matters.
             if (others.Count > 0 && (Settings.AlertOnAnyGain.Value || charges.Count > 0))
@@ -369,7 +369,7 @@ internal static class ServerWatch
         {
             if (ZNet.instance.IsAdmin(peer.m_socket.GetHostName()))
             {
-                ZRoutedRpc.instance.InvokeRoutedRPC(peer.m_uid, "Bellero_Alert", msg);
+                ZRoutedRpc.instance.InvokeRoutedRPC(peer.m_uid, Rpc.Alert, msg);
             }
         }
     }
@@ -385,17 +385,17 @@ internal static class ServerWatch
     }
 
     /// Group list for a change line: "+17 Gold, +4 BronzeNails (+30 more)", capped at 12 entries.
-    internal static string gm(List<(string Name, int Count)> l, string sign)
+    internal static string ItemList(List<(string Name, int Count)> items, string sign)
     {
         // With 15 entries the first 12 are listed and " (+3 more)" is added.
-        string s = string.Join(", ", l.Take(12).Select(x => $"{sign}{x.Count} {x.Name}"));
-        return s + (l.Count > 12 ? $" (+{l.Count - 12} more)" : "");
+        string s = string.Join(", ", items.Take(12).Select(x => $"{sign}{x.Count} {x.Name}"));
+        return s + (items.Count > 12 ? $" (+{items.Count - 12} more)" : "");
     }
 
     /// "4h 23m" or "35m".
-    internal static string gn(double s)
+    internal static string Duration(double seconds)
     {
-        TimeSpan t = TimeSpan.FromSeconds(s);
+        TimeSpan t = TimeSpan.FromSeconds(seconds);
         return t.TotalHours >= 1 ? $"{(int)t.TotalHours}h {t.Minutes:00}m" : $"{t.Minutes}m";
     }
 }
