@@ -37,13 +37,13 @@ namespace Bellero.Watch
             try
             {
                 Type t = AccessTools.TypeByName("Jotunn.Utils.ModCompatibility");
-                IDictionary all = AccessTools.Field(t, "ClientVersions")?.GetValue(null) as IDictionary;
+                IDictionary clientVersions = AccessTools.Field(t, "ClientVersions")?.GetValue(null) as IDictionary;
                 string ep = rpc.GetSocket().GetEndPointString();
                 // Only a ZPackage stored under this exact endpoint string is used; anything else
                 // counts as unknown.
-                if (all == null || !all.Contains(ep) || !(all[ep] is ZPackage)) return null;
+                if (clientVersions == null || !clientVersions.Contains(ep) || clientVersions[ep] is not ZPackage) return null;
                 Type vd = AccessTools.TypeByName("Jotunn.Utils.ModuleVersionData");
-                ZPackage pkg = (ZPackage)all[ep];
+                ZPackage pkg = (ZPackage)clientVersions[ep];
                 // The shared package is rewound before parsing and again after, so other readers
                 // of the same package start from the beginning.
                 pkg.SetPos(0);
@@ -55,7 +55,7 @@ namespace Bellero.Watch
                     string id = AccessTools.Property(md, "ModID").GetValue(m) as string;
                     // Both identifiers are accepted; the first module matching either one decides
                     // the version.
-                    if (id != "quanerio.bellero" && id != "Bellero")
+                    if (id != Plugin.Guid && id != Plugin.Name)
                         continue;
                     return AccessTools.Property(md, "Version").GetValue(m) as Version;
                 }
