@@ -88,46 +88,46 @@ internal static class WardenSkinned
       // per vertex, 4 weights per vertex, then triangle indices.
       string magic = new string(r.ReadChars(4));
       if (magic != "BHS1") return null;
-      int nv = r.ReadInt32();
-      UnityEngine.Vector3[] V() { var a = new UnityEngine.Vector3[nv]; for (int i = 0; i < nv; i++) a[i] = new UnityEngine.Vector3(r.ReadSingle(), r.ReadSingle(), r.ReadSingle()); return a; }
-      int ni = r.ReadInt32();
-      var verts = V();
-      var norms = V();
-      var uvs = new UnityEngine.Vector2[nv];
-      for (int i = 0; i < nv; i++) uvs[i] = new UnityEngine.Vector2(r.ReadSingle(), r.ReadSingle());
-      var bone4 = new int[nv * 4];
-      for (int i = 0; i < bone4.Length; i++) bone4[i] = r.ReadInt32();
-      var wgt4 = new float[nv * 4];
-      for (int i = 0; i < wgt4.Length; i++) wgt4[i] = r.ReadSingle();
-      var tris = new int[ni];
-      for (int i = 0; i < ni; i++) tris[i] = r.ReadInt32();
+      int vertexCount = r.ReadInt32();
+      UnityEngine.Vector3[] ReadVector3s() { var a = new UnityEngine.Vector3[vertexCount]; for (int i = 0; i < vertexCount; i++) a[i] = new UnityEngine.Vector3(r.ReadSingle(), r.ReadSingle(), r.ReadSingle()); return a; }
+      int indexCount = r.ReadInt32();
+      var verts = ReadVector3s();
+      var norms = ReadVector3s();
+      var uvs = new UnityEngine.Vector2[vertexCount];
+      for (int i = 0; i < vertexCount; i++) uvs[i] = new UnityEngine.Vector2(r.ReadSingle(), r.ReadSingle());
+      var boneIndices = new int[vertexCount * 4];
+      for (int i = 0; i < boneIndices.Length; i++) boneIndices[i] = r.ReadInt32();
+      var weights = new float[vertexCount * 4];
+      for (int i = 0; i < weights.Length; i++) weights[i] = r.ReadSingle();
+      var tris = new int[indexCount];
+      for (int i = 0; i < indexCount; i++) tris[i] = r.ReadInt32();
 
-      var bw = new UnityEngine.BoneWeight[nv];
-      for (int i = 0; i < nv; i++)
+      var boneWeights = new UnityEngine.BoneWeight[vertexCount];
+      for (int i = 0; i < vertexCount; i++)
       {
-        bw[i] = new UnityEngine.BoneWeight
+        boneWeights[i] = new UnityEngine.BoneWeight
         {
-          boneIndex0 = bone4[i * 4 + 0], weight0 = wgt4[i * 4 + 0],
-          boneIndex1 = bone4[i * 4 + 1], weight1 = wgt4[i * 4 + 1],
-          boneIndex2 = bone4[i * 4 + 2], weight2 = wgt4[i * 4 + 2],
-          boneIndex3 = bone4[i * 4 + 3], weight3 = wgt4[i * 4 + 3],
+          boneIndex0 = boneIndices[i * 4 + 0], weight0 = weights[i * 4 + 0],
+          boneIndex1 = boneIndices[i * 4 + 1], weight1 = weights[i * 4 + 1],
+          boneIndex2 = boneIndices[i * 4 + 2], weight2 = weights[i * 4 + 2],
+          boneIndex3 = boneIndices[i * 4 + 3], weight3 = weights[i * 4 + 3],
         };
       }
 
       var mesh = new UnityEngine.Mesh();
       mesh.name = asset;
       // Meshes over 65535 vertices need 32-bit indices, or the indices would wrap.
-      if (nv > 65535) mesh.indexFormat = UnityEngine.Rendering.IndexFormat.UInt32;
+      if (vertexCount > 65535) mesh.indexFormat = UnityEngine.Rendering.IndexFormat.UInt32;
       mesh.vertices = verts;
       mesh.normals = norms;
       mesh.uv = uvs;
       mesh.triangles = tris;
-      mesh.boneWeights = bw;
+      mesh.boneWeights = boneWeights;
       mesh.bindposes = bindposes;
       mesh.RecalculateBounds();
       mesh.RecalculateTangents();
       Meshes[asset] = mesh;
-      Plugin.Log.LogInfo($"Skinned model {asset} loaded ({ni / 3} triangles).");
+      Plugin.Log.LogInfo($"Skinned model {asset} loaded ({indexCount / 3} triangles).");
       return mesh;
     }
   }
