@@ -44,7 +44,7 @@ internal static class WardenItems
         PrefabManager.OnVanillaPrefabsAvailable -= Add;
 
         // An invalid hex string falls back to the default tint's RGB.
-        var tint = ColorUtility.TryParseHtmlString(Tint.Value, out var c) ? c : new Color(0.43f, 0.27f, 0.21f);
+        var tint = ColorUtility.TryParseHtmlString(Tint.Value, out var parsed) ? parsed : new Color(0.43f, 0.27f, 0.21f);
 
         AddArmour(Regalia, "ArmorCarapaceChest", "Realm Warden Regalia",
             "The full uniform of the Realm Warden. Same laws, different shores: contraband is contraband.", tint);
@@ -93,7 +93,7 @@ internal static class WardenItems
         s.m_equipStatusEffect = null;
         s.m_useDurability = false;
         if (s.m_armorMaterial) s.m_armorMaterial = Tinted(s.m_armorMaterial, tint);
-        if (name == Regalia && WardenSkinned.Has("warden_coat") && SystemInfo.graphicsDeviceType != UnityEngine.Rendering.GraphicsDeviceType.Null)
+        if (name == Regalia && WardenSkinned.Has(WardenSkinned.Coat) && SystemInfo.graphicsDeviceType != UnityEngine.Rendering.GraphicsDeviceType.Null)
         {
             /// When the skinned coat is available it is the only hull drawn: the item's
             /// nested renderers and everything under its attach points are switched off.
