@@ -44,7 +44,7 @@ internal class WardenFX : MonoBehaviour
     /// removed here.
     /// </summary>
     public static readonly Dictionary<ZDOID, (string text, float expires)> Shamed = new();
-    private static Material _unlit;
+    private static Material _glowBase;
 
     private void LateUpdate()
     {
@@ -60,13 +60,13 @@ internal class WardenFX : MonoBehaviour
         if (dressed && _clothes == null && SystemInfo.graphicsDeviceType != UnityEngine.Rendering.GraphicsDeviceType.Null)
         {
             _clothes = new List<GameObject>();
-            foreach (var n in new[] { "warden_coat", "warden_pants" })
+            foreach (var asset in new[] { WardenSkinned.Coat, WardenSkinned.Pants })
             {
-                var c = WardenSkinned.Attach(_vis, n);
+                var c = WardenSkinned.Attach(_vis, asset);
                 if (c) _clothes.Add(c);
             }
             // The beacon stays visible because the coat has no siren of its own.
-            if (_rig && WardenSkinned.Has("warden_coat"))
+            if (_rig && WardenSkinned.Has(WardenSkinned.Coat))
                 foreach (var r in _rig.GetComponentsInChildren<Renderer>(true))
                     if (r.transform != _beacon) r.enabled = false; // the coat carries the runes now
         }
@@ -119,17 +119,17 @@ internal class WardenFX : MonoBehaviour
         }
 
         /// Chest core: a flat disc over the chest with a rune and a light.
-        var spine = Primitive(PrimitiveType.Cylinder, new Vector3(0.11f, 0.004f, 0.11f), RuneDim);
+        var core = Primitive(PrimitiveType.Cylinder, new Vector3(0.11f, 0.004f, 0.11f), RuneDim);
         // The cylinder is turned 90 degrees on X so its flat face points forward over the chest.
-        _pieces.Add((spine, () => _spine2.position + root.forward * 0.26f + root.up * 0.03f,
+        _pieces.Add((core, () => _spine2.position + root.forward * 0.26f + root.up * 0.03f,
             () => root.rotation * Quaternion.Euler(90, 0, 0)));
         AddRune(() => _spine2.position + root.forward * 0.27f + root.up * 0.03f, () => root.rotation, 1.3f);
-        _chestLight = AddLight(spine, LightType.Point, 1.4f, 0.6f);
+        _chestLight = AddLight(core, LightType.Point, 1.4f, 0.6f);
 
         /// A small glow at the right hip.
-        var wrist = Primitive(PrimitiveType.Cube, new Vector3(0.05f, 0.08f, 0.05f), RuneDim);
-        _pieces.Add((wrist, () => _hips.position + root.right * 0.25f + root.forward * 0.1f - root.up * 0.05f, () => root.rotation));
-        AddLight(wrist, LightType.Point, 0.9f, 0.4f);
+        var hipGlow = Primitive(PrimitiveType.Cube, new Vector3(0.05f, 0.08f, 0.05f), RuneDim);
+        _pieces.Add((hipGlow, () => _hips.position + root.right * 0.25f + root.forward * 0.1f - root.up * 0.05f, () => root.rotation));
+        AddLight(hipGlow, LightType.Point, 0.9f, 0.4f);
 
         /// Beacon, floats above the hood.
         _beacon = Primitive(PrimitiveType.Cylinder, new Vector3(0.09f, 0.045f, 0.09f), new Color(0.3f, 0.02f, 0.02f));
@@ -156,20 +156,20 @@ internal class WardenFX : MonoBehaviour
     /// <summary>
     /// A copy of one shared glow material, with emission switched on where the shader has it.
     /// </summary>
-    private static Material Unlit(Color c)
+    private static Material GlowMaterial(Color c)
     {
         // The base material is made once and shared; each caller gets its own copy so glow levels
         // can differ.
-        if (!_unlit)
+        if (!_glowBase)
         {
             /// Look the shader up among every loaded shader first, then fall back to Shader.Find.
             Shader shader = null;
             foreach (var want in new[] { "Standard", "Unlit/Color", "Sprites/Default" })
                 if ((shader = System.Array.Find(Resources.FindObjectsOfTypeAll<Shader>(), s => s && s.name == want) ?? Shader.Find(want))) break;
-            _unlit = new Material(shader);
+            _glowBase = new Material(shader);
             Plugin.Log.LogInfo("Warden glow shader: " + (shader ? shader.name : "none"));
         }
-        var m = new Material(_unlit);
+        var m = new Material(_glowBase);
         if (m.HasProperty("_EmissionColor")) m.EnableKeyword("_EMISSION");
         SetGlow(m, c, 1.5f);
         return m;
@@ -197,7 +197,7 @@ internal class WardenFX : MonoBehaviour
         Destroy(go.GetComponent<Collider>());
         go.transform.SetParent(_rig.transform, false);
         go.transform.localScale = scale;
-        var mat = Unlit(color);
+        var mat = GlowMaterial(color);
         go.GetComponent<Renderer>().material = mat;
         go.GetComponent<Renderer>().shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
         // Every primitive's material is tracked so Animate can pulse it and it is dropped on
@@ -247,21 +247,21 @@ internal class WardenFX : MonoBehaviour
 
         /// A slow swell normally, a fast pulse while the siren runs.
         var speed = siren ? 6f : 2f;
-        // s runs from 0 to 1; in siren mode rune level spans 3 to 8, otherwise 1.2 to 4.
-        var s = 0.5f + 0.5f * Mathf.Sin(Time.time * speed);
-        var level = siren ? 3f + 5f * s : 1.2f + 2.8f * s;
+        // pulse runs from 0 to 1; in siren mode rune level spans 3 to 8, otherwise 1.2 to 4.
+        var pulse = 0.5f + 0.5f * Mathf.Sin(Time.time * speed);
+        var level = siren ? 3f + 5f * pulse : 1.2f + 2.8f * pulse;
         foreach (var mat in _runeMats)
             if (mat && mat != _beaconMat) SetGlow(mat, RuneBright, level);
 
-        if (_chestLight) _chestLight.intensity = 0.3f + 0.7f * s * (siren ? 2f : 1f);
-        if (_beaconMat) SetGlow(_beaconMat, RuneBright, siren ? 6f + 6f * s : 0.4f);
+        if (_chestLight) _chestLight.intensity = 0.3f + 0.7f * pulse * (siren ? 2f : 1f);
+        if (_beaconMat) SetGlow(_beaconMat, RuneBright, siren ? 6f + 6f * pulse : 0.4f);
         // 540 degrees a second is 1.5 turns, so one turn takes about 0.67 s.
         if (_spinner) _spinner.localRotation = Quaternion.Euler(0, siren ? (Time.time * 540f) % 360f : 0f, 0); /// one revolution every ~0.67s, like a lighthouse
         if (_beaconSpot) _beaconSpot.intensity = siren ? 6f : 0f;
-        if (_beaconLight) _beaconLight.intensity = siren ? 1.5f + 2.5f * s : 0f;
+        if (_beaconLight) _beaconLight.intensity = siren ? 1.5f + 2.5f * pulse : 0f;
 
         /// Helm, club and clothes share one white emission curve.
-        var bright = Color.white * (siren ? 3f + 6f * s : 0.8f + 1.4f * s);
+        var bright = Color.white * (siren ? 3f + 6f * pulse : 0.8f + 1.4f * pulse);
         if (_helmModel)
         {
             if (WardenModels.Helm?.Material) WardenModels.Helm.Material.SetColor("_EmissionColor", bright);
