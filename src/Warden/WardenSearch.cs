@@ -37,7 +37,7 @@ internal static class WardenSearch
     private static readonly Dictionary<string, (string name, int x, int y, int stack)> Mirror = new();
 
     // The item's prefab name, or its shared name when it has no drop prefab.
-    internal static string Of(ItemDrop.ItemData i) =>
+    internal static string ItemName(ItemDrop.ItemData i) =>
         i.m_dropPrefab ? i.m_dropPrefab.name : i.m_shared.m_name;
 
     public static void AddPrefab()
@@ -48,8 +48,8 @@ internal static class WardenSearch
         if (!view) { Plugin.Log.LogWarning("Evidence window: could not clone a chest."); return; }
         // Strip the chest's building parts, hide it and turn off its colliders, keeping
         // the Container so Valheim draws the window itself.
-        foreach (var rb in view.GetComponentsInChildren<WearNTear>(true))
-            UnityEngine.Object.DestroyImmediate(rb);
+        foreach (var wear in view.GetComponentsInChildren<WearNTear>(true))
+            UnityEngine.Object.DestroyImmediate(wear);
         foreach (var r in view.GetComponentsInChildren<Renderer>(true))
             r.enabled = false;
         foreach (var col in view.GetComponentsInChildren<Collider>(true))
@@ -76,7 +76,7 @@ internal static class WardenSearch
         rpc.Register<ZPackage>(Seize, OnSeize);
     }
 
-    private static bool IsServer => (bool)ZNet.instance && ZNet.instance.IsServer();
+    private static bool IsServer => ZNet.instance && ZNet.instance.IsServer();
     private static long Server => Rpc.ServerPeerId();
 
     // Searching and seizing are admin powers: the server checks the sender.
@@ -161,21 +161,21 @@ internal static class WardenSearch
         // Ids restart at "e0" for each search, so old entries must go before new ones are
         // recorded.
         Mirror.Clear();
-        var c = _view.GetInventory();
-        c.Load(inv);
+        var evidence = _view.GetInventory();
+        evidence.Load(inv);
         int n = 0;
-        foreach (var it in c.GetAllItems())
+        foreach (var it in evidence.GetAllItems())
         {
             string id = "e" + n++;
             it.m_customData = it.m_customData ?? new Dictionary<string, string>();
             it.m_customData[Marker] = id;
             // Recording name, slot and stack lets a seizure find the real item even if the target
             // has moved it.
-            Mirror[id] = (Of(it), it.m_gridPos.x, it.m_gridPos.y, it.m_stack);
+            Mirror[id] = (ItemName(it), it.m_gridPos.x, it.m_gridPos.y, it.m_stack);
         }
         // Subscribing only after marking keeps the loading and marking steps from counting as
         // changes.
-        c.m_onChanged += OnViewChanged;
+        evidence.m_onChanged += OnViewChanged;
         InventoryGui.instance.Show(_view, 1);
     }
 
@@ -227,7 +227,7 @@ internal static class WardenSearch
         foreach (var it in inv.GetAllItems().Where(i => MarkOf(i) != null).ToList())
             inv.RemoveItem(it);
         if (!_view) return;
-        bool open = (bool)InventoryGui.instance && InventoryGui.IsVisible()
+        bool open = InventoryGui.instance && InventoryGui.IsVisible()
             && (AccessTools.Field(typeof(InventoryGui), "m_currentContainer").GetValue(InventoryGui.instance) as Container) == _view;
         if (open) return;
         // Only unmarked items, meaning things the Warden put in, are handed back. Marked copies
@@ -278,19 +278,19 @@ internal static class WardenSearch
         var all = inv.GetAllItems();
         // Match the recorded slot first, then any stack with the same name if the player moved the
         // item.
-        var it = all.FirstOrDefault(i => Of(i) == name && i.m_gridPos.x == x && i.m_gridPos.y == y)
-              ?? all.FirstOrDefault(i => Of(i) == name);
+        var it = all.FirstOrDefault(i => ItemName(i) == name && i.m_gridPos.x == x && i.m_gridPos.y == y)
+              ?? all.FirstOrDefault(i => ItemName(i) == name);
         if (it == null) return;
         // Never drops more than the stack holds. For example, seizing 10 from a stack of 4 drops
         // 4.
-        int n = Mathf.Min(stack, it.m_stack);
+        int amount = Mathf.Min(stack, it.m_stack);
         if (Player.m_localPlayer.IsItemEquiped(it))
             Player.m_localPlayer.UnequipItem(it, false);
         // The clone is made before RemoveItem reduces or removes the original stack.
         ItemDrop.ItemData drop = it.Clone();
-        drop.m_stack = n;
-        inv.RemoveItem(it, n);
-        ItemDrop.DropItem(drop, n, at, Quaternion.identity);
+        drop.m_stack = amount;
+        inv.RemoveItem(it, amount);
+        ItemDrop.DropItem(drop, amount, at, Quaternion.identity);
     }
 
     // Evidence copies are never dropped into the world.
