@@ -117,16 +117,16 @@ namespace Bellero.Warden
                 else ZRoutedRpc.instance.InvokeRoutedRPC(sender, InfoRpc, "Only admins can see the Watch log.");
                 return;
             }
-            foreach (var rec in new[] { "record:", "book:", "unbook:", "expunge:" })
-                if (action.StartsWith(rec))
+            foreach (var prefix in new[] { "record:", "book:", "unbook:", "expunge:" })
+                if (action.StartsWith(prefix))
                 {
-                    string name = action.Substring(rec.Length);
-                    string res = !admin ? "Only admins can read or change criminal records."
-                        : rec == "record:" ? Records.Report(name)
-                        : rec == "book:" ? Records.Book(name, by)
-                        : rec == "expunge:" ? Records.Expunge(name, by)
+                    string name = action.Substring(prefix.Length);
+                    string reply = !admin ? "Only admins can read or change criminal records."
+                        : prefix == "record:" ? Records.Report(name)
+                        : prefix == "book:" ? Records.Book(name, by)
+                        : prefix == "expunge:" ? Records.Expunge(name, by)
                         : Records.Unbook(name);
-                    ZRoutedRpc.instance.InvokeRoutedRPC(sender, InfoRpc, res);
+                    ZRoutedRpc.instance.InvokeRoutedRPC(sender, InfoRpc, reply);
                     return;
                 }
             if (action == "versions")
@@ -162,11 +162,11 @@ namespace Bellero.Warden
             if (!ok) { Say("Only admins can be the Realm Warden."); return; }
             if (action == "warden")
             {
-            string[] kit = { "BH_WardenRegalia", "BH_WardenClub" };
+            string[] kit = { WardenItems.Regalia, WardenItems.Club };
             foreach (var id in kit)
             {
-                GameObject piece = ObjectDB.instance.GetItemPrefab(id);
-                if (piece) p.GetInventory().AddItem(piece, 1);
+                GameObject prefab = ObjectDB.instance.GetItemPrefab(id);
+                if (prefab) p.GetInventory().AddItem(prefab, 1);
             }
             Say("The Realm Warden is on duty.");
             return;
@@ -186,7 +186,7 @@ namespace Bellero.Warden
             Player p = Player.m_localPlayer;
             if (!p) return;
             ItemDrop.ItemData? regalia = p.GetInventory().GetAllItems().FirstOrDefault(i =>
-                i.m_dropPrefab && i.m_dropPrefab.name == "BH_WardenRegalia");
+                i.m_dropPrefab && i.m_dropPrefab.name == WardenItems.Regalia);
             if (regalia == null) return;
             if (!p.IsItemEquiped(regalia)) p.EquipItem(regalia, true);
             Siren(SirenSeconds.Value);
@@ -231,8 +231,8 @@ namespace Bellero.Warden
             static void Postfix(Humanoid __instance, bool __result)
             {
                 if (!__result || __instance != Player.m_localPlayer) return;
-                ItemDrop.ItemData? w = __instance.GetCurrentWeapon();
-                if (w?.m_dropPrefab == null || w.m_dropPrefab.name != "BH_WardenClub") return;
+                ItemDrop.ItemData? weapon = __instance.GetCurrentWeapon();
+                if (weapon?.m_dropPrefab == null || weapon.m_dropPrefab.name != WardenItems.Club) return;
                 Plugin.Instance.StartCoroutine(Bonk((Player)__instance));
             }
         }
@@ -245,10 +245,10 @@ namespace Bellero.Warden
             foreach (Player other in Player.GetAllPlayers())
             {
                 if (!other || other == warden || other.IsDead()) continue;
-                Vector3 d = other.transform.position + Vector3.up - at;
-                if (d.magnitude > 2.8f) continue;
-                if (Vector3.Angle(warden.transform.forward, new Vector3(d.x, 0, d.z)) > 70f) continue;
-                other.Stagger(d.normalized);
+                Vector3 offset = other.transform.position + Vector3.up - at;
+                if (offset.magnitude > 2.8f) continue;
+                if (Vector3.Angle(warden.transform.forward, new Vector3(offset.x, 0, offset.z)) > 70f) continue;
+                other.Stagger(offset.normalized);
                 ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.Everybody, ShameRpc,
                     other.GetZDOID(), ShameWord.Value, ShameSeconds.Value);
                 if (WardenAccess.Active()) { WardenSearch.Request(other); break; }
@@ -274,12 +274,12 @@ namespace Bellero.Warden
             public override void Run(string[] args)
             {
                 WardenModels.Part part = WardenModels.Parts[_key];
-                var inv = System.Globalization.CultureInfo.InvariantCulture;
+                var invariant = System.Globalization.CultureInfo.InvariantCulture;
                 if (args.Length >= 3) part.Offset.Value = args[0] + "," + args[1] + "," + args[2];
-                if (args.Length >= 4 && float.TryParse(args[3], System.Globalization.NumberStyles.Float, inv, out float sz)) part.Size.Value = sz;
+                if (args.Length >= 4 && float.TryParse(args[3], System.Globalization.NumberStyles.Float, invariant, out float size)) part.Size.Value = size;
                 if (args.Length >= 7) part.Rotation.Value = args[4] + "," + args[5] + "," + args[6];
                 WardenModels.PlaceAll(part);
-                Console.instance.Print("warden" + _key + " " + part.Offset.Value.Replace(",", " ") + " " + part.Size.Value.ToString("0.###", inv) + " " + part.Rotation.Value.Replace(",", " "));
+                Console.instance.Print("warden" + _key + " " + part.Offset.Value.Replace(",", " ") + " " + part.Size.Value.ToString("0.###", invariant) + " " + part.Rotation.Value.Replace(",", " "));
             }
         }
 
@@ -324,12 +324,12 @@ namespace Bellero.Warden
             public override string Help => "Adjust how the Warden models look: wardenlook <brightness> [shine] [contrast]   (1 = as textured; no arguments shows the current values)";
             public override void Run(string[] args)
             {
-                var inv = System.Globalization.CultureInfo.InvariantCulture;
-                if (args.Length >= 1 && float.TryParse(args[0], System.Globalization.NumberStyles.Float, inv, out float b)) WardenModels.Brightness.Value = b;
-                if (args.Length >= 2 && float.TryParse(args[1], System.Globalization.NumberStyles.Float, inv, out float s)) WardenModels.Shine.Value = s;
-                if (args.Length >= 3 && float.TryParse(args[2], System.Globalization.NumberStyles.Float, inv, out float c)) WardenModels.Contrast.Value = c;
+                var invariant = System.Globalization.CultureInfo.InvariantCulture;
+                if (args.Length >= 1 && float.TryParse(args[0], System.Globalization.NumberStyles.Float, invariant, out float brightness)) WardenModels.Brightness.Value = brightness;
+                if (args.Length >= 2 && float.TryParse(args[1], System.Globalization.NumberStyles.Float, invariant, out float shine)) WardenModels.Shine.Value = shine;
+                if (args.Length >= 3 && float.TryParse(args[2], System.Globalization.NumberStyles.Float, invariant, out float contrast)) WardenModels.Contrast.Value = contrast;
                 WardenModels.ApplyLook();
-                Console.instance.Print("wardenlook " + WardenModels.Brightness.Value.ToString("0.##", inv) + " " + WardenModels.Shine.Value.ToString("0.##", inv) + " " + WardenModels.Contrast.Value.ToString("0.##", inv));
+                Console.instance.Print("wardenlook " + WardenModels.Brightness.Value.ToString("0.##", invariant) + " " + WardenModels.Shine.Value.ToString("0.##", invariant) + " " + WardenModels.Contrast.Value.ToString("0.##", invariant));
             }
         }
 
@@ -337,7 +337,7 @@ namespace Bellero.Warden
         {
             public override string Name => "watchlog";
             public override string Help => "Admins: Watch reports (catches, inventory changes between visits, searches). watchlog [hours], default 24.";
-            public override void Run(string[] args) => WardenNet.AskServer("watchlog", args.Length > 0 && float.TryParse(args[0], out float h) ? h : 24f);
+            public override void Run(string[] args) => WardenNet.AskServer("watchlog", args.Length > 0 && float.TryParse(args[0], out float hours) ? hours : 24f);
         }
 
         class SansaCommand : ConsoleCommand
@@ -372,7 +372,7 @@ namespace Bellero.Warden
             public override string Help => "Admins: set off the Realm Warden siren (test). Optional seconds.";
             public override void Run(string[] args)
             {
-                WardenNet.AskServer("siren", args.Length > 0 && float.TryParse(args[0], out float s) ? s : WardenNet.SirenSeconds.Value);
+                WardenNet.AskServer("siren", args.Length > 0 && float.TryParse(args[0], out float seconds) ? seconds : WardenNet.SirenSeconds.Value);
             }
         }
     }
