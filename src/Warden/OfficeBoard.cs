@@ -87,7 +87,7 @@ namespace Bellero.Warden
 
         private ZNetView _nview;
         private int _shown = -1;
-        private float _next;
+        private float _nextRedraw;
 
         private MeshFilter[] _digits;
 
@@ -119,8 +119,8 @@ namespace Bellero.Warden
             if (_nview.IsOwner() && zdo.GetInt(StartKey, int.MinValue) == int.MinValue && EnvMan.instance)
                 zdo.Set(StartKey, EnvMan.instance.GetDay()); // the day it was hung is day zero
             // Digit meshes are updated at most once a second, and only when the count changes.
-            if (_digits == null || Time.time < _next) return;
-            _next = Time.time + 1f;
+            if (_digits == null || Time.time < _nextRedraw) return;
+            _nextRedraw = Time.time + 1f;
             int n = Days();
             if (n == _shown) return;
             _shown = n;
@@ -146,8 +146,8 @@ namespace Bellero.Warden
             _nview.ClaimOwnership();
             // Setting n days means storing a start day n days back: on day 120, n = 5 stores 115.
             _nview.GetZDO().Set(StartKey, EnvMan.instance.GetDay() - Mathf.Clamp(n, 0, 999));
-            // Zeroing _next makes the next Update redraw right away.
-            _next = 0f;
+            // Zeroing _nextRedraw makes the next Update redraw right away.
+            _nextRedraw = 0f;
         }
 
         public string GetHoverName() { return Title; }
@@ -200,50 +200,50 @@ namespace Bellero.Warden
         {
             // 50x60 cells of 4x4 pixels cover the 200x240 glyph area of each cell, starting 24 px
             // in from the left and 8 px down from the top.
-            const int CW = 50, CH2 = 60; // sampling cells per glyph, 4x4 pixels each
-            var inked = new bool[CW, CH2];
+            const int GridW = 50, GridH = 60; // sampling cells per glyph, 4x4 pixels each
+            var inked = new bool[GridW, GridH];
             if (tex && tex.isReadable)
             {
                 var px = tex.GetPixels32();
                 int tw = tex.width, th = tex.height;
-                for (int y = 0; y < CH2; y++)
-                    for (int x = 0; x < CW; x++)
+                for (int y = 0; y < GridH; y++)
+                    for (int x = 0; x < GridW; x++)
                     {
-                        int paper = 0, total = 0;
+                        int inkedPx = 0, total = 0;
                         for (int sy = 0; sy < 4; sy++)
                             for (int sx = 0; sx < 4; sx++)
                             {
                                 int px0 = d * 200 + 24 + x * 4 + sx;
                                 // Texture rows start at the bottom, so the row is flipped; y = 0
                                 // is the lowest sampling row.
-                                int py0 = th - 1 - (8 + (CH2 - 1 - y) * 4 + sy);
+                                int py0 = th - 1 - (8 + (GridH - 1 - y) * 4 + sy);
                                 if (px0 < 0 || px0 >= tw || py0 < 0 || py0 >= th) continue;
                                 total++;
                                 // A cell counts as inked when at least half of its sampled pixels
                                 // have alpha above 110.
-                                if (px[py0 * tw + px0].a > 110) paper++;
+                                if (px[py0 * tw + px0].a > 110) inkedPx++;
                             }
                         // Pixels outside the texture are skipped; a cell with none in range stays
                         // uninked.
-                        inked[x, y] = total > 0 && paper * 2 >= total;
+                        inked[x, y] = total > 0 && inkedPx * 2 >= total;
                     }
             }
             else
-                for (int y = 0; y < CH2; y++)
-                    for (int x = 0; x < CW; x++) inked[x, y] = true;
+                for (int y = 0; y < GridH; y++)
+                    for (int x = 0; x < GridW; x++) inked[x, y] = true;
 
             var verts = new System.Collections.Generic.List<Vector3>();
             var uvs = new System.Collections.Generic.List<Vector2>();
             var tris = new System.Collections.Generic.List<int>();
             float w = DigitW, h = DigitH;
-            for (int y = 0; y < CH2; y++)
-                for (int x = 0; x < CW;)
+            for (int y = 0; y < GridH; y++)
+                for (int x = 0; x < GridW;)
                 {
                     if (!inked[x, y]) { x++; continue; }
                     int runEnd = x;
-                    while (runEnd + 1 < CW && inked[runEnd + 1, y]) runEnd++;
-                    float x0 = (float)x / CW, x1 = (float)(runEnd + 1) / CW;
-                    float y0 = (float)y / CH2, y1 = (float)(y + 1) / CH2;
+                    while (runEnd + 1 < GridW && inked[runEnd + 1, y]) runEnd++;
+                    float x0 = (float)x / GridW, x1 = (float)(runEnd + 1) / GridW;
+                    float y0 = (float)y / GridH, y1 = (float)(y + 1) / GridH;
                     int vi = verts.Count;
                     // X is mirrored (0.5 - x) to match the board's facing, so the glyph reads left
                     // to right from the front.
@@ -254,9 +254,9 @@ namespace Bellero.Warden
                     // UVs use the same 200 px cell and 24/8 px offsets as the sampling: digit 3
                     // starts at u = (600 + 24) / 2048 ≈ 0.305.
                     float u0 = (d * 200 + 24 + x0 * 200) / 2048f, u1 = (d * 200 + 24 + x1 * 200) / 2048f;
-                    float vv0 = (8 + y0 * 240) / 256f, vv1 = (8 + y1 * 240) / 256f;
-                    uvs.Add(new Vector2(u0, vv0)); uvs.Add(new Vector2(u1, vv0));
-                    uvs.Add(new Vector2(u1, vv1)); uvs.Add(new Vector2(u0, vv1));
+                    float v0 = (8 + y0 * 240) / 256f, v1 = (8 + y1 * 240) / 256f;
+                    uvs.Add(new Vector2(u0, v0)); uvs.Add(new Vector2(u1, v0));
+                    uvs.Add(new Vector2(u1, v1)); uvs.Add(new Vector2(u0, v1));
                     // Both windings are emitted so the quad shows from either side.
                     tris.AddRange(new[] { vi, vi + 1, vi + 2, vi, vi + 2, vi + 3, vi, vi + 2, vi + 1, vi, vi + 3, vi + 2 });
                     x = runEnd + 1;
