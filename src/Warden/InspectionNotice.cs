@@ -94,8 +94,8 @@ namespace Bellero.Warden
         {
             Material m = WardenModels.Parts.TryGetValue("notice", out WardenModels.Part part) ? part.Material : null;
             if (!m) return;
-            // s runs from 0 to 1, so emission ranges from 0.25 to 0.9 with a period of about 3.9
-            // s.
+            // s runs from 0 to 1, so emission ranges from 0.25 to 0.9 with a period of about
+            // 3.9 s.
             float s = 0.5f + 0.5f * Mathf.Sin(Time.time * 1.6f);
             m.SetColor("_EmissionColor", Color.white * (0.25f + 0.65f * s));
         }
