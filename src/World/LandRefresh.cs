@@ -96,9 +96,9 @@ namespace Bellero.World
                     return;
                 foreach (var line in File.ReadAllLines(VisitsFile))
                 {
-                    var p = line.Split(',');
-                    if (p.Length == 3 && int.TryParse(p[0], out int zx) && int.TryParse(p[1], out int zz)
-                        && long.TryParse(p[2], out var ticks))
+                    var parts = line.Split(',');
+                    if (parts.Length == 3 && int.TryParse(parts[0], out int zx) && int.TryParse(parts[1], out int zz)
+                        && long.TryParse(parts[2], out var ticks))
                         Visits[ZoneSystem.GetZone(new Vector3(zx * ZoneSize, 0f, zz * ZoneSize))] = new DateTime(ticks, DateTimeKind.Utc);
                 }
                 Plugin.Log.LogInfo($"Land refresh: {Visits.Count} visited zones remembered.");
@@ -191,23 +191,22 @@ namespace Bellero.World
         /// What a rock drops: MineRock5's or MineRock's own table, else its DropOnDestroyed;
         /// breakable clutter spawns a child rock named in Destructible.m_spawnWhenDestroyed.
         /// </summary>
-        private static string OreIn(GameObject p, int depth)
+        private static string OreIn(GameObject prefab, int depth)
         {
             // The depth limit stops a chain of spawnWhenDestroyed links at two levels, and also
             // ends any loop.
-            if (!p || depth > 2)
+            if (!prefab || depth > 2)
                 return null;
             // The first drop whose item name contains Ore, Scrap or Obsidian, case ignored; a
             // missing table gives null.
             string Drops(DropTable t) => t?.m_drops?.Where(d => d.m_item && OreDrop.IsMatch(d.m_item.name))
                 .Select(d => d.m_item.name).FirstOrDefault();
-            var mine5 = p.GetComponentInChildren<MineRock5>(true);
-            string ore = Drops(mine5?.m_dropItems)
-                ?? Drops(p.GetComponentInChildren<MineRock>(true)?.m_dropItems)
-                ?? Drops(p.GetComponentInChildren<DropOnDestroyed>(true)?.m_dropWhenDestroyed);
+            string ore = Drops(prefab.GetComponentInChildren<MineRock5>(true)?.m_dropItems)
+                ?? Drops(prefab.GetComponentInChildren<MineRock>(true)?.m_dropItems)
+                ?? Drops(prefab.GetComponentInChildren<DropOnDestroyed>(true)?.m_dropWhenDestroyed);
             if (ore != null) return ore;
-            var d = p.GetComponentInChildren<Destructible>(true);
-            return d ? OreIn(d.m_spawnWhenDestroyed, depth + 1) : null;
+            var destructible = prefab.GetComponentInChildren<Destructible>(true);
+            return destructible ? OreIn(destructible.m_spawnWhenDestroyed, depth + 1) : null;
         }
 
         private static bool Patch(Type filterer)
