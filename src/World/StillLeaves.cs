@@ -36,8 +36,8 @@ internal static class StillLeaves
         // An empty or all-blank setting leaves the filter empty, and an empty filter matches every
         // tree. For example " Beech, ,Oak" becomes [Beech, Oak].
         var filter = Trees.Value.Split(',').Select(s => s.Trim()).Where(s => s.Length > 0).ToArray();
-        var trees = 0;
-        var off = 0;
+        var treeKinds = 0;
+        var effectsOff = 0;
         var names = new List<string>();
         foreach (var prefab in ZNetScene.instance.m_prefabs)
         {
@@ -72,12 +72,12 @@ internal static class StillLeaves
                 }
                 any = true;
                 // Every particle system on a matching tree is counted, not only the leaf ones.
-                off++;
+                effectsOff++;
             }
-            if (any) { trees++; names.Add(prefab.name); }
+            if (any) { treeKinds++; names.Add(prefab.name); }
         }
-        if (off > 0)
-            Plugin.Log.LogInfo($"Still leaves: switched off {off} leaf effects on {trees} kinds of tree " +
+        if (effectsOff > 0)
+            Plugin.Log.LogInfo($"Still leaves: switched off {effectsOff} leaf effects on {treeKinds} kinds of tree " +
                 $"({string.Join(", ", names)}).");
     }
 }
