@@ -117,14 +117,14 @@ internal static class Capybara
             return;
         }
 
-        Transform bone = go.transform;
+        Transform root = go.transform;
         // The copy starts under the creature's root so Seat applies in its frame, then moves under
         // Spine1 with its world pose kept, so it goes with the body as the animation bends it.
-        GameObject copy = UnityEngine.Object.Instantiate(loxSadle.gameObject, bone, false);
+        GameObject copy = UnityEngine.Object.Instantiate(loxSadle.gameObject, root, false);
         copy.name = "Saddle";
         copy.transform.localPosition = Seat;
         copy.transform.localRotation = Quaternion.identity;
-        Vector3 loxScale = loxSadle.transform.lossyScale, boarScale = bone.lossyScale;
+        Vector3 loxScale = loxSadle.transform.lossyScale, boarScale = root.lossyScale;
         // The Lox saddle's world size is divided by the clone's scale so the root's scale doesn't
         // grow it again; with a Lox scale of 1 on each axis and BoarScale 2.5 it comes to 0.4 ×
         // 0.7 = 0.28 per axis.
@@ -135,14 +135,14 @@ internal static class Capybara
         copy.transform.SetParent(spine, true);
 
         // the RiderOffset knob moves where the rider sits, in metres
-        float[] v = RiderOffset.Value.Split(',')
+        float[] offset = RiderOffset.Value.Split(',')
             .Select(s => float.TryParse(s.Trim(), System.Globalization.NumberStyles.Float,
                 System.Globalization.CultureInfo.InvariantCulture, out float f) ? f : 0f).ToArray();
         // Anything but exactly three numbers leaves the rider where Seat puts them, and a number
         // that won't parse counts as 0.
-        Vector3 move = v.Length == 3 ? new Vector3(v[0], v[1], v[2]) : Vector3.zero;
+        Vector3 move = offset.Length == 3 ? new Vector3(offset[0], offset[1], offset[2]) : Vector3.zero;
         Transform attach = new GameObject("attachpoint").transform;
-        attach.SetParent(bone, false);
+        attach.SetParent(root, false);
         // The offset is in metres but the attach point sits under the scaled root, so each part is
         // divided by that scale; 0.05 forward at a scale of 2.5 becomes 0.02 locally.
         attach.localPosition = Seat + new Vector3(move.x / boarScale.x, move.y / boarScale.y, move.z / boarScale.z);
@@ -208,9 +208,9 @@ internal static class Capybara
 
         // it drops what a Lox drops
         CharacterDrop drops = go.GetComponent<CharacterDrop>();
-        CharacterDrop hide = PrefabManager.Cache.GetPrefab<GameObject>("Lox")?.GetComponent<CharacterDrop>();
-        if (drops && hide)
-            drops.m_drops = hide.m_drops.Select(d => new CharacterDrop.Drop
+        CharacterDrop loxDrops = PrefabManager.Cache.GetPrefab<GameObject>("Lox")?.GetComponent<CharacterDrop>();
+        if (drops && loxDrops)
+            drops.m_drops = loxDrops.m_drops.Select(d => new CharacterDrop.Drop
             {
                 m_prefab = d.m_prefab, m_amountMin = d.m_amountMin, m_amountMax = d.m_amountMax,
                 m_chance = d.m_chance, m_onePerPlayer = d.m_onePerPlayer,
@@ -318,7 +318,7 @@ internal static class Capybara
 
     // a capybara's hits are the boar's, scaled by BoarDamage
     [HarmonyPatch(typeof(Character), "RPC_Damage")]
-    private static class LighterBite
+    private static class ScaledBite
     {
         private static void Prefix(HitData hit)
         {
