@@ -133,21 +133,21 @@ namespace Bellero.Pets
             // Running from the foe, or else from the nearest player.
             if (zdo.GetFloat(FleeKey, 0f) > Now)
             {
-                GameObject fo = ZNetScene.instance.FindInstance(zdo.GetZDOID(FoeKey));
+                GameObject foeGo = ZNetScene.instance.FindInstance(zdo.GetZDOID(FoeKey));
                 // With the foe gone, it flees from the nearest player in 80 m, and with neither it
                 // stops fleeing this frame.
-                Transform foTr = fo ? fo.transform : (player ? player.transform : null);
-                if (!foTr) return false;
-                Base(dt);
-                FleeM.Invoke(ai, new object[] { dt, foTr.position });
+                Transform fleeFrom = foeGo ? foeGo.transform : (player ? player.transform : null);
+                if (!fleeFrom) return false;
+                BaseUpkeep(dt);
+                FleeM.Invoke(ai, new object[] { dt, fleeFrom.position });
                 return true;
             }
             if (zdo.GetFloat(AngryKey, 0f) > Now)
             {
-                GameObject fo = ZNetScene.instance.FindInstance(zdo.GetZDOID(FoeKey));
-                Character f = fo ? fo.GetComponent<Character>() : null;
+                GameObject foeGo = ZNetScene.instance.FindInstance(zdo.GetZDOID(FoeKey));
+                Character foe = foeGo ? foeGo.GetComponent<Character>() : null;
                 // A missing or dead foe ends the anger at once and clears the AI target.
-                if (!f || f.IsDead())
+                if (!foe || foe.IsDead())
                 {
                     zdo.Set(AngryKey, 0f);
                     TargetCreature.Invoke(ai) = null;
@@ -156,9 +156,9 @@ namespace Bellero.Pets
                 }
                 // Each approach within 14 m pushes the calm-down deadline out again, so a victim
                 // staying close keeps the pack angry.
-                if (Vector3.Distance(f.transform.position, transform.position) < AngerKeepRange)
+                if (Vector3.Distance(foe.transform.position, transform.position) < AngerKeepRange)
                     zdo.Set(AngryKey, (float)(Now + Capybara.CalmDown.Value));
-                if (TargetCreature.Invoke(ai) != f) { TargetCreature.Invoke(ai) = f; SetAlertedM.Invoke(ai, new object[] { true }); }
+                if (TargetCreature.Invoke(ai) != foe) { TargetCreature.Invoke(ai) = foe; SetAlertedM.Invoke(ai, new object[] { true }); }
                 if (Time.time >= _nextLowCheck)
                 {
                     _nextLowCheck = Time.time + 0.5f;
@@ -177,7 +177,7 @@ namespace Bellero.Pets
 
             if (_food)
             {
-                Base(dt);
+                BaseUpkeep(dt);
                 Vector3 p = _food.transform.position;
                 // MoveTo returns true once within 1.6 m; only then does the two second sniff
                 // start, and eating follows after it.
@@ -203,7 +203,7 @@ namespace Bellero.Pets
                 if (spot == Vector3.zero) { spot = transform.position; zdo.Set(SpotKey, spot); }
                 bool nearSpot = Vector3.Distance(player.transform.position, spot) < SpotRange;
 
-                Base(dt);
+                BaseUpkeep(dt);
                 if (nearSpot && !sulking)
                 {
                     if ((bool)MoveToM.Invoke(ai, new object[] { dt, player.transform.position, 3f, false }))
@@ -219,7 +219,7 @@ namespace Bellero.Pets
 
             if (d < NoticeRange)
             {
-                Base(dt);
+                BaseUpkeep(dt);
                 Vector3 away = transform.position - player.transform.position; away.y = 0f;
                 // A player standing exactly on it gives no direction, so it walks forward instead.
                 if (away.sqrMagnitude < 0.01f) away = transform.forward;
@@ -233,7 +233,7 @@ namespace Bellero.Pets
         }
 
         /// <summary>What BaseAI.UpdateAI does at its top for the parts these replacements skip.</summary>
-        private void Base(float dt)
+        private void BaseUpkeep(float dt)
         {
             RegenM.Invoke(_ai, new object[] { dt });
             TimeSinceHurt.Invoke(_ai) += dt;
@@ -272,7 +272,7 @@ namespace Bellero.Pets
             }
             // The first frame alone only starts the clock; a player coming within 25 m resets it.
             if (_lonelySince < 0f) { _lonelySince = Time.time; return; }
-            // After 600 seconds, for example ten minutes, alone, state, tries and spot are cleared
+            // After 600 seconds, that is ten minutes, alone, state, tries and spot are cleared
             // and the roll happens again.
             if (Time.time - _lonelySince > 600f && zdo.GetInt(FriendlyKey, 0) != 0)
             {
@@ -304,7 +304,7 @@ namespace Bellero.Pets
                     // One piece within a few metres of the capybara.
                     if (item.m_itemData.m_stack != 1) continue;
                     if (Vector3.Distance(item.transform.position, transform.position) > CloseToss) continue;
-                    if (dbg) Note($"friendly/interested: eating barley tossed close as a feeding try");
+                    if (dbg) Note("friendly/interested: eating barley tossed close as a feeding try");
                     _food = item; _foodIsFeeding = true; _sniffUntil = 0f;
                     return;
                 }
@@ -359,7 +359,7 @@ namespace Bellero.Pets
                 zdo.Set(SpotKey, transform.position);
                 Say("*interested squeak*");
                 if (player != null)
-                    player.Message(MessageHud.MessageType.Center, "This capybara seems interested in you... hand it some barley, or toss one right by it.", 0, null);
+                    player.Message(MessageHud.MessageType.Center, "This capybara seems interested in you... hand it some barley, or toss one right by it.");
             }
             else Say(Lines.Pick(Lines.Huff));
         }
@@ -376,7 +376,7 @@ namespace Bellero.Pets
             ZDO zdo = _nview.GetZDO();
             if (zdo.GetFloat(SulkKey, 0f) > Now)
             {
-                player.Message(MessageHud.MessageType.Center, "The capybara is sulking. Give it a moment.", 0, null);
+                player.Message(MessageHud.MessageType.Center, "The capybara is sulking. Give it a moment.");
                 return true;
             }
             // The barley is taken on the feeder's peer; the judging happens on the owner through
@@ -453,9 +453,9 @@ namespace Bellero.Pets
         }
 
         /// <summary>Sets the whole pack, this one included, on the attacker.</summary>
-        public void PackAngry(Character at)
+        public void PackAngry(Character foe)
         {
-            ZDOID who = at ? at.GetZDOID() : ZDOID.None;
+            ZDOID who = foe ? foe.GetZDOID() : ZDOID.None;
             // Distinct keeps this one from being sent twice if PackOf already includes it.
             foreach (CapybaraMood m in Capybara.PackOf(this).Concat(new[] { this }).Distinct())
                 m.Send("angry", who);
@@ -518,7 +518,7 @@ namespace Bellero.Pets
             // The note comes at most every ten minutes per capybara.
             _nextTroughNote = Time.time + 600f;
             Player near = Player.GetClosestPlayer(transform.position, 20f);
-            near?.Message(MessageHud.MessageType.Center, "Capybaras don't breed in captivity. It eats the barley anyway.", 0, null);
+            near?.Message(MessageHud.MessageType.Center, "Capybaras don't breed in captivity. It eats the barley anyway.");
             Say(Lines.Pick(Lines.Happy));
         }
 
