@@ -41,7 +41,7 @@ internal class CapybaraMotion : MonoBehaviour
 
     private static readonly string[] Legs = { "Clavicle", "UpperArm", "Forearm", "Thigh", "Calf", "HorseLink" };
     private static readonly string[] Paws = { "Hand", "Finger", "Foot", "Toe" };
-    private readonly List<(Transform bone, Quaternion rest, float share)> _limbs = new();
+    private readonly List<(Transform bone, Quaternion idle, float share)> _limbs = new();
 
     /// <summary>Animation hook to its motion, for the CustomLateUpdate patch.</summary>
     private static readonly Dictionary<CharacterAnimEvent, CapybaraMotion> ByAnim = new();
@@ -74,7 +74,7 @@ internal class CapybaraMotion : MonoBehaviour
         AnimationClip idle = animator && animator.runtimeAnimatorController
             ? animator.runtimeAnimatorController.animationClips.FirstOrDefault(c => c.name == "BIdle") : null;
         // The rest pose is saved before the clip is sampled, so the sample can be undone below.
-        Dictionary<Transform, (Vector3, Quaternion)> muscleRest = body.bones
+        Dictionary<Transform, (Vector3, Quaternion)> restPoses = body.bones
             .Where(b => b).ToDictionary(b => b, b => (b.localPosition, b.localRotation));
         if (idle)
             idle.SampleAnimation(animator.gameObject, 0f);
@@ -93,10 +93,10 @@ internal class CapybaraMotion : MonoBehaviour
         motion._headStand = head.localRotation;
         // Each bone goes back to the pose it had before sampling, so the prefab's pose is left as
         // it was.
-        foreach (var (bone, m) in muscleRest)
+        foreach (var (bone, pose) in restPoses)
         {
-            bone.localPosition = m.Item1;
-            bone.localRotation = m.Item2;
+            bone.localPosition = pose.Item1;
+            bone.localRotation = pose.Item2;
         }
         if (!idle)
         {
@@ -122,9 +122,9 @@ internal class CapybaraMotion : MonoBehaviour
         if (!_head || !_neck) return;
         if (HasStand)
         {
-            foreach (var (bone, rest, share) in _limbs)
+            foreach (var (bone, idle, share) in _limbs)
                 if (bone)
-                    bone.localRotation = Quaternion.Slerp(rest, bone.localRotation, share);
+                    bone.localRotation = Quaternion.Slerp(idle, bone.localRotation, share);
             BoostNeckDown();
             LimitHead();
         }
@@ -141,19 +141,19 @@ internal class CapybaraMotion : MonoBehaviour
     /// </summary>
     private void BoostNeckDown()
     {
-        Quaternion mother = _neck.parent.rotation;
-        Vector3 axis = (Quaternion.Inverse(mother) * _root.right).normalized;
+        Quaternion parentRot = _neck.parent.rotation;
+        Vector3 axis = (Quaternion.Inverse(parentRot) * _root.right).normalized;
         Quaternion off = _neck.localRotation * Quaternion.Inverse(_neckStand);
         // q and -q give the same rotation; taking the one with w ≥ 0 keeps the Atan2 angle between
         // -180° and 180°.
         if (off.w < 0f) off = new Quaternion(-off.x, -off.y, -off.z, -off.w);
         // signed angle about the pitch: the run/idle swing's part of it
-        float run = 2f * Mathf.Atan2(Vector3.Dot(new Vector3(off.x, off.y, off.z), axis), off.w) * Mathf.Rad2Deg;
+        float pitch = 2f * Mathf.Atan2(Vector3.Dot(new Vector3(off.x, off.y, off.z), axis), off.w) * Mathf.Rad2Deg;
         // only when its neck was already nodding down under the clip: a swing that pitches it up
         // (the wind-up) has it backward, and adding then makes the head dip as it comes to strike
-        if (Vector3.Dot(mother * (Quaternion.AngleAxis(run, axis) * (Quaternion.Inverse(mother) * _root.forward)),
+        if (Vector3.Dot(parentRot * (Quaternion.AngleAxis(pitch, axis) * (Quaternion.Inverse(parentRot) * _root.forward)),
                 _root.up) < 0f)
-            _neck.localRotation = Quaternion.AngleAxis(run * LegShare, axis) * _neck.localRotation;
+            _neck.localRotation = Quaternion.AngleAxis(pitch * LegShare, axis) * _neck.localRotation;
     }
 
     /// <summary>
@@ -168,11 +168,11 @@ internal class CapybaraMotion : MonoBehaviour
         // A swing within ±15° is left alone, and a near-zero axis has no direction to cap along.
         if (Mathf.Abs(angle) <= HeadMax || axis.sqrMagnitude < 1e-6f) return;
         Quaternion cap = Quaternion.AngleAxis(Mathf.Sign(angle) * HeadMax, axis);
-        Quaternion rest = off * Quaternion.Inverse(cap);
+        Quaternion excess = off * Quaternion.Inverse(cap);
         _head.localRotation = cap * _headStand;
         // The part beyond the cap goes onto the neck on its local side, so the head's turn in the
         // world is kept while its own swing stays at 15°.
-        _neck.localRotation = _neck.localRotation * rest;
+        _neck.localRotation = _neck.localRotation * excess;
     }
 
     private void LateUpdate()        // without the animation hook, it runs here
