@@ -41,7 +41,7 @@ namespace Bellero.Pets
                 System.Collections.Generic.List<string> attacks = Clip
                     .Where(kv => Wanted(kv.Value)).Select(kv => kv.Key).ToList();
                 if (attacks.Count > 0) name = attacks[Random.Range(0, attacks.Count)];
-                else if (Clip.TryGetValue(name, out string theirs) && !Wanted(theirs))
+                else if (Clip.TryGetValue(name, out string askedClip) && !Wanted(askedClip))
                 {
                     // The asked trigger is known to play an unwanted clip, so one of base_attack0
                     // to base_attack3 not yet learned is tried instead; with all four learned the
