@@ -235,10 +235,10 @@ namespace Bellero.Pets
         private static void AddSaddle(GameObject go, GameObject razor, Tameable tame)
         {
             var razorTame = razor.GetComponent<Tameable>();
-            var sadle = razor.GetComponentInChildren<Sadle>(true);
+            var razorSaddle = razor.GetComponentInChildren<Sadle>(true);
             var razorSpine = Find(razor, "BOAR_ Spine1");
             var deerSpine = Find(go, "Spine1");
-            if (!sadle || !sadle.m_attachPoint || !razorSpine || !deerSpine)
+            if (!razorSaddle || !razorSaddle.m_attachPoint || !razorSpine || !deerSpine)
             {
                 Plugin.Log.LogWarning("Tame deer: Razorback saddle parts not found - not rideable.");
                 return;
@@ -251,24 +251,24 @@ namespace Bellero.Pets
             // its own root's space. Adding it to a pose taken from the Razorback's rig moves that
             // pose onto the deer. For example, a Razorback spine at (0, 0.8, 0) and a deer spine
             // at (0, 1.1, 0.2) give an offset of (0, 0.3, 0.2).
-            Vector3 fromDeer = go.transform.InverseTransformPoint(deerSpine.position)
-                             - rigRoot.InverseTransformPoint(razorSpine.position);
+            Vector3 spineOffset = go.transform.InverseTransformPoint(deerSpine.position)
+                                - rigRoot.InverseTransformPoint(razorSpine.position);
 
-            var saddle = UnityEngine.Object.Instantiate(sadle.gameObject, go.transform, false);
+            var saddle = UnityEngine.Object.Instantiate(razorSaddle.gameObject, go.transform, false);
             saddle.name = "Saddle";
-            saddle.transform.localPosition = rigRoot.InverseTransformPoint(sadle.transform.position) + fromDeer;
-            saddle.transform.localRotation = Quaternion.Inverse(rigRoot.rotation) * sadle.transform.rotation;
+            saddle.transform.localPosition = rigRoot.InverseTransformPoint(razorSaddle.transform.position) + spineOffset;
+            saddle.transform.localRotation = Quaternion.Inverse(rigRoot.rotation) * razorSaddle.transform.rotation;
             // lossyScale carries over the world size the saddle had on the Razorback, so it does
             // not take the scale of the deer's root.
-            saddle.transform.localScale = sadle.transform.lossyScale;
+            saddle.transform.localScale = razorSaddle.transform.lossyScale;
             // Keeping world pose here holds the place just worked out while the saddle moves under
             // the spine, so it sways with the spine.
             saddle.transform.SetParent(deerSpine, true);
 
             var attach = new GameObject("attachpoint").transform;
             attach.SetParent(go.transform, false);
-            attach.localPosition = rigRoot.InverseTransformPoint(sadle.m_attachPoint.position) + fromDeer;
-            attach.localRotation = Quaternion.Inverse(rigRoot.rotation) * sadle.m_attachPoint.rotation;
+            attach.localPosition = rigRoot.InverseTransformPoint(razorSaddle.m_attachPoint.position) + spineOffset;
+            attach.localRotation = Quaternion.Inverse(rigRoot.rotation) * razorSaddle.m_attachPoint.rotation;
             attach.SetParent(deerSpine, true);
 
             var copy = saddle.GetComponent<Sadle>();
@@ -427,12 +427,12 @@ namespace Bellero.Pets
                 }
 
                 var food = meal.food;
-                bool carried = food is ItemDrop;
+                bool loose = food is ItemDrop;
                 // While still walking, this reports handled, so following and idling wait until
                 // the meal is eaten.
-                if (!MoveTo(ai, dt, food.transform.position, carried ? 1f : 2f, false)) return true;
+                if (!MoveTo(ai, dt, food.transform.position, loose ? 1f : 2f, false)) return true;
 
-                bool ate = (food is ItemDrop item) ? item.RemoveOne() : Troughs.TakeOne(food);
+                bool ate = food is ItemDrop item ? item.RemoveOne() : Troughs.TakeOne(food);
                 // The entry is dropped whether or not eating worked, so the next hungry frame
                 // searches again.
                 Meals.Remove(id);
@@ -478,7 +478,7 @@ namespace Bellero.Pets
         private ZNetView _nview;
         private Character _ch;
         private BaseAI _ai;
-        private float _next;
+        private float _nextTick;
         internal Component Target;
         private float _nextHearts;
 
@@ -496,8 +496,8 @@ namespace Bellero.Pets
         {
             // Only the ZDO owner runs this, and at most once per second, so the countdown below
             // removes one second's rate each tick.
-            if (!_nview || !_nview.IsValid() || !_nview.IsOwner() || Time.time < _next) return;
-            _next = Time.time + 1f;
+            if (!_nview || !_nview.IsValid() || !_nview.IsOwner() || Time.time < _nextTick) return;
+            _nextTick = Time.time + 1f;
             var zdo = _nview.GetZDO();
 
             if (_ch.IsDead()) { Target = null; return; }
@@ -547,7 +547,7 @@ namespace Bellero.Pets
         // A loose item gives one from its stack; anything else is a trough and gives one
         // through Troughs.
         private static bool Eat(Component food)
-            => (food is ItemDrop drop) ? drop.RemoveOne() : Troughs.TakeOne(food);
+            => food is ItemDrop drop ? drop.RemoveOne() : Troughs.TakeOne(food);
 
         private Component FindFood()
         {
