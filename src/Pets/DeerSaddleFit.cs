@@ -51,7 +51,7 @@ namespace Bellero.Pets
             var worldOffset = transform.TransformDirection(Vector3.down) * TameDeer.SaddleDown.Value
                             + transform.TransformDirection(Vector3.forward) * TameDeer.SaddleForward.Value;
             var parent = _saddle.parent;
-            var local = parent ? parent.InverseTransformVector(worldOffset) : worldOffset;
+            var localOffset = parent ? parent.InverseTransformVector(worldOffset) : worldOffset;
             Vector3 worldRight = transform.right, worldUp = transform.up;
             // With no parent, local space is world space, so world right and up stand in as axes.
             var axisX = parent ? parent.InverseTransformDirection(worldRight) : worldRight;
@@ -61,13 +61,13 @@ namespace Bellero.Pets
             var extra = Quaternion.AngleAxis(TameDeer.SaddleTurn.Value, axisY)
                       * Quaternion.AngleAxis(TameDeer.SaddleTilt.Value, axisX);
             _saddle.localScale = _saddleScale * TameDeer.SaddleScale.Value;
-            _saddle.localPosition = _saddlePos + local;
+            _saddle.localPosition = _saddlePos + localOffset;
             _saddle.localRotation = extra * _saddleRot;
             if (_attach)
             {
                 // A sibling attach point is orbited with the saddle so the rider stays on it;
                 // otherwise it only gets the same offset.
-                if (_attach.parent == (Object)parent)
+                if (_attach.parent == parent)
                 {
                     _attach.localPosition = _saddle.localPosition + extra * (_attachPos - _saddlePos);
                     _attach.localRotation = extra * _attachRot;
