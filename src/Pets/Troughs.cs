@@ -19,7 +19,7 @@ namespace Bellero.Pets
         private static bool _looked;
         private static Type _type;
         private static MemberInfo _active;
-        private static MethodInfo _item, _amount, _take;
+        private static MethodInfo _getFeedItem, _getFeedAmount, _tryConsume;
 
         private static bool Ready()
         {
@@ -32,18 +32,18 @@ namespace Bellero.Pets
                 {
                     _active = (MemberInfo)AccessTools.Field(_type, "Active")
                               ?? AccessTools.Property(_type, "Active");
-                    _item = AccessTools.Method(_type, "GetFeedItem");
-                    _amount = AccessTools.Method(_type, "GetFeedAmount");
-                    _take = AccessTools.Method(_type, "TryConsume");
+                    _getFeedItem = AccessTools.Method(_type, "GetFeedItem");
+                    _getFeedAmount = AccessTools.Method(_type, "GetFeedAmount");
+                    _tryConsume = AccessTools.Method(_type, "TryConsume");
                 }
                 Plugin.Log.LogInfo(_type != null && _active != null
-                    && _item != null && _amount != null && _take != null
+                    && _getFeedItem != null && _getFeedAmount != null && _tryConsume != null
                     ? "Tame deer: taming deer eat from Valharvest's feeding troughs too."
                     : "Tame deer: no Valharvest feeding troughs (taming deer eat food on the ground only).");
             }
             // All four members must resolve; if any is missing, troughs are ignored entirely
             // rather than half used.
-            return _type != null && _active != null && _item != null && _amount != null && _take != null;
+            return _type != null && _active != null && _getFeedItem != null && _getFeedAmount != null && _tryConsume != null;
         }
 
         private static IEnumerable<Component> All()
@@ -56,16 +56,16 @@ namespace Bellero.Pets
             var list = (field != null ? field.GetValue(null) : ((PropertyInfo)_active).GetValue(null)) as System.Collections.IEnumerable;
             if (list == null) yield break;
             foreach (var t in list)
-                if (t is Component c && (bool)c) yield return c;
+                if (t is Component c && c) yield return c;
         }
 
         /// <summary>Does this trough currently hold something a taming deer will eat?</summary>
         public static bool HasFood(Component trough)
         {
             if (!trough || !Ready()) return false;
-            var item = _item.Invoke(trough, null) as string;
+            var item = _getFeedItem.Invoke(trough, null) as string;
             // A non-int return counts as an empty trough.
-            var amount = _amount.Invoke(trough, null) is int n ? n : 0;
+            var amount = _getFeedAmount.Invoke(trough, null) is int n ? n : 0;
             return amount > 0 && !string.IsNullOrEmpty(item) && TameDeer.FoodNames.Contains(item);
         }
 
@@ -94,9 +94,9 @@ namespace Bellero.Pets
             if (!HasFood(trough)) return false;
             // TryConsume may take a single amount argument or none; with none, whatever it removes
             // is up to the trough.
-            var args = _take.GetParameters().Length == 1 ? new object[] { 1 } : null;
+            var args = _tryConsume.GetParameters().Length == 1 ? new object[] { 1 } : null;
             // Anything but a boxed true, including a void return, counts as not taken.
-            return _take.Invoke(trough, args) is true;
+            return _tryConsume.Invoke(trough, args) is true;
         }
     }
 }
