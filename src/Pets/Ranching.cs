@@ -23,7 +23,7 @@ namespace Bellero.Pets
                 _looked = true;
                 if (Chainloader.PluginInfos.TryGetValue(Guid, out BepInEx.PluginInfo pi) && pi.Instance)
                 {
-                    var def = new BepInEx.Configuration.ConfigDefinition("2 - Ranching", "Taming Factor");
+                    var def = new ConfigDefinition("2 - Ranching", "Taming Factor");
                     // Without the Taming Factor entry the skill is ignored even when Ranching is
                     // loaded.
                     if (pi.Instance.Config.ContainsKey(def)) _factor = pi.Instance.Config[def];
