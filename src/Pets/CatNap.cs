@@ -37,10 +37,10 @@ internal class CatNap : MonoBehaviour {
     private Character _ch;
     private Tameable _tame;
     private Animator _anim;
-    private AnimationClip _lie;
+    private AnimationClip _lieClip;
     private Bed _bed;
-    private float _next;
-    private float _health;
+    private float _nextTick;
+    private float _healthBaseline;
     private float _hop = -1f;
     private Vector3 _hopFrom;
     /// <summary>
@@ -86,7 +86,7 @@ internal class CatNap : MonoBehaviour {
         _anim = GetComponentInChildren<Animator>(true);
         // Without this clip a cat never starts a nap (Update returns early), and LateUpdate never
         // disables the animator.
-        _lie = _anim && _anim.runtimeAnimatorController ? _anim.runtimeAnimatorController.animationClips.FirstOrDefault(c => c.name == "Cat_LieLong") : null;
+        _lieClip = _anim && _anim.runtimeAnimatorController ? _anim.runtimeAnimatorController.animationClips.FirstOrDefault(c => c.name == "Cat_LieLong") : null;
         All.Add(this);
     }
 
@@ -108,16 +108,16 @@ internal class CatNap : MonoBehaviour {
         // Half the bed's length in world units, with a 1.4 m minimum length; e.g. a collider 2 m
         // long at scale 1 gives 1.0, and a 1 m one gives 0.7.
         float length = body ? Mathf.Max(body.size.z * body.transform.lossyScale.z, 1.4f) / 2f : 1f;
-        Vector3 head = (FootForward.Value ? 1f : -1f) * spawn.forward;
+        Vector3 toFoot = (FootForward.Value ? 1f : -1f) * spawn.forward;
         float surface = body ? body.transform.TransformPoint(body.center + Vector3.up * body.size.y / 2f).y : spawn.position.y;
         // Pulled 0.3 m in from the end but never closer than 0.3 m to the spawn point; half-length
         // 1.0 puts the spot 0.7 m out.
-        Vector3 p = spawn.position + head * Mathf.Max(0.3f, length - 0.3f);
+        Vector3 p = spawn.position + toFoot * Mathf.Max(0.3f, length - 0.3f);
         // Raised 2 cm above the higher of the surface and the spawn point so the cat does not sink
         // into the mattress.
         p.y = Mathf.Max(surface, spawn.position.y) + 0.02f;
         // The cat faces back along the bed, toward the sleeper.
-        yaw = Quaternion.LookRotation(-head).eulerAngles.y;
+        yaw = Quaternion.LookRotation(-toFoot).eulerAngles.y;
         return p;
     }
 
@@ -136,9 +136,9 @@ internal class CatNap : MonoBehaviour {
         // Switched off on the way to a bed or in a nap, the cat is woken so it is not left frozen.
         if (!Enabled.Value && _nview && _nview.IsValid() && _nview.IsOwner() && (_bed || Napping)) WakeUp();
         if (!Enabled.Value || !_nview || !_nview.IsValid() || !_nview.IsOwner()) return;
-        if (Time.time < _next) return;
+        if (Time.time < _nextTick) return;
         // Decisions run once a second; Steer and LateUpdate still run every frame.
-        _next = Time.time + 1f;
+        _nextTick = Time.time + 1f;
 
         Beds.RemoveAll(b => !b);
         // After a load or ownership change the spot is stored but no bed reference exists, so the
@@ -147,7 +147,7 @@ internal class CatNap : MonoBehaviour {
             Vector3 spot = Spot;
             _bed = Beds.FirstOrDefault(b => Vector3.Distance(Foot(b, out float _), spot) < 0.5f);
             // Resets the health baseline, since the one from before the reload is gone.
-            _health = _ch.GetHealth();
+            _healthBaseline = _ch.GetHealth();
             if (!_bed) { WakeUp(); return; }
         }
         // While still walking, it gives way if another cat claimed the bed first; once hopping or
@@ -156,21 +156,21 @@ internal class CatNap : MonoBehaviour {
 
         if (_bed) {
             // Hurt, called to follow, no longer tame, too far off, or nobody left in the bed: back to being a cat.
-            bool hurt = _ch.GetHealth() < _health - 0.1f;
+            bool hurt = _ch.GetHealth() < _healthBaseline - 0.1f;
             if (!SomeoneIn(_bed) || hurt || _ai.GetFollowTarget() || !_tame.IsTamed()
                 || Vector3.Distance(transform.position, _bed.transform.position) > 25f)
                 WakeUp();
             return;
         }
 
-        if (!_tame.IsTamed() || _ai.GetFollowTarget() || !_lie) return;
+        if (!_tame.IsTamed() || _ai.GetFollowTarget() || !_lieClip) return;
         foreach (Bed bed in Beds) {
             if (Vector3.Distance(bed.transform.position, transform.position) > Reach) continue;
             if (!SomeoneIn(bed)) continue;
             Vector3 foot = Foot(bed, out float _);
             if (Taken(bed, foot)) continue;
             _bed = bed;
-            _health = _ch.GetHealth();
+            _healthBaseline = _ch.GetHealth();
             // -1 means walking; 0 to 1 is the hop in progress.
             _hop = -1f;
             return;
@@ -183,9 +183,9 @@ internal class CatNap : MonoBehaviour {
             Vector3 foot = Foot(_bed, out float _);
             // Placed 0.8 m further out along the bed's axis and just above the bed's base, so it
             // lands on the floor rather than inside the frame.
-            Vector3 off = foot + (foot - _bed.m_spawnPoint.position).normalized * 0.8f;
-            off.y = _bed.transform.position.y + 0.1f;
-            transform.position = off;
+            Vector3 landing = foot + (foot - _bed.m_spawnPoint.position).normalized * 0.8f;
+            landing.y = _bed.transform.position.y + 0.1f;
+            transform.position = landing;
         }
         // Clearing the spot is what ends Napping for every client.
         _nview.GetZDO().Set(SpotKey, Vector3.zero);
@@ -245,13 +245,13 @@ internal class CatNap : MonoBehaviour {
 
     /// <summary>Holds the lying pose and position while the cat naps.</summary>
     void LateUpdate() {
-        bool want = Enabled.Value && _lie && _nview && _nview.IsValid() && Napping;
+        bool holdPose = Enabled.Value && _lieClip && _nview && _nview.IsValid() && Napping;
         // The animator is off while napping, so it does not write over the sampled pose.
-        if (_anim && _anim.enabled == want)
-            _anim.enabled = !want;
-        if (!want) return;
+        if (_anim && _anim.enabled == holdPose)
+            _anim.enabled = !holdPose;
+        if (!holdPose) return;
         // A fixed frame at 60% of the clip holds a still lying pose.
-        _lie.SampleAnimation(_anim.gameObject, _lie.length * 0.6f);
+        _lieClip.SampleAnimation(_anim.gameObject, _lieClip.length * 0.6f);
         // Only the owner knows the bed; other clients follow the synced transform.
         if (_nview.IsOwner() && _bed) {
             Vector3 foot = Foot(_bed, out float yaw);
@@ -263,9 +263,9 @@ internal class CatNap : MonoBehaviour {
     [HarmonyPatch(typeof(Character), nameof(Character.UpdateMotion))]
     private static class Still {
         private static bool Prefix(Character __instance) {
-            CatNap n = __instance.GetComponent<CatNap>();
+            CatNap nap = __instance.GetComponent<CatNap>();
             // Returning false skips the game's own motion, so nothing pushes the cat off its spot.
-            return !n || !Enabled.Value || !n.Napping;
+            return !nap || !Enabled.Value || !nap.Napping;
         }
     }
 
@@ -274,10 +274,10 @@ internal class CatNap : MonoBehaviour {
         private static bool Prefix(MonsterAI __instance, float dt, ref bool __result) {
             // Returns false with no result for a destroyed AI, so the original does not run on it.
             if (!__instance) { __result = false; return false; }
-            CatNap n = __instance.GetComponent<CatNap>();
+            CatNap nap = __instance.GetComponent<CatNap>();
             // Returning true runs the game's own AI; Steer returns true while this class is
             // driving the cat.
-            if (!n || !Enabled.Value || !n.Steer(dt)) return true;
+            if (!nap || !Enabled.Value || !nap.Steer(dt)) return true;
             __result = true;
             return false;
         }
