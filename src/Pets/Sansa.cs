@@ -27,8 +27,8 @@ internal static class Sansa {
     private const string VisitRpc = "Bellero_SansaVisit";
     /// <summary>Scale of the cloned wolf.</summary>
     public const float Scale = 0.7f;
-    private const float ChaseSeconds = 90f;
-    private const float GreetMaxSeconds = 180f;
+    internal const float ChaseSeconds = 90f;
+    internal const float GreetMaxSeconds = 180f;
     private const float GreetCooldownMinutes = 10f;
     private const float ArriveDelaySeconds = 15f;
     /// <summary>Per-player time last greeted, host-side.</summary>
@@ -132,8 +132,8 @@ internal static class Sansa {
         ZDO zdo = FindZdo();
         if (zdo == null) { Plugin.Log.LogInfo("Sansa: not in the world yet (use the sansa command)."); return false; }
         // A random point 9 m away on a circle around the player's reference position.
-        Vector2 o = UnityEngine.Random.insideUnitCircle.normalized * 9f;
-        zdo.SetPosition(peer.m_refPos + new Vector3(o.x, 0f, o.y));
+        Vector2 offset = UnityEngine.Random.insideUnitCircle.normalized * 9f;
+        zdo.SetPosition(peer.m_refPos + new Vector3(offset.x, 0f, offset.y));
         // Ownership passes to the player so their client runs her AI at the visit.
         zdo.SetOwner(peer.m_uid);
         zdo.Set(ModeKey, mode);
@@ -167,10 +167,10 @@ internal static class Sansa {
     /// <summary>Client half: once her instance has appeared, start the visit with the given mood.</summary>
     private static IEnumerator Visit(string mode, ZDOID id) {
         Player me = Player.m_localPlayer;
-        float give = Time.time + 45f;
+        float giveUpAt = Time.time + 45f;
         GameObject dog = null;
         // The ZDO is new to this client, so the dog is instantiated a frame or two later.
-        while (Time.time < give) {
+        while (Time.time < giveUpAt) {
             if ((dog = ZNetScene.instance.FindInstance(id)) != null) break;
             yield return new WaitForSeconds(0.5f);
         }
