@@ -16,7 +16,7 @@ internal class SansaFX : MonoBehaviour
     private Tameable _tame;
     private Transform _lantern, _spinner;
     private Material _mat;
-    private bool _model;
+    private bool _skinned;
     private Light _glow, _spot;
 
     /// <summary>
@@ -62,7 +62,7 @@ internal class SansaFX : MonoBehaviour
                 if (!own.name.StartsWith("Bellero_")) own.enabled = false;
             foreach (var anim in GetComponentsInChildren<Animator>(true))
                 anim.cullingMode = AnimatorCullingMode.AlwaysAnimate;
-            _model = true;
+            _skinned = true;
         }
 
         // THE LANTERN: a red box on her back with a glow around it, and a red spot that
@@ -75,14 +75,14 @@ internal class SansaFX : MonoBehaviour
         _lantern.SetParent(spine ? spine : transform, true);
         // "back" in the dog's own frame, and a constant per type vector is only right by
         // sheer luck when the parent node's basis means something else
-        _lantern.position = transform.TransformPoint(_model ? new Vector3(0f, 1.45f, -0.32f) : new Vector3(0f, 1.15f, -0.15f));
+        _lantern.position = transform.TransformPoint(_skinned ? new Vector3(0f, 1.45f, -0.32f) : new Vector3(0f, 1.15f, -0.15f));
         // The scale is first shrunk to almost nothing before the real size is set.
         _lantern.localScale = Vector3.one * 0.0001f;   // and not a box on her nose for one frame
         // The box is meant to be 0.12 by 0.16 by 0.12 in the world: the parent's scale is divided
         // out, e.g. a parent at 0.7 gives a local x of about 0.171, and the 0.001 floor stops a
         // division by zero.
         _lantern.localScale = new Vector3(0.12f, 0.16f, 0.12f) / Mathf.Max(0.001f, _lantern.parent.lossyScale.x);
-        if (_model) box.GetComponent<Renderer>().enabled = false;   // her coat carries the light now
+        if (_skinned) box.GetComponent<Renderer>().enabled = false;   // her coat carries the light now
 
         // A Standard shader already loaded is preferred; Shader.Find is the fallback.
         var shader = Array.Find(Resources.FindObjectsOfTypeAll<Shader>(), s => s && s.name == "Standard")
@@ -104,10 +104,10 @@ internal class SansaFX : MonoBehaviour
         // the siren spins on top of her: an empty parent that the spot turns with
         _spinner = new GameObject("spinner").transform;
         _spinner.SetParent(_lantern, false);
-        var spin = new GameObject("spot");
-        spin.transform.SetParent(_spinner, false);
-        spin.transform.localRotation = Quaternion.Euler(10f, 0f, 0f);
-        _spot = spin.AddComponent<Light>();
+        var spot = new GameObject("spot");
+        spot.transform.SetParent(_spinner, false);
+        spot.transform.localRotation = Quaternion.Euler(10f, 0f, 0f);
+        _spot = spot.AddComponent<Light>();
         _spot.type = LightType.Spot;
         _spot.color = new Color(1f, 0.12f, 0.08f);
         _spot.range = 12f;
@@ -127,10 +127,10 @@ internal class SansaFX : MonoBehaviour
         _target = target;
         // A chase lasts 90 seconds, any other mode 180; a chase also sends the 90 second siren RPC
         // to everyone.
-        _until = Time.time + (mode == "chase" ? 90f : 180f);
+        _until = Time.time + (mode == "chase" ? Sansa.ChaseSeconds : Sansa.GreetMaxSeconds);
         // The target must be non-null here; End clears it again.
         if (_ai) _ai.SetFollowTarget(target.gameObject);
-        if (mode == "chase") ZRoutedRpc.instance.InvokeRoutedRPC(0, "Bellero_Siren", Id, 90f);
+        if (mode == "chase") ZRoutedRpc.instance.InvokeRoutedRPC(0, "Bellero_Siren", Id, Sansa.ChaseSeconds);
         Bark();
     }
 
@@ -199,12 +199,12 @@ internal class SansaFX : MonoBehaviour
         // resume afterwards.
         if (_home != null && _mode == null && _ai)
         {
-            Vector3? v = _home;                      // the comparisons below read the .Value
+            Vector3? home = _home;                   // the comparisons below read the .Value
             // Within 4 m she counts as arrived; past the 60 second limit she is placed at home
             // instead.
-            if (Vector3.Distance(transform.position, v.Value) < 4f) { _home = null; Sansa.SetPatrol(gameObject, v.Value); }
-            else if (Time.time > _returnGiveUp) { _home = null; Teleport(v.Value); }
-            else MoveTo?.Invoke(_ai, new object[] { Time.deltaTime, v.Value, 2f, true });
+            if (Vector3.Distance(transform.position, home.Value) < 4f) { _home = null; Sansa.SetPatrol(gameObject, home.Value); }
+            else if (Time.time > _returnGiveUp) { _home = null; Teleport(home.Value); }
+            else MoveTo?.Invoke(_ai, new object[] { Time.deltaTime, home.Value, 2f, true });
         }
         if (_mode != null)
         {
@@ -222,13 +222,13 @@ internal class SansaFX : MonoBehaviour
         if (!_lantern) return;
         // the siren is live while her own entry in SirenUntil lies in the future
         var chasing = WardenFX.SirenUntil.TryGetValue(Id, out float until) && Time.time < until;
-        // k swings between 0 and 1: fast at 6 rad/s in a chase, slow at 1.6 otherwise.
-        var k = 0.5f + 0.5f * Mathf.Sin(Time.time * (chasing ? 6f : 1.6f));
-        _mat.SetColor("_EmissionColor", new Color(1f, 0.1f, 0.06f) * (chasing ? 3f + 5f * k : 0.6f + 1.2f * k));
+        // pulse swings between 0 and 1: fast at 6 rad/s in a chase, slow at 1.6 otherwise.
+        var pulse = 0.5f + 0.5f * Mathf.Sin(Time.time * (chasing ? 6f : 1.6f));
+        _mat.SetColor("_EmissionColor", new Color(1f, 0.1f, 0.06f) * (chasing ? 3f + 5f * pulse : 0.6f + 1.2f * pulse));
         // her coat glows along with the lantern, brighter during a chase
-        if (_model && WardenSkinned.Materials.TryGetValue("sansa", out Material coat) && coat)
-            coat.SetColor("_EmissionColor", Color.white * (chasing ? 2.5f + 4f * k : 0.5f + 0.9f * k));
-        _glow.intensity = chasing ? 1.5f + 2.5f * k : 0.4f + 0.4f * k;
+        if (_skinned && WardenSkinned.Materials.TryGetValue("sansa", out Material coat) && coat)
+            coat.SetColor("_EmissionColor", Color.white * (chasing ? 2.5f + 4f * pulse : 0.5f + 0.9f * pulse));
+        _glow.intensity = chasing ? 1.5f + 2.5f * pulse : 0.4f + 0.4f * pulse;
         // the searchlight is a chase thing only
         _spot.intensity = chasing ? 6f : 0f;
         // and it spins: the beam sweeps the forest; the glow above stays
