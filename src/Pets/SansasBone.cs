@@ -18,9 +18,9 @@ internal static class SansasBone
     public const string ItemName = "BH_SansasBone";
     public const string Prefab = "BH_SansaBone";
     /// <summary>
-    /// Must stay the same string as Prefab; damage hits are matched on this hash.
+    /// Hash of Prefab; damage hits are matched on this hash.
     /// </summary>
-    private static readonly int PrefabHash = StringExtensionMethods.GetStableHashCode("BH_SansaBone");
+    private static readonly int PrefabHash = StringExtensionMethods.GetStableHashCode(Prefab);
     /// <summary>
     /// Both keys store game time in seconds from ZNet; the ready time is written as an
     /// invariant-culture string.
@@ -76,7 +76,7 @@ internal static class SansasBone
             return;
         }
         var ch = prefab.GetComponent<Character>();
-        if (ch) ch.m_name = "Sansa Bean";
+        if (ch) ch.m_name = Sansa.DisplayName;
         foreach (var drop in prefab.GetComponents<CharacterDrop>()) Object.DestroyImmediate(drop);
         foreach (var breed in prefab.GetComponents<Procreation>()) Object.DestroyImmediate(breed);   // and she is not for it
         var tame = prefab.GetComponent<Tameable>();
@@ -85,7 +85,7 @@ internal static class SansasBone
         if (ai) ai.m_afraidOfFire = false;   // she sits in a campfire's light without a word
         var nv = prefab.GetComponent<ZNetView>();
         if (nv) nv.m_persistent = false;
-        prefab.transform.localScale = Vector3.one * 0.7f;
+        prefab.transform.localScale = Vector3.one * Sansa.Scale;
         // her lantern and barks, and the clock that sends her home
         prefab.AddComponent<SansaFX>();
         prefab.AddComponent<BoneSansa>();
@@ -165,11 +165,11 @@ internal static class SansasBone
         if (!me || !ZNet.instance) return;
         var ready = me.m_customData.TryGetValue(ReadyKey, out var s)
             && double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out var d) ? d : 0;
-        float cd = CooldownMinutes.Value * 60f;
+        float cooldown = CooldownMinutes.Value * 60f;
         // A full bar means ready; e.g. 300 s left of a 1200 s cooldown gives 0.75, i.e. 75
         // durability. A cooldown of zero or less, or a ready time from another world's clock
         // (beyond a whole cooldown), always shows full.
-        float frac = ready <= Now || ready - Now > cd ? 1f : Mathf.Clamp01(1f - (float)(ready - Now) / cd);
+        float frac = ready <= Now || ready - Now > cooldown ? 1f : Mathf.Clamp01(1f - (float)(ready - Now) / cooldown);
         foreach (var item in me.GetInventory().GetAllItems())
             if (item.m_dropPrefab && item.m_dropPrefab.name == ItemName)
                 item.m_durability = frac * item.m_shared.m_maxDurability;
@@ -187,10 +187,10 @@ internal static class SansasBone
     {
         foreach (var pair in BiomeBosses.Value.Split(','))
         {
-            var p = pair.Split(':');
+            var parts = pair.Split(':');
             // Biome names compare case-insensitively; the first matching pair wins.
-            if (p.Length == 2 && string.Equals(p[0].Trim(), biome.ToString(), StringComparison.OrdinalIgnoreCase))
-                return p[1].Trim();
+            if (parts.Length == 2 && string.Equals(parts[0].Trim(), biome.ToString(), StringComparison.OrdinalIgnoreCase))
+                return parts[1].Trim();
         }
         return null;
     }
@@ -208,10 +208,10 @@ internal static class SansasBone
     {
         // The count indexes BiteByBosses, clamped to the list's last entry; an unparsable entry
         // gives 1.
-        int n = ZoneSystem.instance ? BossKeys.Count(k => ZoneSystem.instance.GetGlobalKey(k)) : 0;
-        var f = BiteByBosses.Value.Split(',');
-        return float.TryParse(f[Mathf.Clamp(n, 0, f.Length - 1)].Trim(),
-                              NumberStyles.Float, CultureInfo.InvariantCulture, out float v) ? v : 1f;
+        int beaten = ZoneSystem.instance ? BossKeys.Count(k => ZoneSystem.instance.GetGlobalKey(k)) : 0;
+        var bites = BiteByBosses.Value.Split(',');
+        return float.TryParse(bites[Mathf.Clamp(beaten, 0, bites.Length - 1)].Trim(),
+                              NumberStyles.Float, CultureInfo.InvariantCulture, out float bite) ? bite : 1f;
     }
 
     // using the bone calls her instead of consuming it
@@ -250,12 +250,12 @@ internal static class SansasBone
     internal class BoneSansa : MonoBehaviour
     {
         private ZNetView _nview;
-        private float _next;
+        private float _nextCheck;
         private void Awake() => _nview = GetComponent<ZNetView>();
         private void Update()
         {
-            if (Time.time < _next) return;
-            _next = Time.time + 1f;
+            if (Time.time < _nextCheck) return;
+            _nextCheck = Time.time + 1f;
             // Checked once a second, and only by the owner, so only one client destroys her.
             if (_nview == null || !_nview.IsValid() || !_nview.IsOwner()) return;
             float expire = _nview.GetZDO().GetFloat(ExpireKey, 0f);
