@@ -15,9 +15,9 @@ internal static class Tint
         // Colours with saturation below 0.15 keep their hue, since a hue change would hardly show
         // on them and would tint whites.
         if (sat < 0.15f) return c; // near-grey stays put - the white bulbs, the metal
-        var h = Color.HSVToRGB(hue, sat, val);
-        h.a = c.a;
-        return h;
+        var shifted = Color.HSVToRGB(hue, sat, val);
+        shifted.a = c.a;
+        return shifted;
     }
 
     private static Gradient Hue(Gradient g, float hue)
@@ -52,14 +52,14 @@ internal static class Tint
         foreach (var l in go.GetComponentsInChildren<Light>(true)) l.color = Hue(l.color, hue);
 
         // Start colours and gradients. The gradient form keeps its time markers.
-        foreach (var fire in go.GetComponentsInChildren<ParticleSystem>(true))
+        foreach (var ps in go.GetComponentsInChildren<ParticleSystem>(true))
         {
-            var main = fire.main;
+            var main = ps.main;
             main.startColor = Hue(main.startColor, hue);
-            var over = fire.colorOverLifetime;
+            var overLifetime = ps.colorOverLifetime;
             // The colour is shifted only when colourOverLifetime is enabled. Assigning through the
             // module writes to the particle system.
-            if (over.enabled) over.color = Hue(over.color, hue);
+            if (overLifetime.enabled) overLifetime.color = Hue(overLifetime.color, hue);
         }
 
         // Without a graphics device, there are no materials or textures to copy.
@@ -68,12 +68,12 @@ internal static class Tint
         // A null material slot is kept as it is, so the slot count and order stay unchanged.
         foreach (var r in go.GetComponentsInChildren<Renderer>(true))
             r.sharedMaterials = r.sharedMaterials.Select(m =>
-                m ? Material(m, r != body, hue) : m).ToArray();
+                m ? TintedMaterial(m, r != body, hue) : m).ToArray();
     }
 
     // Returns a cached copy of the material with its colour properties shifted. Effect renderers
     // also get all their textures shifted. The body gets only its emission textures shifted.
-    private static Material Material(Material m, bool effect, float hue)
+    private static Material TintedMaterial(Material m, bool effect, float hue)
     {
         if (Mats.TryGetValue((m, hue, effect), out var mat)) return mat;
 
@@ -86,7 +86,7 @@ internal static class Tint
             if (type == ShaderPropertyType.Color)
                 copy.SetColor(name, Hue(copy.GetColor(name), hue));
             else if (type == ShaderPropertyType.Texture && (effect || name.Contains("Emission")))
-                if (copy.GetTexture(name) is Texture2D src) copy.SetTexture(name, Texture(src, hue));
+                if (copy.GetTexture(name) is Texture2D src) copy.SetTexture(name, TintedTexture(src, hue));
         }
         Mats[(m, hue, effect)] = copy;
         return copy;
@@ -96,7 +96,7 @@ internal static class Tint
 
     // The texture is read back through a render target, because a shared texture's pixels are
     // not readable directly.
-    private static Texture Texture(Texture2D src, float hue)
+    private static Texture TintedTexture(Texture2D src, float hue)
     {
         if (Texs.TryGetValue((src, hue), out var t)) return t;
 
@@ -104,14 +104,14 @@ internal static class Tint
         var target = RenderTexture.GetTemporary(src.width, src.height, 0, RenderTextureFormat.ARGB32, RenderTextureReadWrite.sRGB);
         // The previously active target is restored after reading, so other rendering is not left
         // pointing at the temporary target.
-        var was = RenderTexture.active;
+        var previous = RenderTexture.active;
         Graphics.Blit(src, target);
         RenderTexture.active = target;
 
         var copy = new Texture2D(src.width, src.height, TextureFormat.RGBA32, true)
             { name = src.name + "_tint", wrapMode = src.wrapMode, filterMode = src.filterMode };
         copy.ReadPixels(new Rect(0, 0, src.width, src.height), 0, 0);
-        RenderTexture.active = was;
+        RenderTexture.active = previous;
         RenderTexture.ReleaseTemporary(target);
 
         var px = copy.GetPixels();
