@@ -59,9 +59,9 @@ internal static class SharedBed
     {
         // The value is clamped here, so an out-of-range setting never makes more than 3 spots or
         // fewer than 1.
-        int n = Mathf.Clamp(Places.Value, 1, 3);
+        int count = Mathf.Clamp(Places.Value, 1, 3);
         var spots = new List<Transform>();
-        for (int i = 0; i < n; i++)
+        for (int i = 0; i < count; i++)
         {
             string name = "BH_bedspot" + i;
             var t = bed.m_spawnPoint.Find(name);
@@ -73,7 +73,7 @@ internal static class SharedBed
             }
             // Spots spread evenly from -Apart to +Apart. With 3 places and 0.55 they sit at -0.55,
             // 0 and 0.55. A single spot sits in the middle.
-            float x = n == 1 ? 0f : ((i - (n - 1) / 2f) * 2f * Apart.Value) / (n - 1);
+            float x = count == 1 ? 0f : (i - (count - 1) / 2f) * 2f * Apart.Value / (count - 1);
             t.localPosition = new Vector3(x, 0f, 0f);
             spots.Add(t);
         }
@@ -82,10 +82,10 @@ internal static class SharedBed
 
     private static Transform FreeSpot(Bed bed, Player me)
     {
-        var taken = Player.GetAllPlayers().Where(p => p && p != me).ToList();
+        var others = Player.GetAllPlayers().Where(p => p && p != me).ToList();
         // A spot counts as taken when any other player stands within 0.4 m of it. The first free
         // spot in order is returned.
-        return Spots(bed).FirstOrDefault(s => !taken.Any(p => Vector3.Distance(p.transform.position, s.position) < 0.4f));
+        return Spots(bed).FirstOrDefault(s => !others.Any(p => Vector3.Distance(p.transform.position, s.position) < 0.4f));
     }
 
     [HarmonyPatch(typeof(Bed), "Interact")]
