@@ -62,9 +62,6 @@ internal class BastionWard : MonoBehaviour
         if (ward)
         {
             ward.m_name = Title;
-        }
-        if (ward)
-        {
             Tint.Recolour(prefab, ward.m_model, 0.58f);
 
             if (ward.m_connectEffect)
@@ -140,13 +137,13 @@ internal class BastionWard : MonoBehaviour
         List<PrivateArea> all = AllAreas();
         // Lists every Bastion Ward whether enabled or not, so the nearest one may be switched off.
         List<PrivateArea> bastions = all.Where(area => area && area.GetComponent<BastionWard>()).ToList();
-        PrivateArea near = bastions.OrderBy(area => Utils.DistanceXZ(at, area.transform.position)).FirstOrDefault();
+        PrivateArea nearest = bastions.OrderBy(area => Utils.DistanceXZ(at, area.transform.position)).FirstOrDefault();
 
         Character attacker = hit.GetAttacker();
         Plugin.Log.LogInfo(
             $"WardDebug: hit on {piece.name} at {at:F0}, attacker {(attacker ? attacker.name : !hit.m_attacker.IsNone() ? "id " + hit.m_attacker : "none")}, creature={FromCreature(hit)}, "
             + $"areas={all.Count} bastions={bastions.Count}, nearest "
-            + (near ? $"at {near.transform.position:F0} {Utils.DistanceXZ(at, near.transform.position):0} m, radius {near.m_radius}, on={IsEnabled(near)}" : "none")
+            + (nearest ? $"at {nearest.transform.position:F0} {Utils.DistanceXZ(at, nearest.transform.position):0} m, radius {nearest.m_radius}, on={IsEnabled(nearest)}" : "none")
             + $", protected={Protected(at)}, owner={piece.GetComponent<ZNetView>()?.IsOwner()}");
     }
 
