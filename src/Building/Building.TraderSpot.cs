@@ -15,7 +15,7 @@ internal class TraderSpot : MonoBehaviour, Hoverable, Interactable
     private bool _present;
     private bool _known;
     private bool _leaving;
-    private float _next;
+    private float _nextCheck;
 
     private static bool Headless => SystemInfo.graphicsDeviceType == UnityEngine.Rendering.GraphicsDeviceType.Null;
 
@@ -29,37 +29,37 @@ internal class TraderSpot : MonoBehaviour, Hoverable, Interactable
     // A Greydwarf sits on the stump.
     private void DressStump()
     {
-        if (!TravelingTraders.StumpParts(out var stump, out var saved)) return;
+        if (!TravelingTraders.StumpParts(out var stump, out var campGreydwarf)) return;
         // Every renderer under the spot is hidden, including inactive ones, so only the copied
         // stump and Greydwarf show.
         foreach (var r in GetComponentsInChildren<Renderer>(true)) r.enabled = false;
 
-        var s = Instantiate(stump.gameObject, transform);
-        s.name = "BH_stump";
-        s.transform.localPosition = Vector3.zero;
-        s.transform.localRotation = Quaternion.identity;
+        var stumpCopy = Instantiate(stump.gameObject, transform);
+        stumpCopy.name = "BH_stump";
+        stumpCopy.transform.localPosition = Vector3.zero;
+        stumpCopy.transform.localRotation = Quaternion.identity;
         // lossyScale carries the source's inherited world scale over as local scale, so the copy
         // keeps the source's world size.
-        s.transform.localScale = stump.lossyScale;
+        stumpCopy.transform.localScale = stump.lossyScale;
 
-        var g = Instantiate(saved.gameObject, transform);
-        g.name = "BH_greydwarf";
-        // Converts the saved pose from world space into the stump's local space, so the Greydwarf
-        // keeps its offset from the stump whatever rotation this spot is placed with.
-        g.transform.localPosition = Quaternion.Inverse(stump.rotation) * (saved.position - stump.position);
-        g.transform.localRotation = Quaternion.Inverse(stump.rotation) * saved.rotation;
-        g.transform.localScale = saved.lossyScale;
+        var greydwarf = Instantiate(campGreydwarf.gameObject, transform);
+        greydwarf.name = "BH_greydwarf";
+        // Converts the camp Greydwarf's pose from world space into the stump's local space, so the
+        // Greydwarf keeps its offset from the stump whatever rotation this spot is placed with.
+        greydwarf.transform.localPosition = Quaternion.Inverse(stump.rotation) * (campGreydwarf.position - stump.position);
+        greydwarf.transform.localRotation = Quaternion.Inverse(stump.rotation) * campGreydwarf.rotation;
+        greydwarf.transform.localScale = campGreydwarf.lossyScale;
         // The collider gives hover and interaction something to hit; the same capsule is used for
         // the camp Greydwarf.
-        var c = g.AddComponent<CapsuleCollider>();
+        var c = greydwarf.AddComponent<CapsuleCollider>();
         c.center = new Vector3(0, 0.6f, 0);
         c.radius = 0.35f;
         c.height = 1.2f;
-        g.layer = gameObject.layer;
+        greydwarf.layer = gameObject.layer;
         // The dressed Greydwarf stays hidden until Arrive activates it, and Depart hides it again
         // instead of destroying it.
-        g.SetActive(false);
-        _visitor = g;
+        greydwarf.SetActive(false);
+        _visitor = greydwarf;
     }
 
     private bool Built => _nview && _nview.IsValid();
@@ -68,8 +68,8 @@ internal class TraderSpot : MonoBehaviour, Hoverable, Interactable
     {
         // Checks run at most once a second, and never on a headless server, where there is nobody
         // to see the visitor.
-        if (_v == null || Headless || !Built || Time.time < _next) return;
-        _next = Time.time + 1f;
+        if (_v == null || Headless || !Built || Time.time < _nextCheck) return;
+        _nextCheck = Time.time + 1f;
 
         // The visitor is repositioned every tick so a changed Height setting takes effect without
         // a respawn.
