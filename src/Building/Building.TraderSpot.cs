@@ -136,7 +136,7 @@ internal class TraderSpot : MonoBehaviour, Hoverable, Interactable
     private void Say(string text)
     {
         if (string.IsNullOrEmpty(text) || !_visitor || !Chat.instance) return;
-        Chat.instance.SetNpcText(_visitor, Vector3.up * _v.Talk, 20f, 6f, _v.Display, text);
+        Chat.instance.SetNpcText(_visitor, Vector3.up * _v.TalkHeight, 20f, 6f, _v.Display, text);
     }
 
     private void OnDestroy()

@@ -37,7 +37,7 @@ internal static class TravelingTraders
         // How far up from the spot the visitor stands by default.
         public float DefaultHeight;
         // Where the visitor's own line is spoken, up from their feet.
-        public float Talk = 2.6f;
+        public float TalkHeight = 2.6f;
         public string DefaultHours, DefaultArrive, DefaultLeave;
     }
 
@@ -111,7 +111,7 @@ internal static class TravelingTraders
             ItemTitle = "Greydwarf's Stump", DefaultPrice = 750,
             ItemText = "A mossy stump from outside the Bog Witch's hut. Place it in town and the little Greydwarf who sits on it comes too.",
             Story = "A mossy stump from the edge of the bog. The little Greydwarf who sits on it buys junk nobody else wants: stone, wood, flint, flowers, seeds. Nobody knows what he does with it.",
-            DefaultHours = "4-16", Talk = 1.6f,   // from the top of a mossy stump, not a rug
+            DefaultHours = "4-16", TalkHeight = 1.6f,   // from the top of a mossy stump, not a rug
             DefaultArrive = "Hrrk! Rocks? You have rocks?|Grr... stick. Want stick.|*sniff sniff* Seeds. Smell seeds.",
             DefaultLeave = "Hrrm. Bye-bye.|*scuttles off into the trees*|Too bright. Go now.",
         },
@@ -220,9 +220,6 @@ internal static class TravelingTraders
             data.m_food = data.m_foodStamina = data.m_foodEitr = 0;
             ItemManager.Instance.AddItem(item);
 
-            var spot = v.Spot;
-            var spotBase = v.SpotBase;
-
             var config = new PieceConfig
             {
                 Name = v.SpotTitle,
@@ -233,7 +230,7 @@ internal static class TravelingTraders
                 Category = "Misc",
                 Requirements = [new RequirementConfig(v.Item, 1, 0, true)],
             };
-            var piece = new CustomPiece(spot, spotBase, config);
+            var piece = new CustomPiece(v.Spot, v.SpotBase, config);
             var prefab = piece.PiecePrefab;
 
             // The base's chairs come off: nobody sits on the spot. The
@@ -241,11 +238,11 @@ internal static class TravelingTraders
             foreach (var chair in prefab.GetComponentsInChildren<Chair>(true))
                 UnityEngine.Object.DestroyImmediate(chair);
 
-            var shared = prefab.GetComponent<Piece>();
+            var spotPiece = prefab.GetComponent<Piece>();
             // The icon is copied only when the waystone item has one. Otherwise the base piece
             // keeps its own.
-            if (shared && data.m_icons is { Length: > 0 })
-                shared.m_icon = data.m_icons[0];
+            if (spotPiece && data.m_icons is { Length: > 0 })
+                spotPiece.m_icon = data.m_icons[0];
 
             prefab.AddComponent<TraderSpot>();
             PieceManager.Instance.AddPiece(piece);
@@ -295,7 +292,7 @@ internal static class TravelingTraders
     {
         // Folds any hour into 0-24 before splitting it, so 25 reads as 1:00 and -1 as 23:00; the
         // double modulo is needed because % keeps the sign of a negative hour.
-        hour = ((hour % 24) + 24) % 24;   // -1 is 11pm, 24 is midnight
+        hour = (hour % 24 + 24) % 24;   // -1 is 11pm, 24 is midnight
         int h = (int)hour, m = (int)Math.Round((hour - h) * 60);
         // Rounding minutes can reach 60, as with 8.999, which would give "8:60". This carries it
         // to 9:00, and 23.999 wraps to 0:00.
@@ -353,7 +350,7 @@ internal static class TravelingTraders
 
     // item:how many:coins[:boss key], comma separated. Only items that exist
     // in this world (a missing mod's items are left out).
-    private static IEnumerable<(ItemDrop, int, int, string)> Entries(string text)
+    private static IEnumerable<(ItemDrop Item, int Count, int Coins, string BossKey)> Entries(string text)
     {
         foreach (var e in (text ?? "").Split(','))
         {
@@ -388,13 +385,13 @@ internal static class TravelingTraders
     /// </summary>
     public static List<Buy> Buys(bool byHand = true) =>
         Entries(GeorgeBuys.Value).Concat(byHand ? Entries(GeorgeBuysByHand.Value) : [])
-        .Where(e => Unlocked(e.Item4))
+        .Where(e => Unlocked(e.BossKey))
         .Select(e => new Buy
         {
-            Prefab = e.Item1.name,
-            SharedName = e.Item1.m_itemData.m_shared.m_name,
-            Title = Localization.instance.Localize(e.Item1.m_itemData.m_shared.m_name),
-            Per = e.Item2, Coins = e.Item3,
+            Prefab = e.Item.name,
+            SharedName = e.Item.m_itemData.m_shared.m_name,
+            Title = Localization.instance.Localize(e.Item.m_itemData.m_shared.m_name),
+            Per = e.Count, Coins = e.Coins,
         }).ToList();
 
     /// <summary>
@@ -447,10 +444,10 @@ internal static class TravelingTraders
         holder.GetComponent<Trader>().m_items = Entries(GeorgeSells.Value)
             .Select(e => new Trader.TradeItem
             {
-                m_prefab = e.Item1, m_stack = e.Item2, m_price = e.Item3,
+                m_prefab = e.Item, m_stack = e.Count, m_price = e.Coins,
                 // An empty key (every wares line without one) means no gate, so
                 // it's always in, same as if the key were left out entirely.
-                m_requiredGlobalKey = e.Item4,
+                m_requiredGlobalKey = e.BossKey,
                 m_tooltip = "", m_name = "", m_buyKey = "", m_incrementKey = "",
             }).ToList();
         StoreGui.instance.Show(holder.GetComponent<Trader>());
@@ -474,7 +471,7 @@ internal static class TravelingTraders
         // list alone.
         var buys = Buys(byHand: only != null);   // Shift+E sells the junk only
 
-        var sold = new List<(Buy, int)>();
+        var sold = new List<(Buy Buy, int Amount)>();
         int coinsOut = 0;
         if (only != null)
         {
@@ -523,7 +520,7 @@ internal static class TravelingTraders
         }
         inv.AddItem(coins, coinsOut);
         player.Message(MessageHud.MessageType.Center,
-            $"{GreydwarfName.Value} takes {string.Join(", ", sold.Select(x => x.Item2 + " " + x.Item1.Title))} and gives you {coinsOut} coin{(coinsOut == 1 ? "" : "s")}.");
+            $"{GreydwarfName.Value} takes {string.Join(", ", sold.Select(x => x.Amount + " " + x.Buy.Title))} and gives you {coinsOut} coin{(coinsOut == 1 ? "" : "s")}.");
         // 20 coins or more draws the bigger reaction.
         return coinsOut < 20 ? "Hrrm. Good. Shiny for you." : "Hrrk! So many! Good, good!";
     }
