@@ -20,8 +20,8 @@ internal class Oblitereturn : MonoBehaviour
         [UsedImplicitly]
         private static bool Prefix(Incinerator __instance, long uid)
         {
-            var ret = __instance.GetComponent<Oblitereturn>();
-            if (!ret) return true;
+            var oblitereturn = __instance.GetComponent<Oblitereturn>();
+            if (!oblitereturn) return true;
 
             var nview = __instance.GetComponent<ZNetView>();
             if (!nview || !nview.IsOwner()) return false; // owner-side only, as the original
@@ -39,7 +39,7 @@ internal class Oblitereturn : MonoBehaviour
             }
             // The box is known to hold items here. The busy flag is set inside the coroutine, so a
             // second pull before it runs would also get through.
-            ret.StartCoroutine(ret.Return(uid));
+            oblitereturn.StartCoroutine(oblitereturn.Return(uid));
             return false;
         }
     }
@@ -130,10 +130,10 @@ internal class Oblitereturn : MonoBehaviour
 
             // A recipe amount of zero or less is treated as one, so the division below never
             // divides by zero.
-            var made = Mathf.Max(1, recipe.m_amount); // what one craft of it gives
+            var perCraft = Mathf.Max(1, recipe.m_amount); // what one craft of it gives
             // Leftovers that don't make a full craft are cloned back in whole. For example, a
             // stack of 5 from a recipe giving 2 is 2 crafts with 1 left over.
-            int crafts = item.m_stack / made;         // only whole crafts break down
+            int crafts = item.m_stack / perCraft;         // only whole crafts break down
             if (crafts == 0) { spill.Add(item); continue; } // a part crafted two at a time, only one here
 
             foreach (var r in recipe.m_resources)
@@ -152,12 +152,12 @@ internal class Oblitereturn : MonoBehaviour
                 gained[r.m_resItem.gameObject] = cur + sum;
             }
 
-            int rest = item.m_stack - crafts * made;
+            int rest = item.m_stack - crafts * perCraft;
             if (rest > 0)
             {
-                var half = item.Clone();
-                half.m_stack = rest;
-                spill.Add(half);
+                var leftover = item.Clone();
+                leftover.m_stack = rest;
+                spill.Add(leftover);
             }
             broken += crafts;
         }
@@ -185,10 +185,10 @@ internal class Oblitereturn : MonoBehaviour
                 // lands in the box.
                 if (!inv.CanAddItem(pair.Key, stack) || !inv.AddItem(pair.Key, stack))
                 {
-                    var one = itemData.Clone();
-                    one.m_dropPrefab = pair.Key;
-                    one.m_stack = stack;
-                    ItemDrop.DropItem(one, stack, spot, Quaternion.identity);
+                    var dropping = itemData.Clone();
+                    dropping.m_dropPrefab = pair.Key;
+                    dropping.m_stack = stack;
+                    ItemDrop.DropItem(dropping, stack, spot, Quaternion.identity);
                     dropped++;
                 }
                 left -= stack;
