@@ -38,7 +38,7 @@ namespace Bellero.Building
         /// <summary>
         /// False on a Null graphics device, such as a headless server.
         /// </summary>
-        private static bool Graphics { get { return SystemInfo.graphicsDeviceType != UnityEngine.Rendering.GraphicsDeviceType.Null; } }
+        private static bool HasGraphics { get { return SystemInfo.graphicsDeviceType != UnityEngine.Rendering.GraphicsDeviceType.Null; } }
 
         public static void Bind(ConfigFile cfg)
         {
@@ -97,17 +97,17 @@ namespace Bellero.Building
                 // dictionaries that refer to them.
                 GameObject clone = Object.Instantiate(prefab, _holder.transform, false);
                 clone.name = Prefix + prefab.name;
-                ItemDrop tItem = clone.GetComponent<ItemDrop>();
+                ItemDrop twinItem = clone.GetComponent<ItemDrop>();
                 // The drop prefab is pointed at the clone, so items of the twin resolve to the
                 // twin rather than to the original.
-                tItem.m_itemData.m_dropPrefab = clone;
-                ItemDrop.ItemData.SharedData shared = tItem.m_itemData.m_shared;
+                twinItem.m_itemData.m_dropPrefab = clone;
+                ItemDrop.ItemData.SharedData shared = twinItem.m_itemData.m_shared;
                 // The name is localized once here, in the language active at clone time.
                 shared.m_name = "Blackened " + Loc(original.m_itemData.m_shared.m_name);
                 shared.m_description = Loc(original.m_itemData.m_shared.m_description) + "\n\nDyed black.";
                 // On a device with no graphics (type Null), textures can't be read back. Twins
                 // still get made there, just with the original looks.
-                if (Graphics)
+                if (HasGraphics)
                 {
                     foreach (Renderer r in clone.GetComponentsInChildren<Renderer>(true))
                     {
@@ -229,14 +229,14 @@ namespace Bellero.Building
                 };
                 if (src != null && src.m_resources != null)
                 {
-                    foreach (Piece.Requirement q in src.m_resources.Where(q => q != null && q.m_resItem != null && q.m_amountPerLevel > 0))
+                    foreach (Piece.Requirement req in src.m_resources.Where(r => r != null && r.m_resItem != null && r.m_amountPerLevel > 0))
                     {
                         // Only the per-level part of each original requirement is copied (m_amount
                         // 0). A twin's upgrade then costs what the original's does, while the dye
                         // craft itself costs just the piece and the dye. For example, if the
                         // original asks 10 hide plus 5 per level, the twin's upgrade needs the
                         // per-level hide and no base 10.
-                        cost.Add(new Piece.Requirement { m_resItem = q.m_resItem, m_amount = 0, m_amountPerLevel = q.m_amountPerLevel, m_recover = q.m_recover });
+                        cost.Add(new Piece.Requirement { m_resItem = req.m_resItem, m_amount = 0, m_amountPerLevel = req.m_amountPerLevel, m_recover = req.m_recover });
                     }
                 }
                 dye.m_resources = cost.ToArray();
@@ -381,7 +381,7 @@ namespace Bellero.Building
         // Worn body texture of the twin -> its own darkened readback, cached per source texture.
         private static void DarkenBody(VisEquipment vis, int hash, string prop)
         {
-            if (!Graphics || !TwinHashes.Contains(hash) || vis == null || vis.m_bodyModel == null)
+            if (!HasGraphics || !TwinHashes.Contains(hash) || vis == null || vis.m_bodyModel == null)
             {
                 return;
             }
@@ -550,7 +550,7 @@ namespace Bellero.Building
                     Console.instance?.Print(filter.Length == 0 ? "You have no Blackened armor." : "No Blackened armor matching \"" + filter + "\".");
                     return;
                 }
-                int n = 0;
+                int undyed = 0;
                 foreach (ItemDrop.ItemData t in twins)
                 {
                     string orig;
@@ -584,10 +584,10 @@ namespace Bellero.Building
                     {
                         player.EquipItem(made, false);
                     }
-                    n++;
+                    undyed++;
                 }
-                Console.instance?.Print("Undyed " + n + " piece" + (n == 1 ? "" : "s") + ".");
-                player.Message(MessageHud.MessageType.Center, "Undyed " + n + " piece" + (n == 1 ? "" : "s"));
+                Console.instance?.Print("Undyed " + undyed + " piece" + (undyed == 1 ? "" : "s") + ".");
+                player.Message(MessageHud.MessageType.Center, "Undyed " + undyed + " piece" + (undyed == 1 ? "" : "s"));
             }
         }
     }
