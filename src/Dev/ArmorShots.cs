@@ -20,7 +20,7 @@ namespace Bellero.Dev
     internal static class ArmorShots
     {
         /// <summary>
-        /// Layer 31 is the one bit in the camera and light masks (-2147483648 is bit 31), so only
+        /// Layer 31 is the one bit in the camera and light masks (1 << Layer), so only
         /// the figure is drawn and lit.
         /// </summary>
         private const int Layer = 31;
@@ -149,7 +149,7 @@ Neck-King (Southsil): neckhelm, neckchest, necklegs
                 var cam = camGo.AddComponent<Camera>();
                 // Disabled so it renders only on the explicit Render call below.
                 cam.enabled = false;
-                cam.cullingMask = -2147483648;
+                cam.cullingMask = 1 << Layer;
                 cam.clearFlags = CameraClearFlags.SolidColor;
                 cam.backgroundColor = new Color(0.16f, 0.15f, 0.14f);
                 cam.renderingPath = RenderingPath.Forward;
@@ -165,7 +165,7 @@ Neck-King (Southsil): neckhelm, neckchest, necklegs
                 keyLight.type = LightType.Directional;
                 keyLight.intensity = 1.25f;
                 keyLight.color = new Color(1f, 0.96f, 0.9f);
-                keyLight.cullingMask = -2147483648;
+                keyLight.cullingMask = 1 << Layer;
                 keyLight.shadows = LightShadows.None;
                 key.transform.rotation = Quaternion.Euler(30f, 200f, 0f);
                 fill = new GameObject("BH_ArmorShotsFill");
@@ -173,7 +173,7 @@ Neck-King (Southsil): neckhelm, neckchest, necklegs
                 fillLight.type = LightType.Directional;
                 fillLight.intensity = 0.6f;
                 fillLight.color = new Color(0.8f, 0.85f, 1f);
-                fillLight.cullingMask = -2147483648;
+                fillLight.cullingMask = 1 << Layer;
                 fillLight.shadows = LightShadows.None;
                 fill.transform.rotation = Quaternion.Euler(20f, 20f, 0f);
 
