@@ -62,9 +62,9 @@ namespace Bellero.Dev
                     else if (cmd.Equals("biomemap", StringComparison.OrdinalIgnoreCase)) BiomeMap();
                     else if (cmd.StartsWith("prefabinfo ", StringComparison.OrdinalIgnoreCase)) PrefabInfo(cmd.Substring(11).Trim());
                     else if (cmd.StartsWith("findnames ", StringComparison.OrdinalIgnoreCase)) FindNames(cmd.Substring(10).Trim());
-                    else if (cmd.StartsWith("exportbody ", StringComparison.OrdinalIgnoreCase)) Dev.BodyExport.Creatures(cmd.Substring(11).Trim().Split(' '));
+                    else if (cmd.StartsWith("exportbody ", StringComparison.OrdinalIgnoreCase)) BodyExport.Creatures(cmd.Substring(11).Trim().Split(' '));
                     else if (cmd.Equals("itemdump", StringComparison.OrdinalIgnoreCase)) ItemDump();
-                    else if (cmd.StartsWith("animposes ", StringComparison.OrdinalIgnoreCase)) { var aa = cmd.Substring(10).Trim().Split(' '); BodyExport.AnimPoses(aa[0], aa.Length > 1 && int.TryParse(aa[1], out int n) ? n : 12); }
+                    else if (cmd.StartsWith("animposes ", StringComparison.OrdinalIgnoreCase)) { var parts = cmd.Substring(10).Trim().Split(' '); BodyExport.AnimPoses(parts[0], parts.Length > 1 && int.TryParse(parts[1], out int n) ? n : 12); }
                     else if (cmd.StartsWith("guard ", StringComparison.OrdinalIgnoreCase)) Plugin.Log.LogInfo(LocationGuard.Guard(cmd.Substring(6).Trim()));
                     else if (cmd.StartsWith("prune ", StringComparison.OrdinalIgnoreCase)) Plugin.Log.LogInfo(LocationGuard.Prune(cmd.Substring(6).Trim()));
                     else {
@@ -84,7 +84,7 @@ namespace Bellero.Dev
             ObjectDB od = ObjectDB.instance;
             // Maps each ingredient prefab name to the recipes that use it, each as
             // "station:level>result".
-            var eater = new Dictionary<string, List<string>>();
+            var foodRecipes = new Dictionary<string, List<string>>();
             foreach (Recipe r in od.m_recipes)
             {
                 if (r == null || !r.m_item || r.m_resources == null) continue;
@@ -94,13 +94,13 @@ namespace Bellero.Dev
                 if (sh.m_food <= 0f && sh.m_foodStamina <= 0f && sh.m_itemType != ItemDrop.ItemData.ItemType.Consumable) continue;
                 // A recipe with no crafting station gives "hand". For example, a level-1 handmade
                 // "Item" gives "hand:1>Item".
-                string station = (r.m_craftingStation ? r.m_craftingStation.name : "hand") + ":" + r.m_minStationLevel + ">" + r.m_item.name;
+                string entry = (r.m_craftingStation ? r.m_craftingStation.name : "hand") + ":" + r.m_minStationLevel + ">" + r.m_item.name;
                 foreach (var req in r.m_resources)
                     if (req?.m_resItem)
                     {
                         string key = req.m_resItem.name;
-                        if (!eater.TryGetValue(key, out List<string> lst)) eater[key] = lst = new List<string>();
-                        lst.Add(station);
+                        if (!foodRecipes.TryGetValue(key, out List<string> lst)) foodRecipes[key] = lst = new List<string>();
+                        lst.Add(entry);
                     }
             }
             // who drops each item, with the dropper's health, whether it is a boss and the drop chance
@@ -131,13 +131,13 @@ namespace Bellero.Dev
                 ItemDrop drop = p ? p.GetComponent<ItemDrop>() : null;
                 if (!drop) continue;
                 var sh = drop.m_itemData.m_shared;
-                eater.TryGetValue(p.name, out List<string> words);
+                foodRecipes.TryGetValue(p.name, out List<string> recipes);
                 droppers.TryGetValue(p.name, out List<string> foes);
                 sb.Append(p.name).Append('\t').Append(Localization.instance.Localize(sh.m_name)).Append('\t')
                   .Append(sh.m_itemType).Append('\t').Append(sh.m_value).Append('\t')
                   .Append(sh.m_food.ToString("0")).Append('\t').Append(sh.m_foodStamina.ToString("0")).Append('\t')
-                  .Append(sh.m_weight.ToString("0.##")).Append('\t').Append(words == null ? "" : string.Join(",", System.Linq.Enumerable.Distinct(words))).Append('\t')
-                  .Append(foes == null ? "" : string.Join(",", System.Linq.Enumerable.Distinct(foes)))
+                  .Append(sh.m_weight.ToString("0.##")).Append('\t').Append(recipes == null ? "" : string.Join(",", recipes.Distinct())).Append('\t')
+                  .Append(foes == null ? "" : string.Join(",", foes.Distinct()))
                   .Append('\n');
             }
             // Overwrites the previous dump on every run.
@@ -175,7 +175,7 @@ namespace Bellero.Dev
                     if (go)
                         foreach (Transform t in go.GetComponentsInChildren<Transform>(true))
                         {
-                            string[] comps = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(System.Linq.Enumerable.Where(t.GetComponents<Component>(), c => c && !(c is Transform)), c => c.GetType().Name));
+                            string[] comps = t.GetComponents<Component>().Where(c => c && !(c is Transform)).Select(c => c.GetType().Name).ToArray();
                             // Only children carrying components other than Transform are listed,
                             // with positions relative to the location root.
                             if (comps.Length > 0) sb.AppendLine($"   {t.name} at {go.transform.InverseTransformPoint(t.position)}: {string.Join(", ", comps)}");
@@ -265,7 +265,7 @@ namespace Bellero.Dev
             var pc = root.GetComponent<Procreation>();
             if (pc) sb.AppendLine($"Procreation: offspring={(pc.m_offspring ? pc.m_offspring.name : "none")} updateInterval={pc.m_updateInterval} totalCheckRange={pc.m_totalCheckRange} maxCreatures={pc.m_maxCreatures} partnerCheckRange={pc.m_partnerCheckRange} pregnancyChance={pc.m_pregnancyChance} pregnancyDuration={pc.m_pregnancyDuration} requiredLovePoints={pc.m_requiredLovePoints}");
             foreach (Sadle sd in root.GetComponentsInChildren<Sadle>(true))
-                sb.AppendLine($"Sadle on {sd.name}: attach={(sd.m_attachPoint ? sd.m_attachPoint.name + " at " + root.transform.InverseTransformPoint(sd.m_attachPoint.position).ToString() : "none")} "
+                sb.AppendLine($"Sadle on {sd.name}: attach={(sd.m_attachPoint ? sd.m_attachPoint.name + " at " + root.transform.InverseTransformPoint(sd.m_attachPoint.position) : "none")} "
                     + $"maxUseRange={sd.m_maxUseRange} maxStamina={sd.m_maxStamina} hoverText={sd.m_hoverText} attachAnim={sd.m_attachAnimation}");
             var gr = root.GetComponent<Growup>();
             if (gr) sb.AppendLine($"Growup: time={gr.m_growTime} grownPrefab={(gr.m_grownPrefab ? gr.m_grownPrefab.name : "none")}");
