@@ -66,16 +66,16 @@ namespace Bellero.Dev
             }
 
             sb.AppendLine("== Club / torch / lantern prefabs");
-            foreach (string c in new[] { "Club", "Torch", "Lantern", "SurtlingCore", "piece_groundtorch", "piece_groundtorch_blue", "Wisp", "Demister" })
+            foreach (string prefabName in new[] { "Club", "Torch", "Lantern", "SurtlingCore", "piece_groundtorch", "piece_groundtorch_blue", "Wisp", "Demister" })
             {
                 // Scene prefabs are tried before item prefabs. A name found in neither is reported
                 // as missing.
-                GameObject item = ZNetScene.instance.GetPrefab(c) ?? ObjectDB.instance.GetItemPrefab(c);
-                if (!item) { sb.AppendLine("  " + c + ": missing"); continue; }
-                sb.AppendLine("  " + c + ": " + string.Join(" ",
-                    item.GetComponentsInChildren<Renderer>(true).SelectMany(r => r.sharedMaterials).Where(m => m)
+                GameObject prefab = ZNetScene.instance.GetPrefab(prefabName) ?? ObjectDB.instance.GetItemPrefab(prefabName);
+                if (!prefab) { sb.AppendLine("  " + prefabName + ": missing"); continue; }
+                sb.AppendLine("  " + prefabName + ": " + string.Join(" ",
+                    prefab.GetComponentsInChildren<Renderer>(true).SelectMany(r => r.sharedMaterials).Where(m => m)
                         .Select(m => m.name + "[" + (m.shader ? m.shader.name : "?") + "]").Distinct())
-                    + " lights:" + item.GetComponentsInChildren<Light>(true).Length);
+                    + " lights:" + prefab.GetComponentsInChildren<Light>(true).Length);
             }
 
             // The file goes under the BepInEx config folder. The directory is created first
