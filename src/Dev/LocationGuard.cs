@@ -29,10 +29,10 @@ namespace Bellero.Dev
             OffLimits.Clear();
 
             // Every zone whose center lies within the radius, with a 46 m margin.
-            int r = Mathf.CeilToInt(radius / 64f) + 1;
+            int reach = Mathf.CeilToInt(radius / 64f) + 1;
             Vector2s center = ZoneSystem.GetZone(p);
-            for (int dx = -r; dx <= r; dx++)
-                for (int dy = -r; dy <= r; dy++)
+            for (int dx = -reach; dx <= reach; dx++)
+                for (int dy = -reach; dy <= reach; dy++)
                 {
                     Vector2s id = new Vector2s(center.x + dx, center.y + dy);
                     if (Vector3.Distance(ZoneSystem.GetZonePos(id), p) <= radius + 46f)
@@ -43,20 +43,20 @@ namespace Bellero.Dev
             int inRadius = OffLimits.Count;
 
             // Plus the whole 3x3 of every zone that holds a built piece or a terrain change.
-            int commissioned = 0;
+            int structures = 0;
             // Terrain changes are matched by this prefab hash; built pieces are matched by a
             // nonzero creator id instead.
-            int creator = StringExtensionMethods.GetStableHashCode("_TerrainCompiler");
+            int terrainCompilerHash = "_TerrainCompiler".GetStableHashCode();
             foreach (ZDO zdo in Objects(ZDOMan.instance).Values)
-                if (zdo != null && (zdo.GetPrefab() == creator || zdo.GetLong(ZDOVars.s_creator, 0L) != 0))
+                if (zdo != null && (zdo.GetPrefab() == terrainCompilerHash || zdo.GetLong(ZDOVars.s_creator, 0L) != 0))
                 {
-                    commissioned++;
-                    Vector2s z = ZoneSystem.GetZone(zdo.GetPosition());
+                    structures++;
+                    Vector2s zone = ZoneSystem.GetZone(zdo.GetPosition());
                     // Each hit adds its own zone and the eight around it, so a base near a zone
                     // edge keeps its neighbours too.
                     for (int dx = -1; dx <= 1; dx++)
                         for (int dy = -1; dy <= 1; dy++)
-                            OffLimits.Add(new Vector2s(z.x + dx, z.y + dy));
+                            OffLimits.Add(new Vector2s(zone.x + dx, zone.y + dy));
                 }
 
             // Patched once as a postfix; Guard can be re-run to refresh the zones.
@@ -73,7 +73,7 @@ namespace Bellero.Dev
                     postfix: new HarmonyMethod(typeof(LocationGuard), nameof(AddOffLimits)));
                 _patched = true;
             }
-            return $"Guard: {OffLimits.Count} zones off limits ({inRadius} within {radius:0} m of {p.x:0},{p.z:0}; the rest around {commissioned} built pieces and terrain changes).";
+            return $"Guard: {OffLimits.Count} zones off limits ({inRadius} within {radius:0} m of {p.x:0},{p.z:0}; the rest around {structures} built pieces and terrain changes).";
         }
 
         // Adds the protected zones to the set of excluded zones Upgrade World calculates.
