@@ -45,7 +45,7 @@ namespace Bellero.Dev
                 var item = ObjectDB.instance.GetItemPrefab(name);
                 // Only the first skinned mesh found is exported for each armor item.
                 var smr = item ? item.GetComponentsInChildren<SkinnedMeshRenderer>(true).FirstOrDefault() : null;
-                if (smr) Write(System.IO.Path.Combine(dir, "" + name + ".json"), smr, item.transform);
+                if (smr) Write(System.IO.Path.Combine(dir, name + ".json"), smr, item.transform);
                 else Plugin.Log.LogInfo("BodyExport: " + name + " has no skinned mesh (" + (item ? string.Join(",", item.GetComponentsInChildren<Transform>(true).Select(t => t.name)) : "") + ")");
             }
             Creatures("Wolf", "Lox", "Boar");
@@ -66,7 +66,7 @@ namespace Bellero.Dev
                 Plugin.Log.LogInfo("BodyExport: " + name + " skinned meshes: " + string.Join(", ", smrs.Select(s => string.Format("{0}({1} verts, {2} bones, readable={3})", s.name, s.sharedMesh.vertexCount, s.bones.Length, s.sharedMesh.isReadable))));
                 // every skinned mesh, largest first
                 for (var i = 0; i < smrs.Count; i++)
-                    Write(System.IO.Path.Combine(dir, "" + name.ToLowerInvariant() + "_" + i + "_" + smrs[i].name + ".json"), smrs[i], prefab.transform);
+                    Write(System.IO.Path.Combine(dir, name.ToLowerInvariant() + "_" + i + "_" + smrs[i].name + ".json"), smrs[i], prefab.transform);
             }
         }
 
@@ -103,7 +103,7 @@ namespace Bellero.Dev
             var rest = Bones();
             // Controllers can list the same clip more than once, so clips are grouped by name and
             // only the first of each name is kept.
-            var clips = (anim.runtimeAnimatorController.animationClips).GroupBy(c => c.name).Select(g => g.First()).Select(clip =>
+            var clips = anim.runtimeAnimatorController.animationClips.GroupBy(c => c.name).Select(g => g.First()).Select(clip =>
             {
                 var samplesOut = Enumerable.Range(0, samples).Select(i =>
                 {
@@ -141,14 +141,14 @@ namespace Bellero.Dev
                 {
                     name = b.name,
                     parent = b.parent ? b.parent.name : null,
-                    localToWorld = Num((b.localToWorldMatrix)),
+                    localToWorld = Flatten(b.localToWorldMatrix),
                     localPos = new[] { b.localPosition.x, b.localPosition.y, b.localPosition.z },
                     localRot = new[] { b.localRotation.x, b.localRotation.y, b.localRotation.z, b.localRotation.w },
                     localScale = new[] { b.localScale.x, b.localScale.y, b.localScale.z },
                 } : null).ToArray(),
-                bindposes = mesh.bindposes.Select(Num).ToArray(),
-                rendererLocal = Num((smr.transform.localToWorldMatrix)),
-                rootLocal = Num((root.localToWorldMatrix)),
+                bindposes = mesh.bindposes.Select(Flatten).ToArray(),
+                rendererLocal = Flatten(smr.transform.localToWorldMatrix),
+                rootLocal = Flatten(root.localToWorldMatrix),
                 vertexCount = mesh.vertexCount,
                 vertices = mesh.isReadable ? mesh.vertices.SelectMany(v => new[] { v.x, v.y, v.z }).ToArray() : null,
                 normals = mesh.isReadable ? mesh.normals.SelectMany(v => new[] { v.x, v.y, v.z }).ToArray() : null,
@@ -165,7 +165,7 @@ namespace Bellero.Dev
         /// 0-3 are the first column and 12-14 hold the translation.
         /// </summary>
         internal static object Pose(Matrix4x4 m) => Enumerable.Range(0, 16).Select(i => m[i % 4, i / 4]).ToArray();
-        internal static object Num(Matrix4x4 m) => Enumerable.Range(0, 16).Select(i => m[i % 4, i / 4]).ToArray();
+        internal static object Flatten(Matrix4x4 m) => Enumerable.Range(0, 16).Select(i => m[i % 4, i / 4]).ToArray();
     }
 
     // Development helper: writes every comfort-giving buildable piece and its requirements to comfort.csv
