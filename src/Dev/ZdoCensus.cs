@@ -17,7 +17,7 @@ namespace Bellero.Dev
         public static ConfigEntry<bool> CensusOnStart;
         public static ConfigEntry<string> CensusAround;
         public static ConfigEntry<string> CensusLocations;
-        private static float _at = -1f;
+        private static float _writeAt = -1f;
         private static bool _done;
         /// <summary>
         /// A field reference to the zone manager's private object table, read once when the census
@@ -56,13 +56,13 @@ namespace Bellero.Dev
             }
 
             // Arm at the first tick made on the world scene, then wait a minute for the world to settle.
-            if (_at < 0f)
+            if (_writeAt < 0f)
             {
                 // Time.time counts from startup, so the sixty seconds is measured from the first
                 // tick that passes the checks above.
-                _at = Time.time + 60f;
+                _writeAt = Time.time + 60f;
             }
-            if (Time.time < _at)
+            if (Time.time < _writeAt)
             {
                 return;
             }
@@ -143,7 +143,7 @@ namespace Bellero.Dev
             }
             // And whether the configured locations exist in this world at all, and where.
             sb.AppendLine();
-            sb.AppendLine("== Locations matching " + (CensusLocations?.Value));
+            sb.AppendLine("== Locations matching " + CensusLocations?.Value);
             // An empty or blank setting falls back to the default pattern. Matching ignores case.
             var rx = new System.Text.RegularExpressions.Regex(string.IsNullOrWhiteSpace(CensusLocations?.Value) ? "Vendor|Hildir|BogWitch" : CensusLocations.Value, System.Text.RegularExpressions.RegexOptions.IgnoreCase);
             foreach (var li in ZoneSystem.instance.m_locationInstances)
@@ -163,7 +163,7 @@ namespace Bellero.Dev
             sb.AppendLine("== Pieces with unreadable models (RuntimeNavMeshBuilder errors)");
             // Counts keyed by prefab hash, looked up below with the prefab name's stable hash,
             // which is the same key the objects carry.
-            var counts2 = all.GroupBy(z => z.GetPrefab()).ToDictionary(g => g.Key, g => g.Count());
+            var countByPrefab = all.GroupBy(z => z.GetPrefab()).ToDictionary(g => g.Key, g => g.Count());
             foreach (var p in ZNetScene.instance.m_prefabs.Where(p => p && p.GetComponent<Piece>()))
             {
                 // Mesh filters and colliders are both checked, and duplicate entries are removed
@@ -173,7 +173,7 @@ namespace Bellero.Dev
                 if (bad.Count > 0)
                 {
                     // A prefab with no copies in the world leaves n at 0, and is still listed.
-                    counts2.TryGetValue(p.name.GetStableHashCode(), out var n);
+                    countByPrefab.TryGetValue(p.name.GetStableHashCode(), out var n);
                     var pc = p.GetComponent<Piece>();
                     sb.AppendLine(string.Format("  {0,5} in world  {1} ({2})  {3}", n, p.name, pc.m_name, string.Join("; ", bad)));
                 }
