@@ -162,14 +162,14 @@ namespace Bellero.Warden
             if (!ok) { Say("Only admins can be the Realm Warden."); return; }
             if (action == "warden")
             {
-            string[] kit = { WardenItems.Regalia, WardenItems.Club };
-            foreach (var id in kit)
-            {
-                GameObject prefab = ObjectDB.instance.GetItemPrefab(id);
-                if (prefab) p.GetInventory().AddItem(prefab, 1);
-            }
-            Say("The Realm Warden is on duty.");
-            return;
+                string[] kit = { WardenItems.Regalia, WardenItems.Club };
+                foreach (var id in kit)
+                {
+                    GameObject prefab = ObjectDB.instance.GetItemPrefab(id);
+                    if (prefab) p.GetInventory().AddItem(prefab, 1);
+                }
+                Say("The Realm Warden is on duty.");
+                return;
             }
             if (action == "sansa")
             {
