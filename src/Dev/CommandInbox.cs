@@ -175,7 +175,7 @@ namespace Bellero.Dev
                     if (go)
                         foreach (Transform t in go.GetComponentsInChildren<Transform>(true))
                         {
-                            string[] comps = t.GetComponents<Component>().Where(c => c && !(c is Transform)).Select(c => c.GetType().Name).ToArray();
+                            string[] comps = t.GetComponents<Component>().Where(c => c && c is not Transform).Select(c => c.GetType().Name).ToArray();
                             // Only children carrying components other than Transform are listed,
                             // with positions relative to the location root.
                             if (comps.Length > 0) sb.AppendLine($"   {t.name} at {go.transform.InverseTransformPoint(t.position)}: {string.Join(", ", comps)}");

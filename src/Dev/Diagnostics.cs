@@ -90,7 +90,7 @@ namespace Bellero.Dev
         {
             // The walk stops below depth 14, so deeper children are left out of the dump.
             if (depth > 14) return;
-            string comps = string.Join(",", t.GetComponents<Component>().Where(c => c && !(c is Transform)).Select(c => c.GetType().Name));
+            string comps = string.Join(",", t.GetComponents<Component>().Where(c => c && c is not Transform).Select(c => c.GetType().Name));
             // Indents two spaces per level, starting at two.
             sb.AppendLine(new string(' ', 2 + depth * 2) + t.name + (comps.Length > 0 ? "  {" + comps + "}" : ""));
             foreach (Transform child in t) Walk(child, depth + 1, sb);

@@ -508,7 +508,7 @@ namespace Bellero.Pets
                 if (!_ai || _ai.IsAlerted()) { Target = null; return; }
                 // Loose food on the ground, or a trough that still has food.
                 if (!Target || !Target.gameObject.activeInHierarchy ||
-                    (!(Target is ItemDrop) && !Troughs.HasFood(Target)))
+                    (Target is not ItemDrop && !Troughs.HasFood(Target)))
                     Target = FindFood();
                 if (Target)
                 {
